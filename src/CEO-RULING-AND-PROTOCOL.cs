@@ -1,0 +1,23 @@
+using SkyCarpet.Game;
+
+
+namespace SkyCarpet;
+
+enum Lesson
+{
+    Fly,
+    Climb,
+    Hover,
+    Gust,
+}
+
+enum BindAction
+{
+    Faster,
+    Slower,
+    TurnLeft,
+    TurnRight,
+    Rise,
+    Descend,
+    Gust,
+}

@@ -1,0 +1,7 @@
+using Microsoft.Xna.Framework;
+
+namespace SkyCarpet.Game;
+
+public sealed record RewardPlan(int GemClusters, int Lamps)
+{
+}

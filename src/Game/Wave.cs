@@ -1,0 +1,5 @@
+namespace SkyCarpet.Game;
+
+public sealed record Wave(int Robbers, int Gulls, int Brutes)
+{
+}

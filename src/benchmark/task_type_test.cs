@@ -1,0 +1,31 @@
+using SkyCarpet.Game;
+
+using Microsoft.Xna.Framework;
+
+
+namespace SkyCarpet.Game;
+
+public enum Guarded
+{
+    Glass,
+    Flame,
+}
+
+public enum ZoneStatus
+{
+    Away,
+    TooFast,
+    TooHigh,
+    TooLow,
+    Hovering,
+}
+
+public enum Region
+{
+    Egypt,
+    Bay,
+    Harbor,
+    Moor,
+    Paris,
+    Venice,
+}

@@ -1,0 +1,8 @@
+namespace SkyCarpet.Audio;
+
+enum MusicMode
+{
+    None,
+    Title,
+    Flight,
+}

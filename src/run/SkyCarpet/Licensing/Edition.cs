@@ -1,0 +1,7 @@
+namespace SkyCarpet.Licensing;
+
+enum Edition
+{
+    Full,
+    Trial,
+}
