@@ -62,7 +62,7 @@ internal sealed class FlightGuide
     private bool Wanted(Lesson l, MissionSession s) => l switch
     {
         Lesson.Fly or Lesson.Climb => age > StartDelay,
-        Lesson.Hover => !s.Carrying && s.Current is { Kind: ObjectiveKind.PickUp } current && s.DistanceToTarget < MathF.Max(current.Radius * HoverLessonReach, HoverLessonMin),
+        Lesson.Hover => !s.Carrying && s.Current is { Kind: ObjectiveKind.Pickup } current && s.DistanceToTarget < MathF.Max(current.Radius * HoverLessonReach, HoverLessonMin),
         _ => robbers,
     };
 

@@ -6,5 +6,5 @@ public sealed record MissionDefinition(int Number, string Id, string Title, stri
 {
     /// <summary>Where an ending leads on from this mission: the usual ending goes to the next mission, any other
     /// to the nymph's gift mission. A mission with no follow-on answers nothing.</summary>
-    public string? LeadsTo(Ending ending) => ending is Ending.Failed ? NextMission : Nymph?.GiftMission;
+    public string? LeadsTo(Ending ending) => ending is Ending.Delivered ? NextMission : Nymph?.GiftMission;
 }

@@ -1267,7 +1267,7 @@ public sealed class MissionSession
                     Carrying = false;
                     e.HasCargo = true;
                 }
-                e.State = Dueling || grabbed ? EnemyState.Flee : EnemyState.Withdraw;
+                e.State = Dueling || grabbed ? EnemyState.Flee : EnemyState.Retreat;
                 e.Timer = Dueling || grabbed ? 6f : 5f;
                 e.Velocity += Toward(target, e.Position) * 12f;
             }

@@ -1,12 +1,11 @@
 using Microsoft.Xna.Framework;
-using SkyCarpet.Assets;
 
 namespace SkyCarpet.Game;
 
 #region Challenges
 
 public sealed record ChasePlan(
-    (Vector2 P, float Page)[] Route, float Speed, int Hits,
+    (Vector2 Spot, float Lift)[] Route, float Speed, int Hits,
     string Label, string Hint, string LostReason, string EscapedReason);
 
 public sealed record DuelPlan(

@@ -206,7 +206,7 @@ public abstract class World
         return new WorldChunk(cx, cz, buildings.ToArray(), trees.ToArray(), own);
     }
 
-    protected void Bushes(Random rng, float x0, float z0, float size, int count, List<Building> buildings, List<Tree> trees, (float cx, float cz, float reach)? keepClear)
+    protected void Bushes(Random rng, float x0, float z0, float size, int count, List<Building> buildings, List<Tree> trees, (float cx, float cz, float reach)? keepClear = null)
     {
         for (var i = 0; i < count; i++)
         {

@@ -180,13 +180,13 @@ internal sealed class FarField : IDisposable
     private static Color GroundColor(World world, float x, float z, float normalY)
     {
         Surface surface = world.GroundAt(x, z, normalY);
-        if (surface is Surface.Courtyard or Surface.Passage)
+        if (surface is Surface.Courtyard or Surface.Street)
         {
             return Palette.Of(Surface.Courtyard);
         }
 
         Color color = Palette.Of(surface);
-        if (surface <= Surface.Footpath)
+        if (surface <= Surface.Dirt)
         {
             color = Palette.Shade(color, MathHelper.Lerp(1f, 0.62f, Noise.Smooth(0.42f, 0.58f, world.Forest(x, z))));
         }

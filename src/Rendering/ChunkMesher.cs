@@ -99,7 +99,7 @@ internal static class ChunkMesher
     {
         float o = Contact(p.Y - (b.Base + 1.5f));
         float top = b.WallTop + 0.45f;   // top of the cornice
-        if (b.Kind == BuildingKind.Block && b.Roof == RoofKind.Dome && n.Y < 0.7f && p.Y >= top - 0.05f)
+        if (b.Kind == BuildingKind.House && b.Roof == RoofKind.Dome && n.Y < 0.7f && p.Y >= top - 0.05f)
             o *= MathHelper.Lerp(0.6f, 1f, Noise.Smooth(0f, 1.5f, p.Y - top));   // onto the roof
         if (n.Y < -0.5f) o *= 0.7f;   // under the cornice
         return o;
@@ -141,12 +141,12 @@ internal static class ChunkMesher
                 var surface = world.GroundAt(x, z, sy);
                 // Water barely mottles, tiles a little, everything else the most.
                 float jitter = surface == Surface.Water ? 0.008f
-                             : surface is Surface.RoofTiles or Surface.Slate ? 0.025f : 0.08f;
+                             : surface is Surface.RoofTerracotta or Surface.RoofSlate ? 0.025f : 0.08f;
                 var v = Palette.Shade(Palette.Of(surface), 1f - jitter * 0.6f + jitter * Noise.Hash01(world.Seed + 1, cx * 10 + i, cz * 10 + k));
                 var p = (pos[i, k], pos[i + 1, k], pos[i + 1, k + 1], pos[i, k + 1]);
                 var nn = (nrm[i, k], nrm[i + 1, k], nrm[i + 1, k + 1], nrm[i, k + 1]);
                 // Paved and watery tiles take one colour; the rest blend their corner colours.
-                if (surface is Surface.Marble or Surface.Mosaic or Surface.Water or Surface.Asphalt)
+                if (surface is Surface.Marble or Surface.Street or Surface.Water or Surface.Asphalt)
                     mb.SmoothQuad(p.Item1, p.Item2, p.Item3, p.Item4, nn.Item1, nn.Item2, nn.Item3, nn.Item4, v, v, v, v);
                 else mb.SmoothQuad(p.Item1, p.Item2, p.Item3, p.Item4, nn.Item1, nn.Item2, nn.Item3, nn.Item4, col[i, k], col[i + 1, k], col[i + 1, k + 1], col[i, k + 1]);
             }

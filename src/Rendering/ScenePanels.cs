@@ -1,12 +1,4 @@
 using System.Text.Json;
-using CoreGame.State;
-using CoreGame.Systems;
-using CoreGame.Thruster;
-using SkyCarpet.Content;
-using SkyCarpet.Entity;
-using SkyCarpet.Persistence;
-using SkyCarpet.Rendering.Ui;
-using SkyCarpet.World;
 
 namespace SkyCarpet.Rendering;
 

@@ -335,7 +335,7 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
     /// <summary>True while the carpet flies its showcase over the mission list: no mission is being flown then, and the next one only begins once its briefing is answered.</summary>
     bool Showcasing => !Demo && (selecting || session.State == CarpetState.Briefing);
 
-    MusicMode MusicNow => Demo ? MusicMode.None : !selecting && session.State != CarpetState.Idle ? MusicMode.Flight : MusicMode.Title;
+    MusicMode MusicNow => Demo ? MusicMode.None : !selecting && session.State != CarpetState.Briefing ? MusicMode.Flight : MusicMode.Title;
 
     /// <summary>Whether the carpet stays on screen: through a flight, and on the title screen.</summary>
     bool ShowRug => !Showcasing || splash;
@@ -543,9 +543,9 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
             else if (paused && Press(Keys.Q)) OpenSelect();
             else if (paused) PauseInput(mouse, Press);
             else if (!paused && session.AwaitingChoice) ChoiceInput(mouse, Press);
-            else if (Press(Keys.Enter) || (Press(Keys.Space) && session.State == MissionState.Idle))
+            else if (Press(Keys.Enter) || (Press(Keys.Space) && session.State == MissionState.Briefing))
             {
-                if (session.State == MissionState.Idle) NewSession(selected, begin: true);
+                if (session.State == MissionState.Briefing) NewSession(selected, begin: true);
                 else if (session.State == MissionState.Complete && NextMissionIndex() is { } found) GoOn(found);
                 else if (session.State is MissionState.Complete or MissionState.Failed) NewSession(selected, begin: true);
             }
@@ -582,7 +582,7 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
             if (Showcasing) Showcase(delta);
         }
 
-        sounds.Update(session.Flight, delta, paused || session.State == CarpetState.Idle || session.Nymph?.StopsTime == true);
+        sounds.Update(session.Flight, delta, paused || session.State == CarpetState.Briefing || session.Nymph?.StopsTime == true);
         sounds.Music(MusicNow, paused, delta);
         if (!paused)
             foreach (var near in storm.Update(delta, session.Flight.Player.Eye, world, atmosphere))
@@ -590,7 +590,7 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
                 sounds.Thunder(near, Showcasing);
                 if (!Showcasing) rumble.Thunder(near);
             }
-        bool still = !(settings.Vibration && hud.Pad && pad.IsConnected && IsActive && !Demo && !paused && !splash && !selecting && session.State != CarpetState.Idle)
+        bool still = !(settings.Vibration && hud.Pad && pad.IsConnected && IsActive && !Demo && !paused && !splash && !selecting && session.State != CarpetState.Briefing)
             || session.Nymph?.StopsTime == true;
         rumble.Update(delta, still);
 
@@ -663,7 +663,7 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
         holdFire = true;
         switch (action)
         {
-            case HudAction.Begin when session.State == MissionState.Idle: NewSession(selected, begin: true); break;
+            case HudAction.Begin when session.State == MissionState.Briefing: NewSession(selected, begin: true); break;
             case HudAction.Missions: OpenSelect(); break;
             case HudAction.GoOn when session.State == MissionState.Complete && NextMissionIndex() is { } next: GoOn(next); break;
             case HudAction.Replay: paused = false; NewSession(selected, begin: true); break;
@@ -1064,12 +1064,12 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
         return new InputState(
             Throttle: Math.Clamp(Axis(Held(BindAction.Faster) || k.IsKeyDown(Keys.Up), Held(BindAction.Slower) || k.IsKeyDown(Keys.Down)) + stick.Y, -1f, 1f),
             Turn: Math.Clamp(Axis(Held(BindAction.TurnLeft) || k.IsKeyDown(Keys.Left), Held(BindAction.TurnRight) || k.IsKeyDown(Keys.Right)) - stick.X, -1f, 1f),
-            Lift: Math.Clamp(Axis(Held(BindAction.Rise), Held(BindAction.Descend)) + pad.Triggers.Right - pad.Triggers.Left, -1f, 1f),
+            Climb: Math.Clamp(Axis(Held(BindAction.Rise), Held(BindAction.Descend)) + pad.Triggers.Right - pad.Triggers.Left, -1f, 1f),
             // Dragging with the right button looks around; the right stick does the same at a steady rate.
-            Look: (dragging ? -(m.X - prevMouse.X) * MouseSensitivity : 0f) - look.X * StickLookRate * dt,
-            PitchLook: (dragging ? -(m.Y - prevMouse.Y) * MouseSensitivity : 0f) + look.Y * StickLookRate * dt,
-            Glancing: m.RightButton == ButtonState.Pressed || stickLooking,
-            WheelZoom: (m.ScrollWheelValue - prevMouse.ScrollWheelValue) / 120f * 1.5f,
+            LookX: (dragging ? -(m.X - prevMouse.X) * MouseSensitivity : 0f) - look.X * StickLookRate * dt,
+            LookY: (dragging ? -(m.Y - prevMouse.Y) * MouseSensitivity : 0f) + look.Y * StickLookRate * dt,
+            Looking: m.RightButton == ButtonState.Pressed || stickLooking,
+            SpeedNudge: (m.ScrollWheelValue - prevMouse.ScrollWheelValue) / 120f * 1.5f,
             Fire: Held(BindAction.Gust) || m.LeftButton == ButtonState.Pressed && !holdFire || padFiring);
     }
 

@@ -1,20 +1,5 @@
 using System.Numerics;
 namespace SkyCarpet.Game;
-public enum BuildingKind { Box, Tower, Cylinder, Solid }
-public enum RoofKind { Flat, Gabled, Pyramid, Dome }
-/// <summary>Architectural silhouette. Classic = original boxes + roofs; the others are distinctive.</summary>
-public enum BuildingStyle { Classic, Stepped, Spire, Temple, Tenement, Ruin, Citadel, Pagoda }
-public enum TreeKind { Conifer, Deciduous, Palm, Dead, Blossom, Mushroom }
-/// <summary>A distinct map-defining landmark that sits atop a terrain height.</summary>
-public enum LandmarkKind
-{
-    Mausoleum,
-    Temple,
-    Citadel,
-    Totem,
-    Archway,
-    Campfire,
-}
 /// <summary>
 /// One block of the level, as data. The world renders from a list of these, and the player moves by
 /// sampling the exact same list -- so the picture and the physics agree.
@@ -32,13 +17,13 @@ public sealed record Building(
     public float CenterZ => (Z0 + Z1) / 2f;
     public float Width => X1 - X0;
     public float Depth => Z1 - Z0;
-    public bool IsRound => Kind is BuildingKind.Cylinder or BuildingKind.Tower;
+    public bool IsRound => Kind is BuildingKind.Fountain or BuildingKind.Tower;
 
     /// <summary>Highest point of the building used for collision.</summary>
     public float CollisionTop => Kind switch
     {
         BuildingKind.Tower => WallTop + RoofHeight * 0.8f,
-        BuildingKind.Cylinder or BuildingKind.Solid => WallTop,
+        BuildingKind.Fountain or BuildingKind.Solid => WallTop,
         _ => Roof == RoofKind.Flat ? WallTop + RoofHeight : WallTop + RoofHeight * 0.55f,
     };
 

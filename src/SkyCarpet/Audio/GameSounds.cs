@@ -46,9 +46,9 @@ internal sealed class GameSounds : IDisposable
         try
         {
             wind = new DynamicSoundEffectInstance(44100, AudioChannels.Stereo);
-            coo = SoundSynth.ToEffect(SoundSynth.Coo(), looped: false);
-            chirps = [.. Enumerable.Range(1, 5).Select(s => SoundSynth.ToEffect(SoundSynth.Chirp(s), looped: false))];
-            thunder = [.. Enumerable.Range(1, 3).Select(s => SoundSynth.ToEffect(SoundSynth.Thunder(s), looped: false))];
+            coo = SoundSynth.ToEffect(SoundSynth.Coo(), stereo: false);
+            chirps = [.. Enumerable.Range(1, 5).Select(s => SoundSynth.ToEffect(SoundSynth.Chirp(s), stereo: false))];
+            thunder = [.. Enumerable.Range(1, 3).Select(s => SoundSynth.ToEffect(SoundSynth.Thunder(s), stereo: false))];
             Add(GameEvent.Bump, SoundSynth.Bump(), 0.45f);
             Add(GameEvent.Pickup, SoundSynth.Arpeggio([523.25, 659.25, 783.99, 1046.50], 0.08, 0.9, 6, 0), 0.3f);
             Add(GameEvent.Deliver, SoundSynth.Arpeggio([392.00, 523.25, 659.25, 783.99, 1046.50], 0.12, 1.7, 3.5, 0), 0.35f);
@@ -80,7 +80,7 @@ internal sealed class GameSounds : IDisposable
             Add(GameEvent.HexBroken, SoundSynth.Arpeggio([1318.51, 1760.00], 0.04, 0.35, 10, 0.2), 0.14f);
             Add(GameEvent.SorceressFreed, SoundSynth.Arpeggio([261.63, 329.63, 392.00, 523.25, 659.25, 783.99, 1046.50], 0.14, 2.6, 2.2, 0), 0.32f);
             Add(GameEvent.PortalEntered, SoundSynth.Arpeggio([1046.50, 1318.51, 1567.98, 2093.00], 0.06, 1.4, 3.5, 0), 0.25f);
-            void Add(GameEvent e, float[] samples, float vol) => events[e] = (SoundSynth.ToEffect(samples, looped: false), vol);
+            void Add(GameEvent e, float[] samples, float vol) => events[e] = (SoundSynth.ToEffect(samples, stereo: false), vol);
         }
         catch (Exception ex) when (ex is NoAudioHardwareException or InstancePlayLimitException or InvalidOperationException)
         {
@@ -223,7 +223,7 @@ internal sealed class GameSounds : IDisposable
         {
             if (effect == null && render.IsCompletedSuccessfully)
             {
-                effect = SoundSynth.ToEffect(render.Result, looped: true);
+                effect = SoundSynth.ToEffect(render.Result, stereo: true);
                 player = effect.CreateInstance();
                 player.IsLooped = true;
             }

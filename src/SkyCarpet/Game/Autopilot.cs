@@ -38,7 +38,7 @@ public static class Autopilot
         // Otherwise: head for the exit.
         var player = s.Flight.Player;
         var exit = s.Exits.FirstOrDefault(e => e.True)?.Position ?? s.TargetPosition;
-        if (exit == null) return new InputState { Thrust = -1, Fire = Fire(s) };
+        if (exit == null) return new InputState { Throttle = -1, Fire = Fire(s) };
         var to = new Vector2(exit.Value.X - player.Position.X, exit.Value.Z - player.Position.Z);
         float dist = to.Length();
         float err = MathHelper.WrapAngle(MathF.Atan2(-to.X, -to.Y) - player.Yaw); // flight yaw faces world -Z at yaw 0
@@ -49,14 +49,14 @@ public static class Autopilot
         {
             // Line up on the lit disc, dropped to its center.
             float lift = Math.Clamp((exit.Value.Y - 1 - player.Position.Y) * 0.4f, -1, 1);
-            return new InputState { Thrust = Math.Clamp((PortalSpeed * Math.Clamp(1 - MathF.Abs(err), 0.3f, 1) - player.Speed) * 0.5f, -1, 1), Steer = steer, Lift = lift };
+            return new InputState { Throttle = Math.Clamp((PortalSpeed * Math.Clamp(1 - MathF.Abs(err), 0.3f, 1) - player.Speed) * 0.5f, -1, 1), Turn = steer, Climb = lift };
         }
         float thrust = Math.Clamp((target - player.Speed) * 0.5f, -1, 1);
         // Cruise above what lies ahead, easing down toward the exit as it nears.
         float top = AheadTop(s), goal = top + CruiseClearance;
         float cruise = dist > ApproachRange ? goal : MathHelper.Lerp(MathF.Max(exit.Value.Y, top) + 5, goal, dist / ApproachRange);
         float lift2 = Math.Clamp(((cruise) - player.Position.Y) * 0.25f, -1, 1);
-        return new InputState { Thrust = thrust, Steer = steer, Lift = lift2, Fire = Fire(s) };
+        return new InputState { Throttle = thrust, Turn = steer, Climb = lift2, Fire = Fire(s) };
     }
 
     private static float AheadTop(MissionSession s)
@@ -78,7 +78,7 @@ public static class Autopilot
         return s.Enemies.Any(e =>
         {
             // Dead and downed foes can neither shoot nor be hit.
-            if (e.State is EnemyState.Dying or EnemyState.Down || e.Shaken) return false;
+            if (e.State is EnemyState.Knocked or EnemyState.Flee || e.Shaken) return false;
             var to = e.Position - p.Eye;
             float d = to.Length();
             return d < FireRange && MathF.Acos(Math.Clamp(Vector3.Dot(to / d, p.Look), -1, 1)) < FireCone;
@@ -88,7 +88,7 @@ public static class Autopilot
     private static Enemy? NearestRaider(MissionSession s)
     {
         var at = s.Flight.Player.Position;
-        return s.Enemies.Where(e => e is { Raider: true, State: not (EnemyState.Dying or EnemyState.Down) }).MinBy(e => Vector3.DistanceSquared(e.Position, at));
+        return s.Enemies.Where(e => e is { Raider: true, State: not (EnemyState.Knocked or EnemyState.Flee) }).MinBy(e => Vector3.DistanceSquared(e.Position, at));
     }
 
     /// <summary>Fly at a foe: eased from hover speed toward full speed by distance, climbing only enough to clear what is underfoot.</summary>
@@ -103,6 +103,6 @@ public static class Autopilot
         float thrust = Math.Clamp((chase * Math.Clamp(1 - MathF.Abs(err) * 0.6f, FireCone, 1) - p.Speed) * 0.5f, -1, 1);
         float top = AheadTop(s) + (dist > 120 ? 18 : 6);
         float lift = Math.Clamp((MathF.Max(target.Y - 1.5f, top) - p.Position.Y) * 0.3f, -1, 1);
-        return new InputState { Thrust = thrust, Steer = steer, Lift = lift, Fire = Fire(s) };
+        return new InputState { Throttle = thrust, Turn = steer, Climb = lift, Fire = Fire(s) };
     }
 }

@@ -13,6 +13,11 @@ public sealed class BayWorld : World
     const float WaterLine = 0.3f;
     const float ShoreRise = 45f;
 
+    public BayWorld(int seed) : base(seed)
+    {
+        clouds = new Lazy<Cloud[]>(() => MakeClouds(seed));
+    }
+
     public override Region Region => Region.Bay;
 
     // Each use of the terrain (Fbm) noise is offset by its own salt, or they
@@ -280,7 +285,7 @@ public sealed class BayWorld : World
                 // never on the street along z = 0
                 MathF.Abs(tz) >= 4f)
             {
-                trees.Add(MakeTree(rng, rng.NextDouble() < 0.3 ? TreeKind.Dark : TreeKind.Slim, tx, tz));
+                trees.Add(MakeTree(rng, rng.NextDouble() < 0.3 ? TreeKind.Round : TreeKind.Cypress, tx, tz));
             }
         }
     }
@@ -306,7 +311,7 @@ public sealed class BayWorld : World
                     RoofKind.Gable,
                     w * (0.5f + rng.NextSingle() * 0.2f),
                     Pastels[rng.Next(Pastels.Length)],
-                    rng.NextDouble() < 0.7 ? Surface.Slate : Surface.RoofRed,
+                    rng.NextDouble() < 0.7 ? Surface.RoofSlate : Surface.RoofTerracotta,
                     BuildingStyle.Victorian));
                 x += w + 0.15f;
             }
@@ -315,7 +320,7 @@ public sealed class BayWorld : World
         for (int i = 0; i < 2; i++)
         {
             if (rng.NextDouble() >= 0.6) continue;
-            trees.Add(MakeTree(rng, rng.NextDouble() < 0.4 ? TreeKind.Dark : TreeKind.Slim, x0 + 4f + rng.NextSingle() * 24, z0 + 16f + Jitter(rng, 1.5f)));
+            trees.Add(MakeTree(rng, rng.NextDouble() < 0.4 ? TreeKind.Round : TreeKind.Cypress, x0 + 4f + rng.NextSingle() * 24, z0 + 16f + Jitter(rng, 1.5f)));
         }
     }
 
@@ -354,7 +359,7 @@ public sealed class BayWorld : World
             float x = cx * 80f + rng.NextSingle() * 80f;
             float z = cz * 80f + rng.NextSingle() * 80f;
             float forest = (Forest(x, z) - 0.42f) * 4f;
-            var kind = rng.NextDouble() < 0.5 ? TreeKind.Dark : TreeKind.Slim;
+            var kind = rng.NextDouble() < 0.5 ? TreeKind.Round : TreeKind.Cypress;
             if (rng.NextSingle() > forest) continue;
             if (CityMask(x, z) > 0.12f) continue;
             if (Raw(x, z) < 2f) continue;

@@ -56,7 +56,7 @@ public sealed class Nymph
     }
 
     /// <summary>The world holds still through the first three phases.</summary>
-    public bool StopsTime => Phase <= NymphPhase.Speak;
+    public bool StopsTime => Phase <= NymphPhase.Offering;
 }
 
 public sealed class Portal
@@ -95,12 +95,12 @@ public sealed class Enemy
     public Enemy(EnemyKind kind, Vector3 position)
     {
         Kind = kind;
-        State = kind == EnemyKind.Squire ? EnemyState.Patrol : EnemyState.Stalk;
+        State = kind == EnemyKind.Vulture ? EnemyState.Circle : EnemyState.Approach;
         Position = position;
     }
 
     public EnemyKind Kind { get; }
-    public bool Shaken => (Kind == EnemyKind.Witch || Kind == EnemyKind.Monk) && Cooldown > 0;
+    public bool Shaken => (Kind == EnemyKind.Sorceress || Kind == EnemyKind.Fugitive) && Cooldown > 0;
 }
 
 public static class MoorSites
@@ -132,6 +132,11 @@ public static class MoorSites
 public sealed class MoorWorld : World
 {
     private readonly Lazy<Cloud[]> clouds;
+
+    public MoorWorld(int seed) : base(seed)
+    {
+        clouds = new Lazy<Cloud[]>(() => MakeClouds(seed));
+    }
 
     public override Region Region => Region.Moor;
 
@@ -171,7 +176,7 @@ public sealed class MoorWorld : World
     /// half depth and height. The sarsen ring (two gaps), the five trilithons of the
     /// horseshoe opening along the axis, and the bluestone ring.
     /// </summary>
-    public static IEnumerable<(Vector2, float, float, float, float)> Stones()
+    public static IEnumerable<(Vector2 At, float Angle, float HalfWidth, float HalfDepth, float TopH)> Stones()
     {
         float axisAngle = MathF.Atan2(MoorSites.Axis.X, -MoorSites.Axis.Y);
         for (int i = 0; i < MoorSites.SarsenCount; i++)
@@ -224,7 +229,7 @@ public sealed class MoorWorld : World
             if (rng.NextSingle() > (Forest(x, z) - 0.42f) * 3) continue;
             if (new Vector2(x, z).Length() < MoorSites.BankRadius + 40) continue;
             if (World.Blocked(buildings, x, z, 3)) continue;
-            trees.Add(MakeTree(rng, rng.NextDouble() < 0.35 ? TreeKind.ChristmasBordered : TreeKind.ChristmasTree, x, z));
+            trees.Add(MakeTree(rng, rng.NextDouble() < 0.35 ? TreeKind.Round : TreeKind.Cypress, x, z));
         }
     }
 

@@ -275,13 +275,13 @@ internal static class CasketModel
         {
             float cx = x < 0 ? -HalfW : 0.2f;
             float cz = z < 0 ? -HalfD : HalfD - 0.05f;
-            mb.Box(new(cx, 0, cz), new(cx + 0.05f, Feet, cz + 0.05f), Palette.Shade(gold, 0.85f), faceted: true);
+            mb.Box(new(cx, 0, cz), new(cx + 0.05f, Feet, cz + 0.05f), Palette.Shade(gold, 0.85f), top: true);
         }
 
         // The body is a plain box with a gilt plinth and a dome-blue band near the top.
-        mb.Box(new(-HalfW, Feet, -HalfD), new(HalfW, body, HalfD), gold, faceted: true);
-        mb.Box(new(-HalfW - 0.012f, Feet, -HalfD - 0.012f), new(HalfW + 0.012f, 0.07f, HalfD + 0.012f), gilt, faceted: true);
-        mb.Box(new(-HalfW + 0.006f, body - 0.07f, -HalfD + 0.006f), new(HalfW - 0.006f, body - 0.035f, HalfD - 0.006f), turquoise, faceted: true);
+        mb.Box(new(-HalfW, Feet, -HalfD), new(HalfW, body, HalfD), gold, top: true);
+        mb.Box(new(-HalfW - 0.012f, Feet, -HalfD - 0.012f), new(HalfW + 0.012f, 0.07f, HalfD + 0.012f), gilt, top: true);
+        mb.Box(new(-HalfW + 0.006f, body - 0.07f, -HalfD + 0.006f), new(HalfW - 0.006f, body - 0.035f, HalfD - 0.006f), turquoise, top: true);
 
         // Seven dark arches on each long face.
         foreach (float side in new[] { -1f, 1f })
@@ -298,7 +298,7 @@ internal static class CasketModel
             }
         }
 
-        mb.Box(new(-HalfW - 0.012f, body, -HalfD - 0.012f), new(HalfW + 0.012f, body + 0.02f, HalfD + 0.012f), gilt, faceted: true);
+        mb.Box(new(-HalfW - 0.012f, body, -HalfD - 0.012f), new(HalfW + 0.012f, body + 0.02f, HalfD + 0.012f), gilt, top: true);
 
         Vault(mb, body + 0.02f, gold, turquoise);
 
@@ -318,8 +318,8 @@ internal static class CasketModel
         mb.Transform(start, Matrix.CreateScale(0.8f, 1f, 1.15f) * Matrix.CreateTranslation(0, topY - 0.01f, 0.01f));
 
         // A small gold finial on the cupola, set forward of its centre.
-        mb.Box(new(-0.03f, topY - 0.005f, -0.10f), new(0.03f, topY + 0.03f, -0.06f), gold, faceted: true);
-        mb.Box(new(-0.004f, topY + 0.03f, -0.055f), new(0.004f, topY + 0.056f, 0.07f), gold, faceted: true);
+        mb.Box(new(-0.03f, topY - 0.005f, -0.10f), new(0.03f, topY + 0.03f, -0.06f), gold, top: true);
+        mb.Box(new(-0.004f, topY + 0.03f, -0.055f), new(0.004f, topY + 0.056f, 0.07f), gold, top: true);
 
         // A gold ring at the front, facing forward.
         int yoke = mb.Count;

@@ -209,7 +209,7 @@ sealed class EntityRenderer : IDisposable {
 			Pickup pickup = session.Pickups[i];
 			if (pickup.Taken) continue;
 			Vector3 at = pickup.Position + Vector3.Up * MathF.Sin(time * 2f + i) * .4f;
-			if (pickup.Kind == PickupKind.Jewel) {
+			if (pickup.Kind == PickupKind.Gem) {
 				world.Emissive = new Vector3(.35f, .35f, .35f);
 				Model(world, i % 2 == 0 ? ruby : emerald,
 					Matrix.CreateScale(1.3f) * Matrix.CreateRotationY(time * 1.6f + i)
@@ -237,7 +237,7 @@ sealed class EntityRenderer : IDisposable {
 				DrawSorceress(world, session, thief);
 				continue;
 			}
-			if (thief.Kind is EnemyKind.Looter or EnemyKind.Brute) {
+			if (thief.Kind is EnemyKind.Thief or EnemyKind.Brute) {
 				// A stride roll so the steel swaggers between its two strides.
 				Matrix sway = Matrix.CreateRotationZ(MathF.Sin(thief.Anim * 1.7f) * .08f);
 				Model(world, thief.Kind == EnemyKind.Brute ? brute : this.thief, sway * pose);

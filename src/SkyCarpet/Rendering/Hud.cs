@@ -668,7 +668,7 @@ internal sealed class Hud : IDisposable
         Vector3 eye = session.Flight.Player.Eye;
         foreach (Enemy enemy in session.Enemies)
         {
-            if (enemy.State is EnemyState.Down or EnemyState.Falling || Vector3.Distance(enemy.Position, eye) > 350f)
+            if (enemy.State is EnemyState.Knocked or EnemyState.Flee || Vector3.Distance(enemy.Position, eye) > 350f)
             {
                 continue;
             }
@@ -677,7 +677,7 @@ internal sealed class Hud : IDisposable
             {
                 Chevron(at, MathF.PI / 2, 9, Danger);
             }
-            else if (enemy.Kind is not (EnemyKind.Looter or EnemyKind.Djinn) ||
+            else if (enemy.Kind is not (EnemyKind.Thief or EnemyKind.Vulture) ||
                 enemy.State == EnemyState.Dive)
             {
                 EdgeArrow(vp, at, Danger, 11);

@@ -177,7 +177,7 @@ internal static class RugWeave
 
     private static Texture2D Mipmapped(GraphicsDevice device, Color[] px, int w, int h)
     {
-        var tex = new Texture2D(device, w, h, mipMap: true, SurfaceFormat.Color);
+        var tex = new Texture2D(device, w, h, mipmap: true, SurfaceFormat.Color);
         tex.SetData(0, null, px, 0, px.Length);
         // Box-filter each level down from the one above.
         for (int level = 1; level < tex.LevelCount; level++)

@@ -137,7 +137,7 @@ internal sealed class SkyDome : IDisposable
                 px[j * W + i] = new Color(new Vector4(Vector3.Clamp(col, Vector3.Zero, Vector3.One), 0.65f + 0.35f * bloom));
             }
         }
-        var tex = new Texture2D(device, W, H, mipMap: false, SurfaceFormat.Color);
+        var tex = new Texture2D(device, W, H, mipmap: false, SurfaceFormat.Color);
         tex.SetData(px);
         return tex;
     }

@@ -56,6 +56,11 @@ public static class HarborSites
 public sealed class HarborWorld : World
 {
     private const float WaterLine = 0.30f;
+
+    public HarborWorld(int seed) : base(seed)
+    {
+        clouds = new System.Lazy<Cloud[]>(() => MakeClouds(seed));
+    }
     private const float ShoreRise = 35;
     public const float BrooklynArchTop = 33;
 
@@ -141,7 +146,7 @@ public sealed class HarborWorld : World
     {
         var list = new System.Collections.Generic.List<Landmark>();
         // The statue stands on the lowest ground under its footprint.
-        float feet = GroundRange(-24, -24, 24, 24).lo, pedestal = HarborSites.PedestalHeight + 7;
+        float feet = GroundRange(-24, -24, 24, 24).min, pedestal = HarborSites.PedestalHeight + 7;
         list.Add(new Landmark(LandmarkKind.Liberty, HarborSites.Statue.X, HarborSites.Statue.Y, feet - 1.5f, 48, 48, pedestal + HarborSites.StatueHeight + 1.5f));
         Place(list, LandmarkKind.EllisIsland, HarborSites.EllisIsland, 70, 10 * 2.6f, 22, 1.5f);
         Place(list, LandmarkKind.OneWtc, HarborSites.OneWtc, HarborSites.OneWtcBase, HarborSites.OneWtcBase, HarborSites.OneWtcHeight, 1.5f);
@@ -260,7 +265,7 @@ public sealed class HarborWorld : World
             float chance = (Forest(x, z) - 0.42f) * 4;
             if (OnIsland(x, z, HarborSites.Statue, 50) && Vector2.Distance(new Vector2(x, z), HarborSites.Statue) > 30) chance = 0.15f;
             if (rng.NextSingle() > chance || CityMask(x, z) > 0.12f || Raw(x, z) < 2 || Blocked(buildings, x, z, 3)) continue;
-            trees.Add(MakeTree(rng, rng.NextDouble() < 0.3 ? TreeKind.Pine : TreeKind.Round, x, z));
+            trees.Add(MakeTree(rng, rng.NextDouble() < 0.3 ? TreeKind.Cypress : TreeKind.Round, x, z));
         }
     }
 

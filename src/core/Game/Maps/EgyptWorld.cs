@@ -191,7 +191,7 @@ public sealed class EgyptWorld : World
         {
             float tx = x0 + 3 + rng.NextSingle() * 26, tz = z0 + 3 + rng.NextSingle() * 26;
             if (MathF.Abs(tx - cx) < 6 && MathF.Abs(tz - cz) < 6) continue;
-            trees.Add(MakeTree(rng, rng.NextDouble() < .55 ? TreeKind.Bush : TreeKind.Tree, tx, tz));
+            trees.Add(MakeTree(rng, rng.NextDouble() < .55 ? TreeKind.Bush : TreeKind.Round, tx, tz));
         }
         Bushes(rng, x0 + 2, z0 + 2, 28, 3 + rng.Next(3), buildings, trees, (cx, cz, 5));
     }
@@ -211,7 +211,7 @@ public sealed class EgyptWorld : World
             float tx = x0 + 2 + rng.NextSingle() * 28, tz = z0 + 2 + rng.NextSingle() * 28;
             if (Blocked(buildings, tx, tz, 2.5f)) continue;
             double r = rng.NextDouble();
-            trees.Add(MakeTree(rng, r < .3 ? TreeKind.Bush : (r < .55 ? TreeKind.Palm : TreeKind.Tree), tx, tz));
+            trees.Add(MakeTree(rng, r < .3 ? TreeKind.Bush : (r < .55 ? TreeKind.Palm : TreeKind.Round), tx, tz));
         }
         Bushes(rng, x0 + 2, z0 + 2, 28, 2 + rng.Next(3), buildings, trees);
     }
@@ -224,7 +224,7 @@ public sealed class EgyptWorld : World
             float x = cx * 80f + rng.NextSingle() * 80f;
             float z = cz * 80f + rng.NextSingle() * 80f;
             float density = (Forest(x, z) - .42f) * 4f;
-            var kind = rng.NextDouble() < .3 ? TreeKind.Palm : TreeKind.Tree;
+            var kind = rng.NextDouble() < .3 ? TreeKind.Palm : TreeKind.Round;
             if (rng.NextSingle() > density) continue;
             if (CityMask(x, z) > .12f || DesertMask(x, z) > .1f || Height(x, z) > 80f) continue;
             if (Blocked(buildings, x, z, 3f)) continue;
@@ -250,8 +250,8 @@ public sealed class EgyptWorld : World
         var (lo, hi) = GroundRange(x0, z0, x1, z1);
         double r = rng.NextDouble();
         var roof = city
-            ? (r < .45 ? RoofKind.Flat : (r < .65 ? RoofKind.Pitched : (r < .85 ? RoofKind.Cupola : RoofKind.Dome)))
-            : (r < .4 ? RoofKind.Cupola : (r < .85 ? RoofKind.Dome : RoofKind.Flat));
+            ? (r < .45 ? RoofKind.Flat : (r < .65 ? RoofKind.Gable : (r < .85 ? RoofKind.Hip : RoofKind.Dome)))
+            : (r < .4 ? RoofKind.Hip : (r < .85 ? RoofKind.Dome : RoofKind.Flat));
         float roofH = roof switch
         {
             RoofKind.Flat => .45f,
@@ -265,7 +265,7 @@ public sealed class EgyptWorld : World
         {
             RoofKind.Flat => Surface.Cornice,
             RoofKind.Dome => DomeColor(rng),
-            _ => (rng.NextDouble() < .75 ? Surface.RedTileOrange : Surface.RedTileRed),
+            _ => (rng.NextDouble() < .75 ? Surface.RoofTerracotta : Surface.RoofTerracotta),
         };
         return new Building(BuildingKind.House, x0, z0, x1, z1, lo - 1.5f, hi + floors * FloorHeight,
                             floors, roof, roofH, walls[rng.Next(walls.Length)], trim);

@@ -1,0 +1,4 @@
+namespace System.Runtime.CompilerServices;
+
+/// <summary>Lets records compile for .NET Framework, which lacks this marker type.</summary>
+internal static class IsExternalInit { }
