@@ -11,4 +11,21 @@ public class SettingsTests
         Assert.Equal(Keys.S, s.KeyFor(BindAction.Faster));
         Assert.Equal(Keys.W, s.KeyFor(BindAction.Slower));
     }
+
+    [Fact]
+    public void AReservedKeyFallsBackToTheDefault()
+    {
+        var s = new GameSettings(Bindings: [Keys.Escape]);
+        Assert.Equal(Keys.W, s.KeyFor(BindAction.Faster));
+    }
+
+    [Fact]
+    public void SettingsSurviveASaveAndALoad()
+    {
+        new GameSettings(CheckForUpdates: false, Vibration: false).Bind(BindAction.Gust, Keys.G).Save();
+        var loaded = GameSettings.Load();
+        Assert.False(loaded.CheckForUpdates);
+        Assert.False(loaded.Vibration);
+        Assert.Equal(Keys.G, loaded.KeyFor(BindAction.Gust));
+    }
 }

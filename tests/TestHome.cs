@@ -8,5 +8,9 @@ static class TestHome
     public static readonly string Folder = Path.Combine(Path.GetTempPath(), "skycarpet-tests-" + Environment.ProcessId);
 
     [ModuleInitializer]
-    internal static void Init() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
+    internal static void Init()
+    {
+        Directory.CreateDirectory(Folder); // the folder must exist, or .NET names none
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
+    }
 }
