@@ -196,7 +196,7 @@ internal sealed class DirectLicence
             using var key = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
             guid = key?.GetValue("MachineGuid") as string;
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Security.SecurityException or PlatformNotSupportedException)
         {
         }
         var hash = SHA256.HashData(Encoding.UTF8.GetBytes("skycarpet:" + (guid ?? Environment.MachineName)));
