@@ -54,8 +54,7 @@ public sealed class LicenceTests(StandIn standIn) : IClassFixture<StandIn>
     }
 }
 
-/// <summary>The stand-in servers (stubs/Services) on a free port of 127.0.0.1, with a folder of their own, where
-/// LocalApplicationData is moved too.</summary>
+/// <summary>The stand-in servers (stubs/Services) on a free port of 127.0.0.1, with a folder of their own.</summary>
 public sealed class StandIn : IDisposable
 {
     private readonly Process server;
@@ -66,7 +65,6 @@ public sealed class StandIn : IDisposable
 
     public StandIn()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "data"));
         var free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
         var port = ((IPEndPoint)free.LocalEndpoint).Port.ToString();
