@@ -21,6 +21,8 @@ internal static class LandmarkMesher
             case LandmarkKind.Basilica or LandmarkKind.Campanile or LandmarkKind.DogesPalace or LandmarkKind.Rialto
                 or LandmarkKind.Salute or LandmarkKind.SanGiorgio:
                 VeniceLandmarks.Build(mb, l, detailed); break;
+            case LandmarkKind.Museum or LandmarkKind.Pyramid or LandmarkKind.Sphinx or LandmarkKind.Tomb or LandmarkKind.Mastaba or LandmarkKind.Pool:
+                EgyptLandmarks.Build(mb, l, detailed); break;
         }
     }
 }
