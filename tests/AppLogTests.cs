@@ -9,16 +9,12 @@ namespace SkyCarpet.Tests;
 /// <summary>The log the crash reporter sends: files under the app's folder, and a tail of the newest of them.</summary>
 public sealed class AppLogTests
 {
-    /// <summary>AppLog is started once per process: here, in a temporary data folder, unless another test has started it already.</summary>
+    /// <summary>AppLog is started once per process (in the tests' own data folder), unless another test has started it already.</summary>
     static readonly string Folder = Start();
 
     static string Start()
     {
-        if (AppLog.Folder.Length == 0)
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("skycarpet-tests-").FullName);
-            AppLog.Init("SkyCarpet");
-        }
+        if (AppLog.Folder.Length == 0) AppLog.Init("SkyCarpet");
         return AppLog.Folder;
     }
 
