@@ -8,5 +8,10 @@ static class TestHome
     public static readonly string Folder = Path.Combine(Path.GetTempPath(), "skycarpet-tests-" + Environment.ProcessId);
 
     [ModuleInitializer]
-    internal static void Init() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
+    internal static void Init()
+    {
+        // The folder must exist, or .NET answers LocalApplicationData with an empty path.
+        Directory.CreateDirectory(Folder);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
+    }
 }

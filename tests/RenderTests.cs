@@ -1,0 +1,59 @@
+using Microsoft.Xna.Framework;
+using SkyCarpet.Game;
+using SkyCarpet.Rendering;
+
+namespace SkyCarpet.Tests;
+
+public class RenderTests
+{
+    public static TheoryData<Region> Regions => new(Enum.GetValues<Region>());
+
+    static ChunkMesh Mesh(Landmark l, bool detailed)
+    {
+        var mb = new MeshBuilder();
+        LandmarkMesher.Build(mb, l, detailed);
+        return mb.ToMesh();
+    }
+
+    /// Each landmark meshes near and far (the far field's build), and its chunk's mesh holds it among the ground and buildings.
+    [Theory, MemberData(nameof(Regions))]
+    public void EachRegionsChunksMeshWithTheirLandmarks(Region region)
+    {
+        var world = World.Create(region, 1337);
+        Assert.NotEmpty(world.Landmarks);
+        foreach (var l in world.Landmarks)
+        {
+            var (near, far) = (Mesh(l, true), Mesh(l, false));
+            Assert.True(near.Vertices.Length > 0 && far.Vertices.Length > 0, $"{l.Kind} gives no triangles");
+            var (cx, cz) = World.ChunkOf(l.X, l.Z);
+            var chunk = ChunkMesher.Build(world, cx, cz, detailed: true);
+            Assert.Equal(0, chunk.Vertices.Length % 3);
+            var drawn = chunk.Vertices.Select(v => v.Position).ToHashSet();
+            Assert.True(near.Vertices.All(v => drawn.Contains(v.Position)), $"{l.Kind} is missing from its chunk's mesh");
+            var grown = new BoundingBox(near.Bounds.Min - new Vector3(0.5f), near.Bounds.Max + new Vector3(0.5f));
+            Assert.True(grown.Contains(far.Bounds) == ContainmentType.Contains, $"{l.Kind}'s far model sticks out of its near one");
+        }
+    }
+
+    [Fact]
+    public void EveryLandmarkKindStandsInSomeWorld() =>
+        Assert.Equal(Enum.GetValues<LandmarkKind>(), Enum.GetValues<Region>()
+            .SelectMany(r => World.Create(r, 1337).Landmarks).Select(l => l.Kind).Distinct().Order());
+
+    /// A pyramid is the ground: wherever its flank shows above the terrain, it stands where the carpet lands.
+    [Fact]
+    public void ThePyramidsFlanksAreTheSurfaceTheCarpetMeets()
+    {
+        var world = World.Create(Region.Egypt, 1337);
+        var pyramids = world.Landmarks.Where(l => l.Kind == LandmarkKind.Pyramid).ToArray();
+        var flanks = pyramids.SelectMany(l => Mesh(l, true).Vertices.Chunk(3)).Where(t => t[0].Normal.Y > 0).ToArray();
+        Assert.True(pyramids.Length > 0 && flanks.Length > 0, "no pyramid to fly over");
+        foreach (var v in flanks)
+            for (float a = 0.1f; a < 1; a += 0.2f)
+                for (float b = 0.1f; a + b < 1; b += 0.2f)
+                {
+                    var p = v[0].Position + (v[1].Position - v[0].Position) * a + (v[2].Position - v[0].Position) * b;
+                    Assert.Equal(world.SurfaceHeight(p.X, p.Z), MathF.Max(p.Y, world.Height(p.X, p.Z)), 0.1f);
+                }
+    }
+}
