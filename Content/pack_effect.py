@@ -1,7 +1,7 @@
 """Packs a GLSL effect (Content/*.glsl) into the MonoGame DesktopGL .xnb that Content.Load<Effect> reads.
 
 MonoGame's effect compiler can't run here, so the effects are written in GLSL and wrapped by this script
-(format: /work/shared/mgfx.md). In an effect file, lines starting with //@ describe it:
+(the MGFX layout that MonoGame 3.8.3's Effect.ReadEffect reads). In an effect file, lines starting with //@ describe it:
   //@ param NAME float|float2|float3|float4|matrix     a value in the one constant buffer, #defined for GLSL
   //@ param NAME texture UNIT                           a Texture2D, read as `uniform sampler2D NAME`
   //@ vertex NAME [CODE...]  /  //@ pixel NAME [CODE...]  starts a shader that also takes in the named code parts
