@@ -123,7 +123,7 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
             PreferredBackBufferWidth = 1280,
             PreferredBackBufferHeight = 720,
             GraphicsProfile = GraphicsProfile.HiDef,
-            PreferMultiSampling = true,
+            PreferMultiSampling = OperatingSystem.IsWindows(), // MonoGame asks GL for 32 samples, which Linux drivers (Mesa among them) lack: no context
             PreferredDepthStencilFormat = DepthFormat.Depth24,
             SynchronizeWithVerticalRetrace = true,
             HardwareModeSwitch = false
