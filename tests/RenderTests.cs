@@ -1,4 +1,6 @@
+using System.Reflection;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using SkyCarpet.Game;
 using SkyCarpet.Rendering;
 
@@ -55,5 +57,26 @@ public class RenderTests
                     var p = v[0].Position + (v[1].Position - v[0].Position) * a + (v[2].Position - v[0].Position) * b;
                     Assert.Equal(world.SurfaceHeight(p.X, p.Z), MathF.Max(p.Y, world.Height(p.X, p.Z)), 0.1f);
                 }
+    }
+
+    /// A beacon behind the carpet and off to its right is pointed at from the right-hand edge, the short way round.
+    [Fact]
+    public void AMarkerBehindThePilotSitsOnItsOwnSide()
+    {
+        var project = typeof(Hud).GetMethod("Project", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var view = Matrix.CreateLookAt(Vector3.Zero, -Vector3.UnitZ, Vector3.Up) * Matrix.CreatePerspectiveFieldOfView(1f, 16 / 9f, 0.25f, 2000f);
+        object?[] args = [new Viewport(0, 0, 1280, 720), new Vector3(10, 0, 10), view, null, null];
+        Assert.False((bool)project.Invoke(null, args)!);
+        Assert.True(((Vector2)args[3]!).X > 640);
+    }
+
+    /// The casket's band and arches dress the faces of its chest: none of it is buried inside the chest's body.
+    [Fact]
+    public void TheCasketsTrimShowsOnItsChest()
+    {
+        var build = typeof(CasketModel).GetMethod("Build", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var casket = ((MeshBuilder)build.Invoke(null, null)!).ToMesh();
+        var body = new BoundingBox(new Vector3(-0.25f, 0.04f, -0.17f) + new Vector3(1e-4f), new Vector3(0.25f, 0.26f, 0.17f) - new Vector3(1e-4f));
+        Assert.DoesNotContain(casket.Vertices, v => body.Contains(v.Position) == ContainmentType.Contains);
     }
 }

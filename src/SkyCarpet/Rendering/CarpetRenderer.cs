@@ -281,7 +281,7 @@ internal static class CasketModel
         // The body is a plain box with a gilt plinth and a dome-blue band near the top.
         mb.Box(new(-HalfW, Feet, -HalfD), new(HalfW, body, HalfD), gold, top: true);
         mb.Box(new(-HalfW - 0.012f, Feet, -HalfD - 0.012f), new(HalfW + 0.012f, 0.07f, HalfD + 0.012f), gilt, top: true);
-        mb.Box(new(-HalfW + 0.006f, body - 0.07f, -HalfD + 0.006f), new(HalfW - 0.006f, body - 0.035f, HalfD - 0.006f), turquoise, top: true);
+        mb.Box(new(-HalfW - 0.006f, body - 0.07f, -HalfD - 0.006f), new(HalfW + 0.006f, body - 0.035f, HalfD + 0.006f), turquoise, top: true);
 
         // Seven dark arches on each long face.
         foreach (float side in new[] { -1f, 1f })
@@ -290,7 +290,7 @@ internal static class CasketModel
             {
                 float x = -0.19f + n * 0.063f;
                 float w = n % 3 == 1 ? 0.06f : 0.045f;      // taller every third arch
-                float z = side * (HalfD - 0.004f);
+                float z = side * (HalfD + 0.004f);
                 mb.FlatQuad(
                     new(x - 0.012f, Feet + 0.06f, z), new(x + 0.012f, Feet + 0.06f, z),
                     new(x + 0.012f, Feet + 0.06f + w, z), new(x - 0.012f, Feet + 0.06f + w, z),

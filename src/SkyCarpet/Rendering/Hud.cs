@@ -1494,13 +1494,13 @@ internal sealed class Hud : IDisposable
     static bool Project(Viewport vp, Vector3 world, Matrix viewProjection, out Vector2 at, out bool onScreen)
     {
         Vector4 clip = Vector4.Transform(new Vector4(world, 1), viewProjection);
-        // Behind the camera, the divide flips the point: push it the opposite way instead.
+        // Behind the camera, dividing by the size of w keeps the point on its own side: push it far out.
         bool forward = clip.W > 0.1f;
         float w = MathF.Max(MathF.Abs(clip.W), 0.1f);
         Vector2 ndc = new(clip.X / w, clip.Y / w);
         if (!forward)
         {
-            ndc = -ndc * 10;
+            ndc = ndc * 10;
         }
         at = new Vector2((ndc.X * 0.5f + 0.5f) * vp.Width, (0.5f - ndc.Y * 0.5f) * vp.Height);
         onScreen = forward && at.X > 30 && at.X < vp.Width - 30 && at.Y > 30 && at.Y < vp.Height - 30;
