@@ -79,4 +79,44 @@ public class RenderTests
         var body = new BoundingBox(new Vector3(-0.25f, 0.04f, -0.17f) + new Vector3(1e-4f), new Vector3(0.25f, 0.26f, 0.17f) - new Vector3(1e-4f));
         Assert.DoesNotContain(casket.Vertices, v => body.Contains(v.Position) == ContainmentType.Contains);
     }
+
+    /// The highest face of a mesh straight above or below a point, or null where a vertical line meets none.
+    static float? Roof(ChunkMesh mesh, float x, float z)
+    {
+        float? top = null;
+        foreach (var t in mesh.Vertices.Chunk(3))
+        {
+            var (a, b, c) = (t[0].Position, t[1].Position, t[2].Position);
+            float d = (b.Z - c.Z) * (a.X - c.X) + (c.X - b.X) * (a.Z - c.Z);
+            if (MathF.Abs(d) < 1e-6f) continue;
+            float u = ((b.Z - c.Z) * (x - c.X) + (c.X - b.X) * (z - c.Z)) / d;
+            float v = ((c.Z - a.Z) * (x - c.X) + (a.X - c.X) * (z - c.Z)) / d;
+            if (u < 0 || v < 0 || u + v > 1) continue;
+            float y = u * a.Y + v * b.Y + (1 - u - v) * c.Y;
+            top = top is { } h ? MathF.Max(h, y) : y;
+        }
+        return top;
+    }
+
+    /// The Salute's octagon is roofed: between its walls and its great dome there is a roof to see, not the ground far below.
+    [Fact]
+    public void TheSalutesOctagonHasARoof()
+    {
+        var salute = World.Create(Region.Venice, 1337).Landmarks.Single(l => l.Kind == LandmarkKind.Salute);
+        var roof = Roof(Mesh(salute, true), salute.X + 12f, salute.Z);
+        Assert.True(roof > salute.Base + 1.5f + 17f, $"nothing over the nave but {roof}");
+    }
+
+    /// The cathedral's aisle windows sit between the buttresses, where they show, not behind them.
+    [Fact]
+    public void TheCathedralsAisleWindowsAreNotBehindItsButtresses()
+    {
+        var cathedral = World.Create(Region.Bay, 1337).Landmarks.Single(l => l.Kind == LandmarkKind.Cathedral);
+        var glass = new[] { Surface.StainedBlue, Surface.StainedRed, Surface.StainedGold, Surface.StainedViolet }.Select(Palette.Of).ToHashSet();
+        var aisles = Mesh(cathedral, true).Vertices.Where(v => glass.Contains(v.Color) && MathF.Abs(MathF.Abs(v.Position.Z - cathedral.Z) - 14.08f) < 0.01f).ToArray();
+        Assert.NotEmpty(aisles);
+        float west = cathedral.X - cathedral.Width / 2f;
+        for (float x = west + 13f; x < west + cathedral.Width - 7f; x += 6f)
+            Assert.DoesNotContain(aisles, v => MathF.Abs(v.Position.X - x) < 0.6f);
+    }
 }

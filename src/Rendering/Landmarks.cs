@@ -270,7 +270,7 @@ internal static class BayLandmarks
                     var side = new Vector3(0, 0, s);
                     Lancet(mb, new Vector3(x, 0f, zc + s * 10.03f), side, Vector3.UnitX,
                            top + 17.5f, 1.6f, 5.8f, Palette.Of(Stained[(i + (s > 0 ? 1 : 0)) % 4]));
-                    Lancet(mb, new Vector3(x - 3f, 0f, zc + s * 14.03f), side, Vector3.UnitX,
+                    Lancet(mb, new Vector3(x, 0f, zc + s * 14.03f), side, Vector3.UnitX,
                            top + 3f, 1.5f, 8f, Palette.Of(Stained[(i + 2) % 4]));
                 }
                 i++;

@@ -729,6 +729,7 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
             selected = 0;
             pendingPreview = null;
             previewFade = 0f;
+            holdFire = clicked; // the click that begins the flight is not also its first gust
             NewSession(0, begin: true);
             hud.Flash($"Follow the beacon to collect the {session.Definition.Cargo}", Good);
             return;

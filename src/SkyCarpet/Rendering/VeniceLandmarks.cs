@@ -244,7 +244,7 @@ internal static class VeniceLandmarks
         Color marble = Palette.Of(Surface.Marble);
 
         mb.Lathe(new Vector3(l.X, l.Base, l.Z),
-                 stackalloc[] { (r, 0f), (r, baseY + 17f - l.Base), (r - 1f, baseY + 18f - l.Base) },
+                 stackalloc[] { (r, 0f), (r, baseY + 17f - l.Base), (r - 1f, baseY + 18f - l.Base), (0f, baseY + 18f - l.Base) },
                  8, marble, MathF.PI / 8f);
         for (int i = 0; i < 8; i++)
         {
