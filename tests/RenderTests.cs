@@ -107,6 +107,16 @@ public class RenderTests
         Assert.True(roof > salute.Base + 1.5f + 17f, $"nothing over the nave but {roof}");
     }
 
+    /// San Giorgio's pitched roof is closed at the back as at the front: from behind, a gable, not the pediment's far side.
+    [Fact]
+    public void SanGiorgiosRoofIsClosedAtTheBack()
+    {
+        var church = World.Create(Region.Venice, 1337).Landmarks.Single(l => l.Kind == LandmarkKind.SanGiorgio);
+        var turned = Mesh(church, true).Vertices.Select(v => { v.Position = new Vector3(v.Position.X, v.Position.Z, v.Position.Y); return v; });
+        var back = Roof(new ChunkMesh(turned.ToArray(), default), church.X + 8f, church.Base + 1.5f + 19f);
+        Assert.True(back > church.Z + church.Depth / 2f - 0.01f, $"the roof is open at the back: from behind, the first face is at z {back}");
+    }
+
     /// The cathedral's aisle windows sit between the buttresses, where they show, not behind them.
     [Fact]
     public void TheCathedralsAisleWindowsAreNotBehindItsButtresses()

@@ -271,6 +271,7 @@ internal static class VeniceLandmarks
                      stackalloc[] { (0.9f, 0f), (0.8f, 15f), (1.1f, 15.6f) }, 8, marble);
         mb.Box(new Vector3(l.X - hw, baseY + 15.6f, front - 1.2f), new Vector3(l.X + hw, baseY + 17f, front), marble);
         mb.FlatTri(new Vector3(l.X - hw, baseY + 17f, front - 1.2f), new Vector3(l.X + hw, baseY + 17f, front - 1.2f), new Vector3(l.X, baseY + 23f, front - 1.2f), -Vector3.UnitZ, marble);
+        mb.FlatTri(new Vector3(l.X - hw, baseY + 17f, l.Z + l.Depth / 2f), new Vector3(l.X + hw, baseY + 17f, l.Z + l.Depth / 2f), new Vector3(l.X, baseY + 23f, l.Z + l.Depth / 2f), Vector3.UnitZ, marble);
         mb.FlatQuad(new Vector3(l.X - hw, baseY + 17f, front - 1.2f), new Vector3(l.X, baseY + 23f, front - 1.2f), new Vector3(l.X, baseY + 23f, l.Z + l.Depth / 2f), new Vector3(l.X - hw, baseY + 17f, l.Z + l.Depth / 2f), new Vector3(-1, 1, 0), Lead);
         mb.FlatQuad(new Vector3(l.X + hw, baseY + 17f, front - 1.2f), new Vector3(l.X + hw, baseY + 17f, l.Z + l.Depth / 2f), new Vector3(l.X, baseY + 23f, l.Z + l.Depth / 2f), new Vector3(l.X, baseY + 23f, front - 1.2f), new Vector3(1, 1, 0), Lead);
 
