@@ -1,5 +1,3 @@
-using Microsoft.Xna.Framework;
-
 namespace SkyCarpet.Game;
 
 public sealed record NymphPlan(float RouteProgress, string Name,

@@ -1,5 +1,3 @@
-using Microsoft.Xna.Framework;
-
 namespace SkyCarpet.Game;
 
 public sealed record RewardPlan(int GemClusters, int Lamps)

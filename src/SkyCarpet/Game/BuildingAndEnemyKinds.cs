@@ -1,5 +1,3 @@
-using SkyCarpet.Audio;
-
 namespace SkyCarpet.Game;
 
 public enum BuildingKind

@@ -1,8 +1,3 @@
-using SkyCarpet.Game;
-
-using Microsoft.Xna.Framework;
-
-
 namespace SkyCarpet.Game;
 
 public enum Guarded
