@@ -211,7 +211,7 @@ public sealed class MissionSession
         {
             Raise(e);
             if (e == GameEvent.Bump && Carrying)
-                Damage(12f, "The " + CargoName + " was smashed to pieces.");
+                Damage(BumpDamage, "The " + CargoName + " was smashed to pieces.");
         };
         PlaceRewards();
     }
@@ -412,13 +412,13 @@ public sealed class MissionSession
         foreach (var pickup in Pickups)
         {
             if (pickup.Taken) continue;
-            float reach = pickup.Kind == PickupKind.Gem ? 3.5f : 4f;
+            float reach = pickup.Kind == PickupKind.Gem ? GemReach : LampReach;
             if (Vector3.DistanceSquared(pickup.Position, position) > reach * reach) continue;
 
             if (pickup.Kind == PickupKind.Lamp)
             {
                 if (!Hunted) continue;   // nothing is getting fixed right now -- save it
-                Condition = MathF.Min(100, Condition + 25);
+                Condition = MathF.Min(100, Condition + LampRepair);
                 Raise(GameEvent.Lamp);
             }
             else
@@ -439,7 +439,7 @@ public sealed class MissionSession
         {
             gustTimer = GustCooldown;
             SinceGust = 0;
-            Gusts.Add(new Gust(player.Eye + player.Look * 3f, player.Look * 80f + player.Forward * player.Speed));
+            Gusts.Add(new Gust(player.Eye + player.Look * 3f, player.Look * GustSpeed + player.Forward * player.Speed));
             Raise(GameEvent.Gust);
         }
 
@@ -491,7 +491,7 @@ public sealed class MissionSession
         DefenseOutcome outcome = null;
         if (Definition.Defense != null)
         {
-            score += (int)GuardHealth * ConditionPoints;
+            score += (int)GuardHealth * GuardPoints;
             stars = Math.Min(stars, GuardHealth >= 70 ? 3 : GuardHealth >= 40 ? 2 : 1);
             outcome = new DefenseOutcome(GuardHealth);
         }
@@ -818,11 +818,11 @@ public sealed class MissionSession
         {
             if (e == Sorceress || e.State == EnemyState.Knocked) continue;
             e.State = EnemyState.Flee;
-            e.Timer = 6f;
+            e.Timer = FleeSeconds;
         }
 
         // Lamps, to tide the carpet over.
-        for (int i = 0; i < 2; i++)
+        for (int i = 0; i < DuelLamps; i++)
         {
             float a = MathF.PI * (0.25f + i);
             var p = plan.Center + new Vector2(MathF.Cos(a), MathF.Sin(a)) * plan.Radius * 0.8f;
@@ -866,7 +866,7 @@ public sealed class MissionSession
         }
 
         // Escalating: a faster circle and more frequent hexes every phase.
-        float pace = plan.Speed * (1 + PhaseSpeedUp * duelPhase) * (e.Shaken ? 1.6f : 1f);
+        float pace = plan.Speed * (1 + PhaseSpeedUp * duelPhase) * (e.Shaken ? WardDash : 1f);
         float towards = SorceressHits % 2 == 0 ? 1 : -1;
         e.Orbit += towards * dt * pace / plan.Radius;
         var at = DuelPoint + new Vector3(MathF.Cos(e.Orbit) * plan.Radius,
@@ -907,8 +907,8 @@ public sealed class MissionSession
         else
         {
             // Reeling, not beaten: give her a moment.
-            e.Timer = 0.9f;
-            e.Cooldown = 3.5f;
+            e.Timer = DuelStagger;
+            e.Cooldown = WardSeconds;
             e.Velocity = Vector3.Normalize(g.Velocity) * 14f + Vector3.Up * 4f;
             Raise(GameEvent.SorceressHit);
 
@@ -928,7 +928,7 @@ public sealed class MissionSession
         for (int i = 0; i < count; i++)
         {
             float bearing = rng.NextSingle() * MathF.PI * 2;
-            var at = e.Position + new Vector3(MathF.Cos(bearing), 0.3f, MathF.Sin(bearing)) * 25f;
+            var at = e.Position + new Vector3(MathF.Cos(bearing), 0.3f, MathF.Sin(bearing)) * SummonSpread;
             at.Y = MathF.Max(at.Y, World.ObstacleTop(at.X, at.Z, 3f) + 6f);
             Enemies.Add(new Enemy(EnemyKind.Thief, at));
         }
@@ -948,7 +948,7 @@ public sealed class MissionSession
         {
             if (other == e || other.State == EnemyState.Knocked) continue;
             other.State = EnemyState.Flee;
-            other.Timer = 6f;
+            other.Timer = FleeSeconds;
         }
         Raise(GameEvent.SorceressFreed);
     }
@@ -964,11 +964,11 @@ public sealed class MissionSession
             // A hex is slow and curves towards the carpet.
             var toward = Toward(hex.Position, at);
             var turned = Vector3.Normalize(Vector3.Normalize(hex.Velocity) +
-                (toward - Vector3.Normalize(hex.Velocity)) * MathF.Min(1f, 0.9f * dt));
+                (toward - Vector3.Normalize(hex.Velocity)) * MathF.Min(1f, HexTurn * dt));
             hex.Velocity = turned * HexSpeed;
             hex.Position += hex.Velocity * dt;
 
-            if (Vector3.Distance(hex.Position, at) < 2.4f)
+            if (Vector3.Distance(hex.Position, at) < HexHitRadius)
             {
                 hex.Age = HexLife;
                 Damage(HexDamage, plan.LostReason);
@@ -979,7 +979,7 @@ public sealed class MissionSession
             foreach (var g in Gusts)
             {
                 if (g.Age >= GustLife) continue;
-                if (Vector3.Distance(g.Position, hex.Position) < GustHitRadius)
+                if (Vector3.Distance(g.Position, hex.Position) < HexGustRadius)
                 {
                     hex.Age = HexLife;
                     g.Age = GustLife;
@@ -1126,7 +1126,7 @@ public sealed class MissionSession
         {
             if (e.State == EnemyState.Knocked) continue;
             e.State = EnemyState.Flee;
-            e.Timer = 6f;
+            e.Timer = FleeSeconds;
         }
 
         Enter(n, NymphPhase.Guiding);
@@ -1256,7 +1256,7 @@ public sealed class MissionSession
 
         if (e.State == EnemyState.Approach)
         {
-            var pursue = Toward(e.Position, target + player.Forward * 2f) * MathHelper.Clamp(player.Speed + 9f, 16f, 47f);
+            var pursue = Toward(e.Position, target + player.Forward * 2f) * MathHelper.Clamp(player.Speed + 9f, 16f, ThiefTopSpeed);
             Steer(e, pursue, 22f, dt);
             if (Vector3.Distance(e.Position, target) < GrabRange)
             {
@@ -1268,7 +1268,7 @@ public sealed class MissionSession
                     e.HasCargo = true;
                 }
                 e.State = Dueling || grabbed ? EnemyState.Flee : EnemyState.Retreat;
-                e.Timer = Dueling || grabbed ? 6f : 5f;
+                e.Timer = Dueling || grabbed ? FleeSeconds : 5f;
                 e.Velocity += Toward(target, e.Position) * 12f;
             }
         }
