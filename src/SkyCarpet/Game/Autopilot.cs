@@ -32,7 +32,7 @@ public static class Autopilot
             var raider = NearestRaider(s);
             if (raider == null) // between waves: hover over the defended point
                 return Close(s, s.DefensePoint + Vector3.Up * PatrolLift, 0);
-            return Close(s, raider.Position, 9, HuntSpeed);
+            return Close(s, raider.Position, HuntCloseSpeed, HuntSpeed);
         }
 
         // Otherwise: head for the exit.

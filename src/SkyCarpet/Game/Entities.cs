@@ -75,7 +75,7 @@ public sealed class Portal
     public bool True { get; init; }
 
     /// <summary>0 shut, 1 fully open: opens over 1.4 s, closes over 3 s.</summary>
-    public float Open => !Closing ? MathF.Min(1f, Age / 1.4f) : MathF.Max(0f, 1f - Age / 3f);
+    public float Open => !Closing ? MathF.Min(1f, Age / MissionSession.PortalOpenSeconds) : MathF.Max(0f, 1f - Age / MissionSession.PortalCloseSeconds);
 }
 
 public sealed class Enemy

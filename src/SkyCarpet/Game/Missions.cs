@@ -58,7 +58,7 @@ public static class Missions
         null,
         Region.Moor, 30f, true,
         null,
-        new SurvivalPlan(MoorSites.Stonehenge, 140f, 16f, MoorSites.PortalBearings,
+        new SurvivalPlan(MoorSites.Stonehenge, MoorSites.PortalRing, MoorSites.PortalLift, MoorSites.PortalBearings,
             "Reach the portals", "Three stand round the stones: one leads out",
             "The horde tore your carpet to rags."),
         null, null, false, null,
