@@ -85,7 +85,7 @@ public sealed class MissionSession
         { Age = PortalOpenSeconds };
         thiefTimer = Definition.Enemies.ThiefFirstDelay;
         chaseObjective = new Objective(ObjectiveKind.Chase, plan.Label, plan.Hint,
-            plan.Route[0].Spot, GullRaidSpeed, HexSpeed, 2f, 0f);
+            plan.Route[0].Spot, 20f, 30f, 2f, 0f);
     }
 
     // Shown like any other objective, though nothing is won by hovering in it.
@@ -99,7 +99,7 @@ public sealed class MissionSession
         if (e.Timer > 0)
         {
             e.Timer -= dt;
-            Steer(e, e.Velocity * 0.9f + Vector3.Down * 2f, HexSpeed, dt);
+            Steer(e, e.Velocity * 0.9f + Vector3.Down * 2f, 30f, dt);
             return;
         }
 
@@ -141,7 +141,7 @@ public sealed class MissionSession
             // Sent reeling without losing the day: let it go again, ahead.
             e.Timer = StaggerSeconds;
             e.Cooldown = ShakeOffSeconds;
-            e.Velocity = Vector3.Normalize(g.Velocity) * (WeaveWidth + 2f) + Vector3.Up * 5f;
+            e.Velocity = Vector3.Normalize(g.Velocity) * 16f + Vector3.Up * 5f;
             Raise(GameEvent.ThiefHit);
             return;
         }
@@ -319,7 +319,7 @@ public sealed class MissionSession
         {
             OpenExits();
             escapeObjective = new Objective(ObjectiveKind.Escape, escape.Label,
-                escape.Hint, escape.Center, escape.Ring, HexSpeed, 2f, 0f);
+                escape.Hint, escape.Center, escape.Ring, 30f, 2f, 0f);
         }
         if (Definition.Chase != null) StartChase();
         if (Definition.StartsCarrying)
@@ -619,7 +619,7 @@ public sealed class MissionSession
         Defending = true;
         NextWaveIn = plan.FirstLull;
         defendObjective = new Objective(ObjectiveKind.Defend, plan.Label, plan.Hint,
-            plan.Site, plan.Radius, HexSpeed, 2f, 0f);
+            plan.Site, plan.Radius, 30f, 2f, 0f);
         Raise(GameEvent.DefenseBegins);
     }
 
@@ -811,7 +811,7 @@ public sealed class MissionSession
         Sorceress.Cooldown = 1.0f;
         hexTimer = 2.5f;
         duelObjective = new Objective(ObjectiveKind.Duel, plan.Label, plan.Hint,
-            plan.Center, plan.Radius, HexSpeed, 2f, 0f);
+            plan.Center, plan.Radius, 30f, 2f, 0f);
 
         // Any other enemies scatter.
         foreach (var e in Enemies)
@@ -860,7 +860,7 @@ public sealed class MissionSession
         if (e.Timer > 0)
         {
             e.Timer -= dt;
-            Steer(e, e.Velocity * 0.9f, GullRaidSpeed, dt);
+            Steer(e, e.Velocity * 0.9f, 20f, dt);
             Face(e, aim);
             return;
         }

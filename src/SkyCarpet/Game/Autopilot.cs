@@ -44,7 +44,7 @@ public static class Autopilot
         float err = MathHelper.WrapAngle(MathF.Atan2(-to.X, -to.Y) - player.Yaw); // flight yaw faces world -Z at yaw 0
         float steer = Math.Clamp(err * 2.5f, -1, 1);
         float target = dist > 250 ? 50 : Math.Clamp(dist * 0.12f, 2, 50);
-        target *= Math.Clamp(1 - MathF.Abs(err), FireCone, 1); // hold the nose down the lane
+        target *= Math.Clamp(1 - MathF.Abs(err), 0.35f, 1); // hold the nose down the lane
         if (s.Portal != null || (s.Exits.FirstOrDefault(e => e.True) != null && dist < ExitApproach))
         {
             // Line up on the lit disc, dropped to its center.
@@ -63,7 +63,7 @@ public static class Autopilot
     {
         var p = s.Flight.Player;
         float top = s.World.ObstacleTop(p.Position.X, p.Position.Z, 6);
-        foreach (float d in new[] { ChaseTailSpeed, 60, 100 })
+        foreach (float d in new[] { 30f, 60, 100 })
         {
             var c = p.Position + p.Forward * d;
             top = MathF.Max(top, s.World.ObstacleTop(c.X, c.Z, 6));
@@ -99,8 +99,8 @@ public static class Autopilot
         float dist = to.Length();
         float err = MathHelper.WrapAngle(MathF.Atan2(-to.X, -to.Y) - p.Yaw);
         float steer = dist < 8 ? 0 : Math.Clamp(err * 2.5f, -1, 1);
-        float chase = MathHelper.Lerp(closeSpeed, farSpeed, Math.Clamp((dist - ChaseTailSpeed) / 150, 0, 1));
-        float thrust = Math.Clamp((chase * Math.Clamp(1 - MathF.Abs(err) * 0.6f, FireCone, 1) - p.Speed) * 0.5f, -1, 1);
+        float chase = MathHelper.Lerp(closeSpeed, farSpeed, Math.Clamp((dist - 30) / 150, 0, 1));
+        float thrust = Math.Clamp((chase * Math.Clamp(1 - MathF.Abs(err) * 0.6f, 0.35f, 1) - p.Speed) * 0.5f, -1, 1);
         float top = AheadTop(s) + (dist > 120 ? 18 : 6);
         float lift = Math.Clamp((MathF.Max(target.Y - 1.5f, top) - p.Position.Y) * 0.3f, -1, 1);
         return new InputState { Throttle = thrust, Turn = steer, Climb = lift, Fire = Fire(s) };
