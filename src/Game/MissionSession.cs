@@ -479,15 +479,15 @@ public sealed class MissionSession
     {
         if (State != MissionState.Active) return;
         State = MissionState.Complete;
-        bool gaveClean = ending == Ending.GaveAway;
+        bool gaveAway = ending == Ending.GaveAway;
         // Giving the cargo away earns no time bonus and caps the stars.
         int score = GemsCollected * GemPoints
             + (int)MathF.Round(Condition) * ConditionPoints
             + EnemiesDowned * DownedPoints
-            + (gaveClean ? 0 : (int)(MathF.Max(0, Definition.ParSeconds - Elapsed) * SecondsPoints));
+            + (gaveAway ? 0 : (int)(MathF.Max(0, Definition.ParSeconds - Elapsed) * SecondsPoints));
         int stars = Condition >= 80 && Elapsed <= Definition.ParSeconds ? 3
                   : Condition >= 50 ? 2 : 1;
-        if (gaveClean) stars = Math.Min(stars, GaveAwayMaxStars);
+        if (gaveAway) stars = Math.Min(stars, GaveAwayMaxStars);
         DefenseOutcome outcome = null;
         if (Definition.Defense != null)
         {
@@ -1432,7 +1432,7 @@ public sealed class MissionSession
     {
         var s = Definition.Survival;
         exits.Clear();
-        int true_ = rng.Next(s.Bearings.Length);
+        int trueIndex = rng.Next(s.Bearings.Length);
         for (int i = 0; i < s.Bearings.Length; i++)
         {
             float b = s.Bearings[i];
