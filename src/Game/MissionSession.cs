@@ -1096,12 +1096,12 @@ public sealed class MissionSession
     {
         var player = Flight.Player;
         var look = player.Look;
-        var across = Vector3.Normalize(new Vector3(look.X, 0, look.Z));
-        var spot = player.Eye + across * NymphDistance - Vector3.Up * NymphDrop;
-        var side = new Vector3(-across.Z, 0, across.X);
-        var from = spot + across * NymphStreakDistance + side * 120f
+        var ahead = Vector3.Normalize(new Vector3(look.X, 0, look.Z));
+        var spot = player.Eye + ahead * NymphDistance - Vector3.Up * NymphDrop;
+        var side = new Vector3(-ahead.Z, 0, ahead.X);
+        var from = spot + ahead * NymphStreakDistance + side * 120f
                  + Vector3.Up * 90f;
-        Nymph = new Nymph(from, spot, MathF.Atan2(across.X, across.Z));
+        Nymph = new Nymph(from, spot, MathF.Atan2(ahead.X, ahead.Z));
         Raise(GameEvent.NymphAppears);
     }
 
@@ -1441,7 +1441,7 @@ public sealed class MissionSession
             float yaw = MathF.Atan2(-heading.X, -heading.Y) + MathF.PI;
             var at = new Vector3(ground.X, World.Height(ground.X, ground.Y) + s.Lift, ground.Y);
             exits.Add(new Portal(at, yaw, Ending.Delivered)
-            { True = i == true_, Age = PortalOpenSeconds });
+            { True = i == trueIndex, Age = PortalOpenSeconds });
         }
     }
 
