@@ -55,8 +55,8 @@ public static class Autopilot
         // Cruise above what lies ahead, easing down toward the exit as it nears.
         float top = AheadTop(s), goal = top + CruiseClearance;
         float cruise = dist > ApproachRange ? goal : MathHelper.Lerp(MathF.Max(exit.Value.Y, top) + 5, goal, dist / ApproachRange);
-        float lift2 = Math.Clamp(((cruise) - player.Position.Y) * 0.25f, -1, 1);
-        return new InputState { Throttle = thrust, Turn = steer, Climb = lift2, Fire = Fire(s) };
+        float climb = Math.Clamp((cruise - player.Position.Y) * 0.25f, -1, 1);
+        return new InputState { Throttle = thrust, Turn = steer, Climb = climb, Fire = Fire(s) };
     }
 
     private static float AheadTop(MissionSession s)
