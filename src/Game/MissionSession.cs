@@ -599,7 +599,7 @@ public sealed class MissionSession
     public int WaveNumber { get; private set; }
     public int WaveCount => Definition.Defense?.Waves.Length ?? 0;
     public bool WaveActive { get; private set; }
-    public float NextWaveIn { get; private set; }	
+    public float NextWaveIn { get; private set; }
     public int RaidersLeft => Enemies.Count(e => e.Raider
         && e.State != EnemyState.Knocked && e.State != EnemyState.Flee);
 

@@ -1,6 +1,4 @@
 namespace SkyCarpet.Game;
 
 public sealed record NymphPlan(float RouteProgress, string Name,
-    string Offer, string Give, string Refuse, string GiftMission)
-{
-}
+    string Offer, string Give, string Refuse, string GiftMission);

@@ -1,5 +1,3 @@
 namespace SkyCarpet.Game;
 
-public sealed record RewardPlan(int GemClusters, int Lamps)
-{
-}
+public sealed record RewardPlan(int GemClusters, int Lamps);

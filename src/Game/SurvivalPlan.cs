@@ -3,6 +3,4 @@ using Microsoft.Xna.Framework;
 namespace SkyCarpet.Game;
 
 public sealed record SurvivalPlan(Vector2 Center, float Ring, float Lift,
-    float[] Bearings, string Label, string Hint, string LostReason)
-{
-}
+    float[] Bearings, string Label, string Hint, string LostReason);

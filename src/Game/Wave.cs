@@ -1,5 +1,3 @@
 namespace SkyCarpet.Game;
 
-public sealed record Wave(int Robbers, int Gulls, int Brutes)
-{
-}
+public sealed record Wave(int Robbers, int Gulls, int Brutes);
