@@ -44,17 +44,17 @@ internal sealed class UpdateCheck
         using (var document = JsonDocument.Parse(json))
         {
             var root = document.RootElement;
-            var say = root.ValueKind == JsonValueKind.Object && root.TryGetProperty("version", out var v)
+            var versionText = root.ValueKind == JsonValueKind.Object && root.TryGetProperty("version", out var v)
                 && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
             // "1.0" and "v1.0.0" both name 1.0.0: a leading 'v' is dropped, and the parts past the
             // build number are ignored when the version is compared.
-            if (string.IsNullOrWhiteSpace(say) || !Version.TryParse(say.Trim().TrimStart('v', 'V'), out var newest))
+            if (string.IsNullOrWhiteSpace(versionText) || !Version.TryParse(versionText.Trim().TrimStart('v', 'V'), out var newest))
                 throw new FormatException("the version file names no version the game can read");
 
             var page = DownloadUrl;
-            if (root.TryGetProperty("page", out var at) && at.ValueKind == JsonValueKind.String
-                && at.GetString() is { } raw && Uri.TryCreate(raw, UriKind.Absolute, out var uri)
+            if (root.TryGetProperty("page", out var p) && p.ValueKind == JsonValueKind.String
+                && p.GetString() is { } raw && Uri.TryCreate(raw, UriKind.Absolute, out var uri)
                 && uri.Scheme == Uri.UriSchemeHttps
                 && (uri.Host.Equals(SiteHost, StringComparison.OrdinalIgnoreCase)
                     || uri.Host.Equals("www." + SiteHost, StringComparison.OrdinalIgnoreCase))
@@ -132,19 +132,19 @@ internal sealed class UpdateCheck
         if (pending is { IsCompleted: true } done)
         {
             pending = null;
-            var (at, page, wrong) = done.IsCompletedSuccessfully ? done.Result : new Answer(null, DownloadUrl, "the check failed");
-            if (at is not null)
+            var (newest, page, problem) = done.IsCompletedSuccessfully ? done.Result : new Answer(null, DownloadUrl, "the check failed");
+            if (newest is not null)
             {
-                Newest = at;
+                Newest = newest;
                 PageUrl = page;
                 Problem = "";
-                State = IsNewer(at, Running) ? Status.Available : Status.Latest;
+                State = IsNewer(newest, Running) ? Status.Available : Status.Latest;
             }
             else
             {
-                Problem = wrong;
+                Problem = problem;
                 State = Status.Unknown;
-                BravoTra.Diagnostics.AppLog.Warn($"Update check failed: {wrong}", null);
+                BravoTra.Diagnostics.AppLog.Warn($"Update check failed: {problem}", null);
             }
         }
         if (Environment.TickCount64 >= dueAt)
