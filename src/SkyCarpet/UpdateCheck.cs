@@ -144,7 +144,7 @@ internal sealed class UpdateCheck
             {
                 Problem = problem;
                 State = Status.Unknown;
-                BravoTra.Diagnostics.AppLog.Warn($"Update check failed: {problem}", null);
+                BravoTra.Diagnostics.AppLog.Warn($"Update check failed: {problem}");
             }
         }
         if (Environment.TickCount64 >= dueAt)
@@ -169,8 +169,7 @@ internal sealed class UpdateCheck
     {
         if (pending is not null) return;                 // a click mid-question is one answer asked for twice
         State = Status.Checking;
-        var url = versionUrl;
-        pending = Task.Run(() => Fetch(url));
+        pending = Task.Run(() => Fetch(versionUrl));
     }
 
     /// <summary>Open how to get the new version: the product page, in the browser. This
