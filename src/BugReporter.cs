@@ -97,9 +97,9 @@ public static class CrashDialog
         return answer;
     }
 
-    internal static Label Label(string t, bool bold = false) => new()
+    internal static Label Label(string text, bool bold = false) => new()
     {
-        Text = t, AutoSize = true, MaximumSize = new Size(520, 0), Margin = new Padding(0, 4, 0, 4),
+        Text = text, AutoSize = true, MaximumSize = new Size(520, 0), Margin = new Padding(0, 4, 0, 4),
         Font = bold ? new Font("Segoe UI", 11f, FontStyle.Bold) : null,
     };
 }
