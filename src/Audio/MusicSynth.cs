@@ -105,11 +105,11 @@ internal static class MusicSynth {
 			bool mainSection = b >= score.SectionA && b < score.Outro;
 			int[] chord = Voicing[mainSection ? score.Phrase[(b - score.SectionA) % 8] : 0];
 			// Intro and outro bars roll through the chord note by note.
-			bool marwara = !mainSection;
+			bool rolled = !mainSection;
 			// Section B doubles the strums, adds a frame drum and plays the darbuka louder.
 			bool variant = b >= score.SectionB && b < score.Outro;
 
-			if (marwara) {
+			if (rolled) {
 				for (int s = 0; s < 8; s++) {
 					int note = Math.Min(Picking[s], chord.Length - 1);
 					String(ringL, ringR, t + s * beat / 2, chord[note],
@@ -135,7 +135,7 @@ internal static class MusicSynth {
 			}
 
 			// Bass, one or two octaves below the chord's root.
-			if (!marwara) {
+			if (!rolled) {
 				foreach (double at in new[] { 0.0, 1.5, 2.5 }) {
 					String(ringL, ringR, t + at * beat, chord[0] - (chord[0] >= 48 ? 24 : 12),
 						vel: at == 0 ? 0.8f : 0.55f, pan: 0.5f, sustain: 0.995);
@@ -151,7 +151,7 @@ internal static class MusicSynth {
 			}
 
 			// The darbuka plays dum and tak on the 8ths.
-			if (!marwara) {
+			if (!rolled) {
 				foreach ((int demi, bool dum) in new[] { (0, true), (1, false), (3, false), (4, true), (6, false) }) {
 					Darbuka(left, right, t + demi * beat / 2, dum, vel: variant ? 0.75f : 0.6f);
 				}
