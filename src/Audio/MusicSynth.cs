@@ -118,9 +118,9 @@ internal static class MusicSynth {
 			} else {
 				// Strums on the 8ths the score marks, down or up; each rings into the next.
 				for (int s = 0; s < 8; s++) {
-					bool? pack = score.Strum[s];
-					if (pack is bool down) {
-						Strum6(ringL, ringR, t + s * beat / 2, chord, down,
+					bool? stroke = score.Strum[s];
+					if (stroke is bool down) {
+						Strum(ringL, ringR, t + s * beat / 2, chord, down,
 							vel: s % 4 == 0 ? 0.8f : 0.55f, pan: 0.3f);
 					}
 				}
@@ -128,7 +128,7 @@ internal static class MusicSynth {
 				if (variant) {
 					for (int s = 0; s < 8; s += 2) {
 						if (score.Strum[s] is bool down) {
-							Strum6(ringL, ringR, t + s * beat / 2 + 0.01, chord, down, vel: 0.45f, pan: 0.75f);
+							Strum(ringL, ringR, t + s * beat / 2 + 0.01, chord, down, vel: 0.45f, pan: 0.75f);
 						}
 					}
 				}
@@ -203,7 +203,7 @@ internal static class MusicSynth {
 	/// A strum: the chord's notes 11 ms apart, a down stroke from the lowest
 	/// string up, an up stroke from the top down over at most four strings.
 	/// </summary>
-	private static void Strum6(float[] left, float[] right, double at, int[] chord,
+	private static void Strum(float[] left, float[] right, double at, int[] chord,
 		bool down, float vel, float pan) {
 		vel = Human(vel);
 		int notes = down ? chord.Length : Math.Min(4, chord.Length);
