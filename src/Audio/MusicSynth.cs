@@ -152,8 +152,8 @@ internal static class MusicSynth {
 
 			// The darbuka plays dum and tak on the 8ths.
 			if (!rolled) {
-				foreach ((int demi, bool dum) in new[] { (0, true), (1, false), (3, false), (4, true), (6, false) }) {
-					Darbuka(left, right, t + demi * beat / 2, dum, vel: variant ? 0.75f : 0.6f);
+				foreach ((int eighth, bool dum) in new[] { (0, true), (1, false), (3, false), (4, true), (6, false) }) {
+					Darbuka(left, right, t + eighth * beat / 2, dum, vel: variant ? 0.75f : 0.6f);
 				}
 			}
 
@@ -275,12 +275,12 @@ internal static class MusicSynth {
 		int start = At(at);
 		int length = (int)(Rate * 0.6);
 		// Each hit is tuned a little differently.
-		double pitch1 = 1 + ((Feel.NextDouble() - 0.5) * 0.05);
+		double tuning = 1 + ((Feel.NextDouble() - 0.5) * 0.05);
 		double phase = 0;
 		double low = 0;
 		for (int i = 0; i < length && start + i < left.Length; i++) {
 			double time = i / (double)Rate;
-			phase += 2 * Math.PI * (62 + (40 * Math.Exp(-time * 22))) * pitch1 / Rate;
+			phase += 2 * Math.PI * (62 + (40 * Math.Exp(-time * 22))) * tuning / Rate;
 			low += 0.4 * (Feel.NextDouble() * 2 - 1 - low);
 			double sample =
 				((Math.Sin(phase) * Math.Exp(-time * 6)) + (low * Math.Exp(-time * 35) * 0.25)) *
