@@ -11,7 +11,7 @@ using System;
 /// Every timing and loudness is nudged around the grid so it reads human.
 /// </summary>
 internal static class MusicSynth {
-	private const int Rate = 44100;
+	private const int Rate = SoundSynth.SampleRate;
 	private const double Tail = 3.0;
 	private const float Peak = 0.9f;
 

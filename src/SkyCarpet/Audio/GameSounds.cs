@@ -45,7 +45,7 @@ internal sealed class GameSounds : IDisposable
     {
         try
         {
-            wind = new DynamicSoundEffectInstance(44100, AudioChannels.Stereo);
+            wind = new DynamicSoundEffectInstance(SoundSynth.SampleRate, AudioChannels.Stereo);
             coo = SoundSynth.ToEffect(SoundSynth.Coo(), stereo: false);
             chirps = [.. Enumerable.Range(1, 5).Select(s => SoundSynth.ToEffect(SoundSynth.Chirp(s), stereo: false))];
             thunder = [.. Enumerable.Range(1, 3).Select(s => SoundSynth.ToEffect(SoundSynth.Thunder(s), stereo: false))];

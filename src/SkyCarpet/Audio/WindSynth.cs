@@ -9,7 +9,7 @@ namespace SkyCarpet.Audio;
 // carpet's speed and climb.
 sealed class WindSynth
 {
-    const int Rate = 44100;
+    const int Rate = SoundSynth.SampleRate;
     const float Glide = 0.0003f;
     const int RetuneEvery = 32;
     const float Master = 0.22f;
