@@ -155,7 +155,7 @@ internal sealed class GameSounds : IDisposable
             return;
         }
         var player = engine.Player;
-        windSynth.Speed = player.Speed / 50f;
+        windSynth.Speed = player.Speed / FlightEngine.MaxSpeed;
         windSynth.Climb = Math.Clamp(player.VerticalSpeed / 11f, -1f, 1f);
         while (wind.PendingBufferCount < QueuedBuffers) SubmitWind();
         if (wind.State != SoundState.Playing) wind.Play();
@@ -188,7 +188,7 @@ internal sealed class GameSounds : IDisposable
         }
         var town = engine.World.CityMask(p.X, p.Z) > 0.5f;
         var pan = rng.NextSingle() * 1.6f - 0.8f;
-        var level = low * (0.55f - 0.30f * engine.Player.Speed / 50f);
+        var level = low * (0.55f - 0.30f * engine.Player.Speed / FlightEngine.MaxSpeed);
         if (town)
         {
             coo?.Play(level * 0.35f, rng.NextSingle() * 0.2f - 0.1f, pan);
