@@ -1,5 +1,3 @@
-using SkyCarpet.Game;
-
 using System;
 using System.Collections.Generic;
 using System.Linq;

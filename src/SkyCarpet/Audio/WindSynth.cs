@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using SkyCarpet.Game;
 
 namespace SkyCarpet.Audio;
