@@ -47,7 +47,7 @@ internal static class MusicSynth {
 	/// <summary>The title piece: 100 bpm over 24 bars.</summary>
 	public static readonly Score Title = new(
 		Bpm: 100, Bars: 24, SectionA: 4, SectionB: 12, Outro: 20,
-		Phrase: [0, 0, 1, 0, 2, 3, 0, 0],
+		Phrase: [Em, Em, D, Em, Am, F, Em, Em],
 		Tune: [
 			(0, 0.0, 64), (0, 0.5, 65), (0, 1.0, 67), (0, 2.0, 69), (0, 2.5, 67), (0, 3.0, 65), (0, 3.5, 64),
 			(1, 0.0, 71), (1, 1.5, 69), (1, 2.0, 67), (1, 3.0, 65), (1, 3.5, 67),
@@ -64,7 +64,7 @@ internal static class MusicSynth {
 	/// <summary>The flight piece: 108 bpm over 32 bars.</summary>
 	public static readonly Score Flight = new(
 		Bpm: 108, Bars: 32, SectionA: 4, SectionB: 16, Outro: 28,
-		Phrase: [0, 3, 0, 1, 2, 2, 3, 0],
+		Phrase: [Em, F, Em, D, Am, Am, F, Em],
 		Tune: [
 			(0, 0.0, 71), (0, 1.0, 72), (0, 1.5, 71), (0, 2.0, 69), (0, 3.0, 67),
 			(1, 0.0, 69), (1, 0.5, 72), (1, 1.0, 77), (1, 2.0, 76), (1, 3.0, 72),
@@ -103,7 +103,7 @@ internal static class MusicSynth {
 		for (int b = 0; b < score.Bars; b++) {
 			double t = b * bar;
 			bool mainSection = b >= score.SectionA && b < score.Outro;
-			int[] chord = Voicing[mainSection ? score.Phrase[(b - score.SectionA) % 8] : 0];
+			int[] chord = Voicing[mainSection ? score.Phrase[(b - score.SectionA) % 8] : Em];
 			// Intro and outro bars roll through the chord note by note.
 			bool rolled = !mainSection;
 			// Section B doubles the strums, adds a frame drum and plays the darbuka louder.
