@@ -23,7 +23,7 @@ internal static class MusicSynth {
 	private const float Spread = 0.25f;
 
 	// Per-thread so two threads never share one generator; reseeded per render.
-	[ThreadStatic] private static Random feel;
+	[ThreadStatic] private static Random? feel;
 
 	/// <summary>Converts a MIDI note number to hertz.</summary>
 	private static double Hz(double midi) => 440d * Math.Pow(2d, (midi - 69d) / 12d);
