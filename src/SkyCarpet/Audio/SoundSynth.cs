@@ -259,10 +259,10 @@ static class SoundSynth
     // A single pitch gliding down as it fades.
     public static float[] Swoop()
     {
-        double phase = 0, f = 0;
+        double phase = 0;
         return Build(0.6, t =>
        {
-           f = 900 * Math.Exp(-t * 3.2) + 120;
+           double f = 900 * Math.Exp(-t * 3.2) + 120;
            phase += Tau * f / SampleRate;
            return Math.Sin(phase) * Math.Min(1, t / 0.01) * Math.Exp(-t * 4);
        });
