@@ -26,7 +26,7 @@ internal sealed class GameSounds : IDisposable
     /// <summary>The dove's coo, heard over towns.</summary>
     private readonly SoundEffect? coo;
     /// <summary>The volumes of the title and flight music beds, and the flight bed's share while paused.</summary>
-    private const float MusicVolume = 0.04f, FlightMusicVolume = 0.035f, PausedMusicShare = 0.4f;
+    private const float TitleMusicVolume = 0.04f, FlightMusicVolume = 0.035f, PausedMusicShare = 0.4f;
     /// <summary>Fade-in and fade-out times of the music beds, in seconds.</summary>
     private const float MusicFadeIn = 3f, MusicFadeOut = 1.6f;
     private readonly MusicTrack? titleMusic, flightMusic;
@@ -92,7 +92,7 @@ internal sealed class GameSounds : IDisposable
             events.Clear();
             return;
         }
-        titleMusic = new MusicTrack(MusicSynth.Title, MusicVolume);
+        titleMusic = new MusicTrack(MusicSynth.Title, TitleMusicVolume);
         flightMusic = new MusicTrack(MusicSynth.Flight, FlightMusicVolume);
         Apply();
     }
