@@ -6,7 +6,6 @@ using SkyCarpet.Audio;
 using SkyCarpet.Game;
 using SkyCarpet.Licensing;
 using SkyCarpet.Rendering;
-using CarpetState = SkyCarpet.Game.MissionState;
 
 namespace SkyCarpet;
 
@@ -333,9 +332,9 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
     }
 
     /// <summary>True while the carpet flies its showcase over the mission list: no mission is being flown then, and the next one only begins once its briefing is answered.</summary>
-    bool Showcasing => !Demo && (selecting || session.State == CarpetState.Briefing);
+    bool Showcasing => !Demo && (selecting || session.State == MissionState.Briefing);
 
-    MusicMode MusicNow => Demo ? MusicMode.None : !selecting && session.State != CarpetState.Briefing ? MusicMode.Flight : MusicMode.Title;
+    MusicMode MusicNow => Demo ? MusicMode.None : !selecting && session.State != MissionState.Briefing ? MusicMode.Flight : MusicMode.Title;
 
     /// <summary>Whether the carpet stays on screen: through a flight, and on the title screen.</summary>
     bool ShowRug => !Showcasing || splash;
@@ -504,7 +503,7 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
         var keys = Keyboard.GetState();
         MouseState mouse = Mouse.GetState();
         GamePadState pad = Pads.Read(); // the first attached XInput controller, or none at all
-        bool flying = !splash && !selecting && !paused && session.State == CarpetState.Active;
+        bool flying = !splash && !selecting && !paused && session.State == MissionState.Active;
         bool Press(Keys k) => keys.IsKeyDown(k) && prevKeys.IsKeyUp(k) || PadPressed(k, pad, flying);
         if (PadUsed(pad)) hud.Pad = true;
         else if (keys.GetPressedKeyCount() > 0 || mouse.Position != prevMouse.Position
@@ -576,13 +575,13 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
             }
             session.Update(delta, input);
             if (guide != null && session.State == MissionState.Active && session.Nymph?.StopsTime != true) guide.Update(delta, input, session);
-            if (Demo && session.State is CarpetState.Complete or CarpetState.Failed)
+            if (Demo && session.State is MissionState.Complete or MissionState.Failed)
                 if ((demoTimer += delta) > DemoRestartDelay) NewSession(selected, begin: true);
             if (selecting) UpdatePreview(delta);
             if (Showcasing) Showcase(delta);
         }
 
-        sounds.Update(session.Flight, delta, paused || session.State == CarpetState.Briefing || session.Nymph?.StopsTime == true);
+        sounds.Update(session.Flight, delta, paused || session.State == MissionState.Briefing || session.Nymph?.StopsTime == true);
         sounds.Music(MusicNow, paused, delta);
         if (!paused)
             foreach (var near in storm.Update(delta, session.Flight.Player.Eye, world, atmosphere))
@@ -590,7 +589,7 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
                 sounds.Thunder(near, Showcasing);
                 if (!Showcasing) rumble.Thunder(near);
             }
-        bool still = !(settings.Vibration && hud.Pad && pad.IsConnected && IsActive && !Demo && !paused && !splash && !selecting && session.State != CarpetState.Briefing)
+        bool still = !(settings.Vibration && hud.Pad && pad.IsConnected && IsActive && !Demo && !paused && !splash && !selecting && session.State != MissionState.Briefing)
             || session.Nymph?.StopsTime == true;
         rumble.Update(delta, still);
 
