@@ -1087,7 +1087,7 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
         // The roll comes from the carpet's bank.
         var (forward, rightSide) = Orient(player.Yaw + player.HeadYaw, player.HeadPitch, player.Bank * HeadRollShare);
         var look = Matrix.CreateLookAt(eyePosition, eyePosition + forward, rightSide);
-        var pitch = Matrix.CreatePerspectiveFieldOfView(baseFov, aspect, 0.25f, 2000f);
+        var projection = Matrix.CreatePerspectiveFieldOfView(baseFov, aspect, 0.25f, 2000f);
 
         worldShader.Time = time;
         shadows.Render(worldShader, streamer, entities, session, time, eyePosition, forward);
@@ -1096,7 +1096,7 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
 
         GraphicsDevice.Clear(Color.Lerp(atmosphere.Horizon, new Color(140, 150, 178), storm.Flash * 0.45f));
         GraphicsDevice.BlendState = BlendState.Opaque;
-        sky.Draw(look, pitch, eyePosition, storm.Flash);
+        sky.Draw(look, projection, eyePosition, storm.Flash);
         GraphicsDevice.DepthStencilState = DepthStencilState.Default;
         GraphicsDevice.RasterizerState = worldRaster;
         GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
@@ -1109,13 +1109,13 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
 
         GraphicsDevice.RasterizerState = worldRaster;
         GraphicsDevice.Clear(ClearOptions.DepthBuffer, Color.Black, 1f, 0);
-        worldShader.UseLit(look, pitch, eyePosition);
-        streamer.Draw(worldShader, new BoundingFrustum(look * pitch));
+        worldShader.UseLit(look, projection, eyePosition);
+        streamer.Draw(worldShader, new BoundingFrustum(look * projection));
         entities.DrawSolids(worldShader, session, time, false);
 
-        clouds.Draw(look, pitch, eyePosition, time, false);
-        storm.Draw(look, pitch, eyePosition, player.Forward * player.Speed + Vector3.Up * player.VerticalSpeed, atmosphere);
-        entities.DrawGlows(look, pitch, session, time, eyePosition);
+        clouds.Draw(look, projection, eyePosition, time, false);
+        storm.Draw(look, projection, eyePosition, player.Forward * player.Speed + Vector3.Up * player.VerticalSpeed, atmosphere);
+        entities.DrawGlows(look, projection, session, time, eyePosition);
         if (ShowRug) carpet.Draw(worldShader, player, time, eyePosition, session.Carrying, session.SinceGust);
         post.Finish();
 
@@ -1131,7 +1131,7 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
             hud.DrawSelect(Missions.Listed, bests, SelectedRow, row => Unlocked(AllIndex(row)), previewFade,
                 row => !licence.Allows(Missions.Listed[row]), TrialNote(), buying && keyEntry == null ? BuyWords() : null, licence.CanBuy);
         else
-            hud.Draw(session, look * pitch, paused ? pauseChoice : null, fps, streamer.LoadedCount, streamer.TriangleCount, newBest, best);
+            hud.Draw(session, look * projection, paused ? pauseChoice : null, fps, streamer.LoadedCount, streamer.TriangleCount, newBest, best);
 
         base.Draw(gameTime);
     }
