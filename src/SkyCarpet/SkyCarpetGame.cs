@@ -282,8 +282,8 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
             if ((tourTimer += dt) > TourSeconds && pendingPreview == null)
             {
                 tourTimer = 0f;
-                int all = Missions.All.ToList().IndexOf(session.Definition);
-                pendingPreview = (all + 1) % Missions.All.Count;
+                int current = Missions.All.ToList().IndexOf(session.Definition);
+                pendingPreview = (current + 1) % Missions.All.Count;
             }
         }
         if (pendingPreview is { } want)
@@ -428,7 +428,7 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
         switch (e)
         {
             case GameEvent.Pickup: hud.Flash($"{session.Definition.Cargo} secured! Follow the beacon", Good); break;
-            case GameEvent.DefenseBegins: { var done = session.Definition; bool afar = Vector2.Distance(done.Objectives[^1].Site, done.Defense!.Site) > 200f; hud.Flash($"Safe! Now {(afar ? "fly back and " : "")}defend the {done.Defense!.Guarding.ToLowerInvariant()}", Good); break; }
+            case GameEvent.DefenseBegins: { var mission = session.Definition; bool afar = Vector2.Distance(mission.Objectives[^1].Site, mission.Defense!.Site) > 200f; hud.Flash($"Safe! Now {(afar ? "fly back and " : "")}defend the {mission.Defense!.Guarding.ToLowerInvariant()}", Good); break; }
             case GameEvent.DefenseWon: hud.Flash(session.Definition.NextMission != null ? "The raiders are beaten! A portal opens: fly into it" : "The raiders are beaten!", Mystic); break;
             case GameEvent.Lamp: hud.Flash(OnLifeForce ? "Lamp magic: your LifeForce is restored" : $"Lamp magic: the {session.Definition.Cargo.ToLowerInvariant()} is restored", new Color(236, 184, 62)); break;
             case GameEvent.ArtifactHit: hud.Flash(OnLifeForce ? "Your LifeForce took a hit!" : $"The {session.Definition.Cargo.ToLowerInvariant()} was struck!", Danger); break;
@@ -515,7 +515,7 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
         // Plugging a controller in or out says so once.
         if (pad.IsConnected != prevPad.IsConnected)
             hud.Flash(pad.IsConnected ? KeyBindings.PadStatus(out _) : "Controller disconnected", pad.IsConnected ? Good : null);
-        bool rebinding = this.rebinding != null; // Esc cancels the key, not the screen
+        bool listening = rebinding != null; // Esc cancels the key, not the screen
         hud.Mouse = mouse.Position;
         ReportingUpdate();
         updates?.Update();
@@ -550,7 +550,7 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
             }
             else if (Press(Keys.R) && session.State is MissionState.Complete or MissionState.Failed) NewSession(selected, begin: true);
         }
-        if (IsActive && !rebinding && keyEntry == null)
+        if (IsActive && !listening && keyEntry == null)
         {
             if (Press(Keys.H)) HelpKey();
             if (Press(Keys.F3)) hud.ShowStats = !hud.ShowStats;
@@ -765,11 +765,11 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
                 clicked = mouse.LeftButton == ButtonState.Pressed && prevMouse.LeftButton == ButtonState.Released;
                 if (clicked || mouse.X != prevMouse.X || mouse.Y != prevMouse.Y) settingsChoice = row;
             }
-        var row2 = rows[settingsChoice];
-        bool toggles = row2 is SettingsRow.Vibration or SettingsRow.Guide or SettingsRow.CrashReports or SettingsRow.Updates;
+        var chosen = rows[settingsChoice];
+        bool toggles = chosen is SettingsRow.Vibration or SettingsRow.Guide or SettingsRow.CrashReports or SettingsRow.Updates;
         if (!((toggles && (pressed(Keys.Left) || pressed(Keys.Right) || pressed(Keys.A) || pressed(Keys.D)))
             || pressed(Keys.Enter) || pressed(Keys.Space) || clicked)) return;
-        switch (row2)
+        switch (chosen)
         {
             case SettingsRow.Controls: OpenControls(); break;
             case SettingsRow.Vibration: settings = settings with { Vibration = !settings.Vibration }; settings.Save(); break;
@@ -787,8 +787,8 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
             case SettingsRow.Privacy: OpenLegal(PrivacyUrl); break;
             case SettingsRow.License:
                 // The copy installed beside the game when there is one, else the page.
-                string stores = Path.Combine(AppContext.BaseDirectory, "LICENSE.txt");
-                OpenLegal(File.Exists(stores) ? stores : LicenseUrl);
+                string agreement = Path.Combine(AppContext.BaseDirectory, "LICENSE.txt");
+                OpenLegal(File.Exists(agreement) ? agreement : LicenseUrl);
                 break;
             case SettingsRow.Notices:
                 // The notices lie beside the executable; the page stands in when they are missing.
