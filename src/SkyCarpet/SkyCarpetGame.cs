@@ -444,7 +444,7 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
             case GameEvent.Deliver when session.Definition?.NextMission != null && session.Definition.Defense == null: hud.Flash($"The {session.Definition.Cargo.ToLowerInvariant()} is home! A portal opens: fly into it", Mystic); break;
             case GameEvent.NymphAppears: hud.Flash("The world falls silent. Time stands still for her...", Nightshade); break;
             case GameEvent.BargainAccepted: hud.Flash("With a smile, she takes the scarab. Follow her through the portal", Nightshade); break;
-            case GameEvent.BargainRefused: hud.Flash("\"As you wish, little rider.\" She is gone, and her robbers are coming!", new Color(232, 74, 60)); break;
+            case GameEvent.BargainRefused: hud.Flash("\"As you wish, little rider.\" She is gone, and her robbers are coming!", Danger); break;
             case GameEvent.MissionComplete: AppLog.Info($"Mission {session.Definition.Id} complete"); if (!Demo && session.Result is { } result) newBest = ProgressStore.Record(session.Definition.Id, result); break;
             case GameEvent.MissionFailed: AppLog.Info($"Mission {session.Definition.Id} failed"); break;
         }
@@ -701,7 +701,7 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
         if (!licence.Allows(Missions.All[selected])) { buying = true; return; }
         if (!Unlocked(selected))
         {
-            hud.Flash(Missions.LockHint(Missions.All[selected]), new Color(232, 74, 60));
+            hud.Flash(Missions.LockHint(Missions.All[selected]), Danger);
             return;
         }
         selecting = false;
