@@ -954,7 +954,7 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
             }
         if (controlsChoice != shown) controlsNote = null;
         holdFire = clicked || holdFire; // the click on the menu must not also shoot
-        if (!((pressed(Keys.Enter) || pressed(Keys.Space) || clicked))) return;
+        if (!(pressed(Keys.Enter) || pressed(Keys.Space) || clicked)) return;
         controlsNote = null;
         if (controlsChoice < everyAction) rebinding = KeyBindings.Actions[controlsChoice];
         else if (controlsChoice == everyAction) { settings = settings with { Bindings = null }; settings.Save(); controlsNote = "Every flying key is back as it came."; }
