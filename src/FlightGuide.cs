@@ -1,5 +1,3 @@
-using Microsoft.Xna.Framework.Input;
-
 using SkyCarpet.Game;
 
 namespace SkyCarpet;

@@ -2,8 +2,6 @@ using System.Text;
 
 using Microsoft.Xna.Framework.Input;
 
-using SkyCarpet.Game;
-
 namespace SkyCarpet;
 
 /// The controller slot the game listens to; when that pad is gone, the first connected one takes its place.

@@ -1,6 +1,3 @@
-using SkyCarpet.Game;
-
-
 namespace SkyCarpet;
 
 enum Lesson
