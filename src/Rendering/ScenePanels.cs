@@ -6,7 +6,7 @@ namespace SkyCarpet.Rendering;
 internal sealed record BuyPrompt(string Heading, string[] Lines, bool TakesKey = false);
 
 /// <summary>
-/// The level key typed so far, what the last attempt said, and whether a
+/// The product key typed so far, what the last attempt said, and whether a
 /// request is in flight right now.
 /// </summary>
 internal sealed record KeyPanel(string Typed, string Message, bool Failed, bool Busy);
