@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace SkyCarpet;
 
-/// Rumble the controller under the cursor, self-clocked
+/// Rumble the controller the game listens to, self-clocked
 /// Hit/Bump/Gust assemble pulses; Update decays them
 /// No-op without a pad
 internal sealed class Rumble
@@ -75,7 +75,7 @@ internal sealed class Rumble
 
     private void Send(float low, float high)
     {
-        /// send only when the levels, rounded to 0.01, change
+        // send only when the levels, rounded to 0.01, change
         low = MathF.Round(low, 2); high = MathF.Round(high, 2);
         if (low == sentLow && high == sentHigh)
             return;
