@@ -427,9 +427,9 @@ internal sealed class Hud : IDisposable
     {
         batch.Draw(pixel, r, new Color(0, 0, 0, 140) * a);
         // The quiet band of speeds, then the carpet's own speed.
-        int band = (int)(r.Width * 8f / 30f);
+        int band = (int)(r.Width * MissionSession.HoverSpeed / 30f);
         batch.Draw(pixel, new Rectangle(r.X, r.Y, band, r.Height), Good * 0.55f * a);
-        bool quiet = speed <= 8f;
+        bool quiet = speed <= MissionSession.HoverSpeed;
         int dot = r.X + (int)(r.Width * Math.Clamp(speed / 30f, 0f, 1f));
         batch.Draw(pixel, new Rectangle(dot - 2, r.Y - 6, 4, r.Height + 12), (quiet ? Good : Accent) * a);
         Label(quiet ? "slow enough: hold steady" : "too fast", r.Center.X, r.Bottom + 8, a);
