@@ -1153,11 +1153,11 @@ internal sealed class Hud : IDisposable
         ControlsRows = areas;
 
         y += 10;
-        foreach ((string a, string b, string c) in KeyBindings.Fixed)
+        foreach ((string act, string keys, string padControl) in KeyBindings.Fixed)
         {
-            Text(a, action, y, Dim, 0.8f);
-            Text(b, kb, y, Dim, 0.8f);
-            Text(c, pad, y, Dim, 0.8f);
+            Text(act, action, y, Dim, 0.8f);
+            Text(keys, kb, y, Dim, 0.8f);
+            Text(padControl, pad, y, Dim, 0.8f);
             y += 22;
         }
         y += 10;
