@@ -1269,7 +1269,7 @@ internal sealed class Hud : IDisposable
             Dim, 0, Vector2.Zero, 0.8f, SpriteEffects.None, 0);
         if (trialNote is not null)
         {
-            // A line under it says how close the pilot is to ending the trial.
+            // A line under it says this copy is the free demo, over a soft shadow.
             foreach ((int dx, int dy) in new[] { (2, 2), (1, 1) })
             {
                 batch.DrawString(font, trialNote, new Vector2(rowX + 12 + dx, listBottom + 24 + dy),
