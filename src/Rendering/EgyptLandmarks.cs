@@ -124,13 +124,13 @@ internal static class EgyptLandmarks
         mb.Box(new Vector3(x - .35f, l.Top - 4.9f, z + 10.5f), new Vector3(x + .35f, l.Top - 3.6f, z + 10.9f), head);
     }
 
-    /// <summary>The tomb: a stone block under a cornice, with a dark door on the face toward <see cref="Sites.TombDoor"/>.</summary>
+    /// <summary>The tomb: a stone block under a cornice, with a dark door on the face toward <see cref="EgyptSites.TombDoor"/>.</summary>
     private static void Tomb(MeshBuilder mb, Landmark l, bool detailed)
     {
         float hw = l.Width / 2, hd = l.Depth / 2, bottom = l.Base + Sink;
         mb.Box(new Vector3(l.X - hw, l.Base, l.Z - hd), new Vector3(l.X + hw, detailed ? l.Top - .8f : l.Top, l.Z + hd), Stone);
 
-        var to = Sites.TombDoor - new Vector2(l.X, l.Z);
+        var to = EgyptSites.TombDoor - new Vector2(l.X, l.Z);
         var n = MathF.Abs(to.X) / hw > MathF.Abs(to.Y) / hd ? new Vector3(MathF.Sign(to.X), 0, 0) : new Vector3(0, 0, MathF.Sign(to.Y));
         var at = new Vector3(l.X + n.X * hw + MathF.Abs(n.Z) * Math.Clamp(to.X, 2.5f - hw, hw - 2.5f), 0,
                              l.Z + n.Z * hd + MathF.Abs(n.X) * Math.Clamp(to.Y, 2.5f - hd, hd - 2.5f));

@@ -15,7 +15,7 @@ public sealed class EgyptWorld : World
     /// <summary>Full desert within about 900 of Giza, fading out by 1300.</summary>
     public static float DesertMask(float x, float z)
     {
-        var oasis = Noise.Smooth(900f, 1300f, Vector2.Distance(new Vector2(x, z), Sites.Giza));
+        var oasis = Noise.Smooth(900f, 1300f, Vector2.Distance(new Vector2(x, z), EgyptSites.Giza));
         return 1f - oasis;
     }
 
@@ -27,9 +27,9 @@ public sealed class EgyptWorld : World
         var patch = Noise.Fbm(seed + 11, x / 700f, z / 700f, 3);
         var centre = .35f * MathF.Exp(-(x * x + z * z) / (450f * 450f));
         var core = MathF.Max(Noise.Smooth(.53f, .6f, patch + centre),
-                             1f - Noise.Smooth(80f, 160f, Vector2.Distance(new Vector2(x, z), Sites.Museum)));
+                             1f - Noise.Smooth(80f, 160f, Vector2.Distance(new Vector2(x, z), EgyptSites.Museum)));
         // Fades out before the first pyramid.
-        return core * Noise.Smooth(1300f, 1700f, Vector2.Distance(new Vector2(x, z), Sites.Giza));
+        return core * Noise.Smooth(1300f, 1700f, Vector2.Distance(new Vector2(x, z), EgyptSites.Giza));
     }
 
     public override float Height(float x, float z)
@@ -45,7 +45,7 @@ public sealed class EgyptWorld : World
         {
             // The desert settles to a low floor with ridges that flatten out near Giza,
             // so the pyramids stand on level ground.
-            var gizaD = Vector2.Distance(new Vector2(x, z), Sites.Giza);
+            var gizaD = Vector2.Distance(new Vector2(x, z), EgyptSites.Giza);
             var plinth = (Noise.Fbm(seed + 41, x / 120f, z / 75f, 3) - .5f) * 16f * Noise.Smooth(420f, 700f, gizaD);
             var dune = 7f + plinth + (Noise.Fbm(seed + 43, x / 25f, z / 25f, 2) - .5f) * .8f;
             h = Noise.Lerp(h, dune, d);
@@ -60,7 +60,7 @@ public sealed class EgyptWorld : World
     public override Surface GroundAt(float x, float z, float normalY)
     {
         var desert = DesertMask(x, z);
-        if (Vector2.Distance(new Vector2(x, z), Sites.Oasis) < 19f) return Surface.Grass;
+        if (Vector2.Distance(new Vector2(x, z), EgyptSites.Oasis) < 19f) return Surface.Grass;
         if (desert > .55f)
             return Noise.Value(seed + 45, x / 60f, z / 60f) > .5f ? Surface.Sand : Surface.SandDark;
         if (desert > .2f) return normalY < .82f ? Surface.Rock : Surface.Dirt;
@@ -76,13 +76,13 @@ public sealed class EgyptWorld : World
     protected override Landmark[] PlaceLandmarks()
     {
         var list = new List<Landmark>();
-        Place(list, LandmarkKind.Museum, Sites.Museum, 26, 26, 14);
-        foreach (var (pos, pad, h) in Sites.Pyramids)
+        Place(list, LandmarkKind.Museum, EgyptSites.Museum, 26, 26, 14);
+        foreach (var (pos, pad, h) in EgyptSites.Pyramids)
             list.Add(new Landmark(LandmarkKind.Pyramid, pos.X, pos.Y, Height(pos.X, pos.Y) - 2f, pad, pad, h + 2f));
-        Place(list, LandmarkKind.Sphinx, Sites.Sphinx, 12, 36, 15);
-        Place(list, LandmarkKind.Tomb, Sites.Tomb, 26, 16, 7);
-        foreach (var m in Sites.Mastabas) Place(list, LandmarkKind.Mastaba, m, 14, 10, 4.5f);
-        Place(list, LandmarkKind.Pool, Sites.Oasis, 20, 20, .4f, .3f);
+        Place(list, LandmarkKind.Sphinx, EgyptSites.Sphinx, 12, 36, 15);
+        Place(list, LandmarkKind.Tomb, EgyptSites.Tomb, 26, 16, 7);
+        foreach (var m in EgyptSites.Mastabas) Place(list, LandmarkKind.Mastaba, m, 14, 10, 4.5f);
+        Place(list, LandmarkKind.Pool, EgyptSites.Oasis, 20, 20, .4f, .3f);
         return list.ToArray();
     }
 
@@ -111,7 +111,7 @@ public sealed class EgyptWorld : World
         {
             int bx = cx * 2 + ox, bz = cz * 2 + oz;
             float x0 = bx * 40 + 8, z0 = bz * 40 + 8;
-            if (Sites.Museum.X > x0 && Sites.Museum.X < x0 + 32 && Sites.Museum.Y > z0 && Sites.Museum.Y < z0 + 32)
+            if (EgyptSites.Museum.X > x0 && EgyptSites.Museum.X < x0 + 32 && EgyptSites.Museum.Y > z0 && EgyptSites.Museum.Y < z0 + 32)
                 continue;
             float city = CityMask(x0 + 16, z0 + 16);
             float desert = DesertMask(x0 + 16, z0 + 16);
@@ -126,7 +126,7 @@ public sealed class EgyptWorld : World
 
         // Each oasis palm is planted by the chunk that holds it.
         var r = new Random((int)Noise.Hash(seed + 91, cx, cz));
-        foreach (var p in Sites.OasisPalms)
+        foreach (var p in EgyptSites.OasisPalms)
         {
             var (pcx, pcz) = ChunkOf(p.X, p.Y);
             if (pcx == cx && pcz == cz)

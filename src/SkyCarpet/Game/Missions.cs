@@ -10,10 +10,10 @@ public static class Missions
         "The Golden Scarab of Khafre has been on loan to the Grand Museum. Its exhibition is over, and it must go home. Collect it from the museum roof, just north of here, and carry it to its resting place: the tomb beside the Sphinx, on the Giza plateau far to the north-east. Once it is home, a portal will open above the tomb to carry you onward.\n\nTomb robbers on black carpets will try to snatch it, and vultures guard the sands. Every knock damages the scarab, so fly carefully. Blow attackers away with wind gusts, and grab magic lamps to restore it.",
         "Golden Scarab", new Vector2(4f, 60f), 0f,
         [
-            new Objective(ObjectiveKind.Pickup, "Collect the scarab", "Slow down and hover over the museum roof", Sites.Museum, 22f, 45f, 2f, 0f),
-            new Objective(ObjectiveKind.Deliver, "Deliver it to the tomb", "Slow down and hover at the tomb door", Sites.TombDoor, 14f, 18f, 2f, 0f),
+            new Objective(ObjectiveKind.Pickup, "Collect the scarab", "Slow down and hover over the museum roof", EgyptSites.Museum, 22f, 45f, 2f, 0f),
+            new Objective(ObjectiveKind.Deliver, "Deliver it to the tomb", "Slow down and hover at the tomb door", EgyptSites.TombDoor, 14f, 18f, 2f, 0f),
         ],
-        new EnemyPlan(10f, 16f, 1, 3, 3, Sites.Giza, 900f),
+        new EnemyPlan(10f, 16f, 1, 3, 3, EgyptSites.Giza, 900f),
         new RewardPlan(9, 3),
         170f, "beyond-the-portal",
         new NymphPlan(0.5f, "Samira, daughter of the Serpent",
@@ -21,7 +21,7 @@ public static class Missions
             "Give her the scarab", "Refuse her, and fight on alone", "nymphs-bargain"),
         Region.Egypt, 30f, false,
         null, null, null, null, false, null,
-        new Showcase(Sites.Giza, 420f, 70f));
+        new Showcase(EgyptSites.Giza, 420f, 70f));
 
     public static readonly MissionDefinition BeyondThePortal = new(
         2, "beyond-the-portal", "The Cathedral on the Hill",

@@ -3,7 +3,7 @@ using Microsoft.Xna.Framework;
 namespace SkyCarpet.Game;
 
 /// <summary>Where Egypt's sites stand. The town and its museum lie by the start; Giza is about 2 km to the north-east (−Z is north).</summary>
-public static class Sites
+public static class EgyptSites
 {
     /// <summary>At the centre of a block, so the block is left to it.</summary>
     public static readonly Vector2 Museum = new(24, 24);
