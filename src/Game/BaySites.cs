@@ -21,7 +21,7 @@ public static class BaySites
     public static readonly Vector2 Downtown = new(980f, 260f);
 
     public static readonly Vector2 ParkFountain = new(-93f, 0f);
-    public static readonly (Vector2 XZ, float Radius, float Height)[] Hills = {
+    public static readonly (Vector2 XZ, float Height, float Radius)[] Hills = {
         (new(0f, 0f), 58f, 320f),
         (new(-520f, -430f), 50f, 220f),
         (CoitTower, 45f, 170f),
