@@ -39,8 +39,8 @@ public sealed class BayWorld : World
         float delta = MathF.Min(y0 - z, (-1150f + 0.35f * (y0 - z)) - x);
 
         // islands, `max'ed in
-        float alcatraz = 80f - Vector2.Distance(new Vector2(x, z), BaySites.Alcatraz);
-        float angel = 560f * (1f + N(5, x, z, 300f) * 0.4f) - Vector2.Distance(new Vector2(x, z), BaySites.AngelIsland);
+        float alcatraz = BaySites.AlcatrazRadius - Vector2.Distance(new Vector2(x, z), BaySites.Alcatraz);
+        float angel = BaySites.AngelIslandRadius * (1f + N(5, x, z, 300f) * 0.4f) - Vector2.Distance(new Vector2(x, z), BaySites.AngelIsland);
         // The land beyond the crossing, far to the east.
         float crossing = x - (5400f + N(6, x, z, 900f) * 500f);
         return MathF.Max(MathF.Max(MathF.Max(land, delta), MathF.Max(alcatraz, angel)), crossing);
@@ -61,8 +61,8 @@ public sealed class BayWorld : World
         }
         float southTowards = Noise.Smooth(-1450f, -1700f, z) * Noise.Smooth(-900f, -1200f, x);
         h += southTowards * (30f + MathF.Max(0f, N(9, x, z, 450f) + 0.3f) * 200f);
-        h += 110f * Noise.Smooth(560f, 84f, Vector2.Distance(p, BaySites.AngelIsland));
-        h += 20f * Noise.Smooth(80f, 48f, Vector2.Distance(p, BaySites.Alcatraz));
+        h += 110f * Noise.Smooth(BaySites.AngelIslandRadius, 84f, Vector2.Distance(p, BaySites.AngelIsland));
+        h += 20f * Noise.Smooth(BaySites.AlcatrazRadius, 48f, Vector2.Distance(p, BaySites.Alcatraz));
         // The shore of the crossing.
         h += Noise.Smooth(5300f, 6500f, x) * MathF.Max(0f, N(10, x, z, 700f) + 0.35f) * 260f;
         return Noise.Lerp(-3f, h, Noise.Smooth(-8f, ShoreRise, above));
@@ -93,7 +93,7 @@ public sealed class BayWorld : World
     {
         float n = Noise.Fbm(seed + 31, x / 160f, z / 160f, 2) * 0.3f;
         if (InWoods(x, z)) return 0.48f + n;
-        if (Vector2.Distance(new Vector2(x, z), BaySites.AngelIsland) < 560f) return 0.42f + n;
+        if (Vector2.Distance(new Vector2(x, z), BaySites.AngelIsland) < BaySites.AngelIslandRadius) return 0.42f + n;
         if (z < -1500f && x < -900f) return 0.3f + n;
         return 0.2f + n;
     }
