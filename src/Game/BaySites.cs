@@ -7,7 +7,7 @@ public static class BaySites
     public const float CathedralLength = 60f;   // at X = 2, running down to -28
     public const float CathedralWidth = 28f;
     public const float LabyrinthRadius = 9f;
-    public static float CathedralFront => Cathedral.X - 30f;
+    public static float CathedralFront => Cathedral.X - CathedralLength / 2;
     public static readonly Vector2 Cathedral = new(2f, 0f);
     public static readonly Vector2 Labyrinth = new(-44f, 0f);
 

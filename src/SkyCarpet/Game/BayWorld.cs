@@ -138,27 +138,27 @@ public sealed class BayWorld : World
 
         // The Golden Gate: two towers, a deck in sixteen short spans, and an
         // anchorage at each landfall.
-        foreach (float z in new[] { -910f, -1550f })
+        foreach (float z in new[] { BaySites.SouthTowerZ, BaySites.NorthTowerZ })
         {
-            list.Add(new Landmark(LandmarkKind.BridgeTower, -2700f, z, -4f, 24f, 8f, 119f));
+            list.Add(new Landmark(LandmarkKind.BridgeTower, BaySites.BridgeX, z, -4f, 24f, 8f, 119f));
         }
         const float SpanLen = 1050f;
         for (int i = 0; i < 16; i++)
         {
-            float z0 = -1730f + SpanLen * i / 16;
-            float z1 = -1730f + SpanLen * (i + 1) / 16;
-            list.Add(new Landmark(LandmarkKind.BridgeSpan, -2700f, (z0 + z1) / 2f, 29.5f, 18f, z1 - z0, 4.5f));
+            float z0 = BaySites.NorthAnchorZ + SpanLen * i / 16;
+            float z1 = BaySites.NorthAnchorZ + SpanLen * (i + 1) / 16;
+            list.Add(new Landmark(LandmarkKind.BridgeSpan, BaySites.BridgeX, (z0 + z1) / 2f, BaySites.DeckTop - BaySites.DeckDepth, BaySites.DeckHalfWidth * 2, z1 - z0, BaySites.DeckDepth));
         }
         foreach (float z in new[] { -650f, -1760f })
         {
             // The ground itself, with the anchorage buried a little into it.
             float ground = GroundRange(-2712f, z - 30f, -2688f, z + 30f).Item1;
-            list.Add(new Landmark(LandmarkKind.BridgeAnchorage, -2700f, z, ground - 2f, 24f, 60f, 36f - (ground - 2f)));
+            list.Add(new Landmark(LandmarkKind.BridgeAnchorage, BaySites.BridgeX, z, ground - 2f, 24f, 60f, 36f - (ground - 2f)));
         }
 
-        Place(list, LandmarkKind.Cathedral, BaySites.Cathedral, 60f, 28f, 62f, 1.5f);
+        Place(list, LandmarkKind.Cathedral, BaySites.Cathedral, BaySites.CathedralLength, BaySites.CathedralWidth, 62f, 1.5f);
         Place(list, LandmarkKind.CoitTower, BaySites.CoitTower, 20f, 20f, 34f, 1.5f);
-        Place(list, LandmarkKind.Transamerica, BaySites.Transamerica, 26f, 26f, 130f, 1.5f);
+        Place(list, LandmarkKind.Transamerica, BaySites.Transamerica, BaySites.TransamericaBase, BaySites.TransamericaBase, BaySites.TransamericaHeight, 1.5f);
         Place(list, LandmarkKind.Alcatraz, BaySites.Alcatraz, 70f, 24f, 30f, 1.5f);
 
         return list.ToArray();
@@ -185,13 +185,13 @@ public sealed class BayWorld : World
                 // Two tall beams, one each side of the road.
                 foreach (float s in new[] { -1f, 1f })
                 {
-                    float ux = l.X + s * 8f;
+                    float ux = l.X + s * BaySites.TowerLegX;
                     yield return Building.Solid(ux - 2.5f, l.Z - 2.5f, ux + 2.5f, l.Z + 2.5f, l.Base, l.Top);
                 }
                 // Three struts across the tower, between the two beams.
                 foreach (float y in TowerStruts)
                 {
-                    yield return Building.Solid(l.X - 8f, l.Z - 1.5f, l.X + 8f, l.Z + 1.5f, y - 2f, y + 2f);
+                    yield return Building.Solid(l.X - BaySites.TowerLegX, l.Z - 1.5f, l.X + BaySites.TowerLegX, l.Z + 1.5f, y - 2f, y + 2f);
                 }
                 break;
             case LandmarkKind.BridgeSpan:
@@ -272,7 +272,7 @@ public sealed class BayWorld : World
     // approach.
     static bool Kept(float x, float z) =>
         Vector2.Distance(new Vector2(x, z), BaySites.Transamerica) < 34f ||
-        (MathF.Abs(x + 2700f) < 70f && z < -560f);
+        (MathF.Abs(x - BaySites.BridgeX) < 70f && z < -560f);
 
     void ParkTrees(System.Random rng, float x0, float z0, List<Tree> trees)
     {
@@ -385,11 +385,11 @@ public sealed class BayWorld : World
 
         // the tower decks: small puffs strung along each of the Golden Gate's
         // towers (~60-110 m high)
-        foreach (float z in new[] { -910f, -1550f })
+        foreach (float z in new[] { BaySites.SouthTowerZ, BaySites.NorthTowerZ })
         for (int i = 0; i < 3; i++)
         {
             list.Add(new Cloud(
-                new Vector3(-2700f + (i - 1) * 130f + rng.NextSingle() * 40f, 62 + i * 18f + rng.NextSingle() * 10, z + (rng.NextSingle() - 0.5f) * 140f),
+                new Vector3(BaySites.BridgeX + (i - 1) * 130f + rng.NextSingle() * 40f, 62 + i * 18f + rng.NextSingle() * 10, z + (rng.NextSingle() - 0.5f) * 140f),
                 55f + rng.NextSingle() * 30f, rng.Next()));
         }
 
@@ -408,7 +408,7 @@ public sealed class BayWorld : World
             if (Vector3.Distance(pos, spawn3) < 220f) continue;
 
             // Bridge hole
-            if (MathF.Abs(pos.X + 2700f) < 150f && pos.Z < -1050f && pos.Z > -1420f) continue;
+            if (MathF.Abs(pos.X - BaySites.BridgeX) < 150f && pos.Z < -1050f && pos.Z > -1420f) continue;
 
             list.Add(new Cloud(pos, 40f + rng.NextSingle() * 60f, rng.Next()));
         }
