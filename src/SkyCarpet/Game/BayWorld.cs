@@ -297,10 +297,10 @@ public sealed class BayWorld : World
         foreach (bool northRow in new[] { true, false })
         {
             float z = northRow ? z0 + 0.5f : z0 + 32f - 0.5f - 12.5f;
-            float x = x0 + WaterLine;
+            float x = x0 + 0.3f;
             while (x < x0 + 32f - 6f)
             {
-                float w = MathF.Min(6.8f + rng.NextSingle() * 1.6f, x0 + 32f - WaterLine - x);
+                float w = MathF.Min(6.8f + rng.NextSingle() * 1.6f, x0 + 32f - 0.3f - x);
                 if (w < 5.5f) break;
                 var (ground, ceiling) = GroundRange(x, z, x + w, z + 12.5f);
                 int floors = 2 + (rng.NextDouble() < 0.6 ? 1 : 0);

@@ -69,7 +69,7 @@ public sealed class HarborWorld : World
     private float N(int salt, float x, float z, float scale) => Noise.Fbm(seed + salt, x / scale, z / scale, 2) - 0.5f;
 
     /// <summary>The island's shorelines, tilted so the island widens as z falls.</summary>
-    private static float ManhattanWest(float z) => 850 + WaterLine * (-1000 - z);
+    private static float ManhattanWest(float z) => 850 + 0.3f * (-1000 - z);
     private static float ManhattanEast(float z) => 1250 + 0.45f * (-1000 - z);
 
     /// <summary>Signed distance into land: negative is sea.</summary>
@@ -82,7 +82,7 @@ public sealed class HarborWorld : World
         float manhattanS = z - (2700 + N(4, x, z, 800) * 200);
         float libIsland = HarborSites.LibertyIslandRadius - Vector2.Distance(p, HarborSites.Statue);
         float ellisIsland = HarborSites.EllisIslandRadius - Vector2.Distance(p, HarborSites.EllisIsland);
-        float govsIsland = HarborSites.GovernorsIslandRadius * (1 + N(5, x, z, 200) * WaterLine) - Vector2.Distance(p, HarborSites.GovernorsIsland);
+        float govsIsland = HarborSites.GovernorsIslandRadius * (1 + N(5, x, z, 200) * 0.3f) - Vector2.Distance(p, HarborSites.GovernorsIsland);
         return MathF.Max(MathF.Max(MathF.Max(mainland, queens), MathF.Max(brooklyn, manhattanS)), MathF.Max(MathF.Max(libIsland, ellisIsland), govsIsland));
     }
 
@@ -91,7 +91,7 @@ public sealed class HarborWorld : World
     {
         float land = Land(x, z);
         if (land < -40) return -3; // open sea
-        float ground = 3 + MathF.Max(0, N(7, x, z, 500) + 0.2f) * 10 + N(8, x, z, 60) * (WaterLine * 5);
+        float ground = 3 + MathF.Max(0, N(7, x, z, 500) + 0.2f) * 10 + N(8, x, z, 60) * 1.5f;
         // A rise of land in the far corner of the mainland.
         ground += Noise.Smooth(-1500, -2600, z) * Noise.Smooth(-800, -1400, x) * 15f * 3f;
         ground = Noise.Lerp(-3, ground, Noise.Smooth(-8, ShoreRise, land));
@@ -115,7 +115,7 @@ public sealed class HarborWorld : World
 
     public override float Forest(float x, float z)
     {
-        float n = Noise.Fbm(seed + 31, x / 160, z / 160, 2) * WaterLine;
+        float n = Noise.Fbm(seed + 31, x / 160, z / 160, 2) * 0.3f;
         return OnIsland(x, z, HarborSites.GovernorsIsland, HarborSites.GovernorsIslandRadius) ? 0.45f + n : 0.2f + n;
     }
 
