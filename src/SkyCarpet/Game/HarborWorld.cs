@@ -146,7 +146,7 @@ public sealed class HarborWorld : World
     {
         var list = new System.Collections.Generic.List<Landmark>();
         // The statue stands on the lowest ground under its footprint.
-        float feet = GroundRange(-24, -24, 24, 24).min, pedestal = HarborSites.PedestalHeight + 7;
+        float feet = GroundRange(-24, -24, 24, 24).min, pedestal = HarborSites.PedestalHeight + HarborSites.FortHeight;
         list.Add(new Landmark(LandmarkKind.Liberty, HarborSites.Statue.X, HarborSites.Statue.Y, feet - 1.5f, 48, 48, pedestal + HarborSites.StatueHeight + 1.5f));
         Place(list, LandmarkKind.EllisIsland, HarborSites.EllisIsland, 70, 10 * 2.6f, 22, 1.5f);
         Place(list, LandmarkKind.OneWtc, HarborSites.OneWtc, HarborSites.OneWtcBase, HarborSites.OneWtcBase, HarborSites.OneWtcHeight, 1.5f);
@@ -178,7 +178,7 @@ public sealed class HarborWorld : World
                 yield return Building.Solid(l.X - h, l.Z - h, l.X + h, l.Z + h, l.Base, pedestal);
                 // The statue's core above the pedestal.
                 float b = 3.5f;
-                yield return Building.Solid(l.X - b, l.Z - b, l.X + b, l.Z + b, pedestal, pedestal + HarborSites.PedestalHeight - 7);
+                yield return Building.Solid(l.X - b, l.Z - b, l.X + b, l.Z + b, pedestal, pedestal + HarborSites.StatueHeight - 7);
                 break;
             case LandmarkKind.EllisIsland:
                 yield return Building.Solid(x0 + 3, z0 + 3, x1 - 3, z1 - 3, l.Base, l.Base + 16);
