@@ -247,7 +247,7 @@ public abstract class World
             TreeKind.Bush => 0.9f + rng.NextSingle() * 0.7f,
             _ => 3 + rng.NextSingle(),
         };
-        return new(kind, x, z, Height(x, z) - 0.3f, height, radius, rng.NextDouble() < 0.5, rng.NextSingle() * 6.2831855f);
+        return new(kind, x, z, Height(x, z) - 0.3f, height, radius, rng.NextDouble() < 0.5, rng.NextSingle() * MathHelper.TwoPi);
     }
 
     /// <remarks>Lowest and highest ground over a rectangle, sampled at its corners and centre.</remarks>
