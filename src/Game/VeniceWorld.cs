@@ -96,7 +96,7 @@ public sealed class VeniceWorld : World
 
     public override float Downtown(float x, float z) => 0.2f;
 
-    public override float FarBlockHeight(float x, float z, float hash) => FloorHeight * (FloorHeight + 1.5f * hash);
+    public override float FarBlockHeight(float x, float z, float hash) => FloorHeight * (3.2f + 1.5f * hash);
 
     public override Surface GroundAt(float x, float z, float normalY)
     {
