@@ -15,8 +15,8 @@ public sealed class EgyptWorld : World
     /// <summary>Full desert within about 900 of Giza, fading out by 1300.</summary>
     public static float DesertMask(float x, float z)
     {
-        var oasis = Noise.Smooth(900f, 1300f, Vector2.Distance(new Vector2(x, z), EgyptSites.Giza));
-        return 1f - oasis;
+        var fade = Noise.Smooth(900f, 1300f, Vector2.Distance(new Vector2(x, z), EgyptSites.Giza));
+        return 1f - fade;
     }
 
     /// <summary>Desert ground is barren.</summary>
@@ -37,8 +37,8 @@ public sealed class EgyptWorld : World
         // Plateau and lowland, blended by how much of a city the land holds.
         float plateau = MathF.Pow(Noise.Smooth(.3f, .75f, Noise.Fbm(seed, x / 420f, z / 420f, 4)), 1.5f)
                       * 95f + (Noise.Fbm(seed + 3, x / 55f, z / 55f, 2) - .5f) * 5f;
-        float coast = Noise.Fbm(seed + 5, x / 900f, z / 900f, 2) * 30f;
-        float h = Noise.Lerp(plateau, coast, CityMask(x, z));
+        float lowland = Noise.Fbm(seed + 5, x / 900f, z / 900f, 2) * 30f;
+        float h = Noise.Lerp(plateau, lowland, CityMask(x, z));
 
         var d = DesertMask(x, z);
         if (d > 0f)
@@ -46,8 +46,8 @@ public sealed class EgyptWorld : World
             // The desert settles to a low floor with ridges that flatten out near Giza,
             // so the pyramids stand on level ground.
             var gizaD = Vector2.Distance(new Vector2(x, z), EgyptSites.Giza);
-            var plinth = (Noise.Fbm(seed + 41, x / 120f, z / 75f, 3) - .5f) * 16f * Noise.Smooth(420f, 700f, gizaD);
-            var dune = 7f + plinth + (Noise.Fbm(seed + 43, x / 25f, z / 25f, 2) - .5f) * .8f;
+            var ridges = (Noise.Fbm(seed + 41, x / 120f, z / 75f, 3) - .5f) * 16f * Noise.Smooth(420f, 700f, gizaD);
+            var dune = 7f + ridges + (Noise.Fbm(seed + 43, x / 25f, z / 25f, 2) - .5f) * .8f;
             h = Noise.Lerp(h, dune, d);
         }
         return h;
@@ -77,8 +77,8 @@ public sealed class EgyptWorld : World
     {
         var list = new List<Landmark>();
         Place(list, LandmarkKind.Museum, EgyptSites.Museum, 26, 26, 14);
-        foreach (var (pos, pad, h) in EgyptSites.Pyramids)
-            list.Add(new Landmark(LandmarkKind.Pyramid, pos.X, pos.Y, Height(pos.X, pos.Y) - 2f, pad, pad, h + 2f));
+        foreach (var (pos, width, h) in EgyptSites.Pyramids)
+            list.Add(new Landmark(LandmarkKind.Pyramid, pos.X, pos.Y, Height(pos.X, pos.Y) - 2f, width, width, h + 2f));
         Place(list, LandmarkKind.Sphinx, EgyptSites.Sphinx, 12, 36, 15);
         Place(list, LandmarkKind.Tomb, EgyptSites.Tomb, 26, 16, 7);
         foreach (var m in EgyptSites.Mastabas) Place(list, LandmarkKind.Mastaba, m, 14, 10, 4.5f);
@@ -261,13 +261,13 @@ public sealed class EgyptWorld : World
         var walls = city
             ? new[] { Surface.WallSandstone, Surface.WallSandstone, Surface.WallWhite, Surface.WallWhite, Surface.WallWhite, Surface.WallOchre, Surface.WallTerracotta, Surface.WallBlue, Surface.WallRose }
             : new[] { Surface.WallWhite, Surface.WallSandstone, Surface.WallOchre, Surface.WallRose };
-        var trim = roof switch
+        var roofColor = roof switch
         {
             RoofKind.Flat => Surface.Cornice,
             RoofKind.Dome => DomeColor(rng),
             _ => (rng.NextDouble() < .75 ? Surface.RoofTerracotta : Surface.RoofTerracotta),
         };
         return new Building(BuildingKind.House, x0, z0, x1, z1, lo - 1.5f, hi + floors * FloorHeight,
-                            floors, roof, roofH, walls[rng.Next(walls.Length)], trim);
+                            floors, roof, roofH, walls[rng.Next(walls.Length)], roofColor);
     }
 }
