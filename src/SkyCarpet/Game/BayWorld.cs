@@ -4,7 +4,7 @@ using Microsoft.Xna.Framework;
 
 namespace SkyCarpet.Game;
 
-// EXPLORE: the San Francisco bay. Land is defined up front as one field of
+// The San Francisco bay. Land is defined up front as one field of
 // half-planes and islands with SIGNED distance, so every question about it (is
 // this waterline, is it built on, how high is the shore) reads the same
 // function.
