@@ -75,7 +75,7 @@ public sealed class BayWorld : World
     static bool Inside((float, float, float, float) r, float x, float z) =>
         x > r.Item1 && x < r.Item3 && z > r.Item2 && z < r.Item4;
 
-    static bool InWoods(float x, float z) => System.Linq.Enumerable.Any(BaySites.Woods, w => Inside(w, x, z));
+    static bool InWoods(float x, float z) => BaySites.Woods.Any(w => Inside(w, x, z));
 
     public override float CityMask(float x, float z)
     {
