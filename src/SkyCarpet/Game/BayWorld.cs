@@ -256,14 +256,14 @@ public sealed class BayWorld : World
 
         CountryTrees(cx, cz, buildings, trees);
 
-        var font = BaySites.ParkFountain;
-        var (fcx, fcz) = ChunkOf(font.X, font.Y);
+        var fountain = BaySites.ParkFountain;
+        var (fcx, fcz) = ChunkOf(fountain.X, fountain.Y);
         if (fcx == cx && fcz == cz)
         {
             // A fountain in the park, standing on the ground it covers.
-            var (g, top) = GroundRange(font.X - 3f, font.Y - 3f, font.X + 3f, font.Y + 3f);
+            var (g, top) = GroundRange(fountain.X - 3f, fountain.Y - 3f, fountain.X + 3f, fountain.Y + 3f);
             buildings.Add(new Building(BuildingKind.Fountain,
-                font.X - 3.1f, font.Y - 3.1f, font.X + 3.1f, font.Y + 3.1f,
+                fountain.X - 3.1f, fountain.Y - 3.1f, fountain.X + 3.1f, fountain.Y + 3.1f,
                 g - 0.5f, top + 0.8f, 0, RoofKind.Flat, 0f, Surface.Stone, Surface.Water));
         }
     }
