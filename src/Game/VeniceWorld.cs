@@ -178,8 +178,8 @@ public sealed class VeniceWorld : World
             {
                 int bx = cx * 2 + ci;
                 int bz = cz * 2 + cj;
-                float x0 = bx * BlockPitch + 8;
-                float z0 = bz * BlockPitch + 8;
+                float x0 = bx * BlockPitch + StreetWidth;
+                float z0 = bz * BlockPitch + StreetWidth;
                 var rng = new Random((int)Noise.Hash(seed + 91, bx, bz));
                 VenetianBlock(rng, x0, z0, buildings);
             }

@@ -233,7 +233,7 @@ public sealed class BayWorld : World
         for (int b = 0; b < 2; b++)
         {
             int gx = cx * 2 + a, gz = cz * 2 + b;
-            float x0 = gx * 40f + 8f, z0 = gz * 40f + 8f;
+            float x0 = gx * BlockPitch + StreetWidth, z0 = gz * BlockPitch + StreetWidth;
             var rng = new System.Random((int)Noise.Hash(seed + 77, gx, gz));
 
             var (px0, pz0, px1, pz1) = BaySites.Precinct;
@@ -356,8 +356,8 @@ public sealed class BayWorld : World
         var rng = new System.Random((int)Noise.Hash(seed + 5, cx, cz));
         for (int i = 0; i < 70; i++)
         {
-            float x = cx * 80f + rng.NextSingle() * 80f;
-            float z = cz * 80f + rng.NextSingle() * 80f;
+            float x = cx * ChunkSize + rng.NextSingle() * ChunkSize;
+            float z = cz * ChunkSize + rng.NextSingle() * ChunkSize;
             float forest = (Forest(x, z) - 0.42f) * 4f;
             var kind = rng.NextDouble() < 0.5 ? TreeKind.Round : TreeKind.Cypress;
             if (rng.NextSingle() > forest) continue;

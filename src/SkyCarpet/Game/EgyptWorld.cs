@@ -110,7 +110,7 @@ public sealed class EgyptWorld : World
         for (int oz = 0; oz < 2; oz++)
         {
             int bx = cx * 2 + ox, bz = cz * 2 + oz;
-            float x0 = bx * 40 + 8, z0 = bz * 40 + 8;
+            float x0 = bx * BlockPitch + StreetWidth, z0 = bz * BlockPitch + StreetWidth;
             if (EgyptSites.Museum.X > x0 && EgyptSites.Museum.X < x0 + 32 && EgyptSites.Museum.Y > z0 && EgyptSites.Museum.Y < z0 + 32)
                 continue;
             float city = CityMask(x0 + 16, z0 + 16);
@@ -221,8 +221,8 @@ public sealed class EgyptWorld : World
         var rng = new Random((int)Noise.Hash(seed + 5, cx, cz));
         for (int i = 0; i < 70; i++)
         {
-            float x = cx * 80f + rng.NextSingle() * 80f;
-            float z = cz * 80f + rng.NextSingle() * 80f;
+            float x = cx * ChunkSize + rng.NextSingle() * ChunkSize;
+            float z = cz * ChunkSize + rng.NextSingle() * ChunkSize;
             float density = (Forest(x, z) - .42f) * 4f;
             var kind = rng.NextDouble() < .3 ? TreeKind.Palm : TreeKind.Round;
             if (rng.NextSingle() > density) continue;
@@ -233,8 +233,8 @@ public sealed class EgyptWorld : World
         var cover = new Random((int)Noise.Hash(seed + 6, cx, cz));
         for (int i = 0; i < 30; i++)
         {
-            float x = cx * 80f + cover.NextSingle() * 80f;
-            float z = cz * 80f + cover.NextSingle() * 80f;
+            float x = cx * ChunkSize + cover.NextSingle() * ChunkSize;
+            float z = cz * ChunkSize + cover.NextSingle() * ChunkSize;
             float density = (Forest(x, z) - .35f) * 3f;
             if (cover.NextSingle() > density) continue;
             if (CityMask(x, z) > .12f || DesertMask(x, z) > .1f || Height(x, z) > 80f) continue;

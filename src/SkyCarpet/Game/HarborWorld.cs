@@ -207,7 +207,7 @@ public sealed class HarborWorld : World
             for (int b = 0; b < 2; b++)
             {
                 int bx = cx * 2 + a, bz = cz * 2 + b;
-                float originX = bx * 40 + 8, originZ = bz * 40 + 8;
+                float originX = bx * BlockPitch + StreetWidth, originZ = bz * BlockPitch + StreetWidth;
                 float blockX = originX + 16, blockZ = originZ + 16;
                 var rng = new System.Random((int)Noise.Hash(seed + 77, bx, bz));
                 // Keep One WTC's surroundings and the bridge's approach clear.
@@ -261,7 +261,7 @@ public sealed class HarborWorld : World
         var rng = new System.Random((int)Noise.Hash(seed + 5, cx, cz));
         for (int i = 0; i < 50; i++)
         {
-            float x = cx * 80 + rng.NextSingle() * 80, z = cz * 80 + rng.NextSingle() * 80;
+            float x = cx * ChunkSize + rng.NextSingle() * ChunkSize, z = cz * ChunkSize + rng.NextSingle() * ChunkSize;
             float chance = (Forest(x, z) - 0.42f) * 4;
             if (OnIsland(x, z, HarborSites.Statue, 50) && Vector2.Distance(new Vector2(x, z), HarborSites.Statue) > 30) chance = 0.15f;
             if (rng.NextSingle() > chance || CityMask(x, z) > 0.12f || Raw(x, z) < 2 || Blocked(buildings, x, z, 3)) continue;
