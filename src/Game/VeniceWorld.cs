@@ -193,11 +193,11 @@ public sealed class VeniceWorld : World
     /// </summary>
     private void VenetianBlock(Random rng, float x0, float z0, List<Building> buildings)
     {
-        foreach (bool northSouth in new[] { true, false })
+        foreach (bool northRow in new[] { true, false })
         {
             // The near strip, then the far one, six metres of campo between them.
-            float near = northSouth ? z0 + 0.3f : z0 + 32 - 13;
-            float far = northSouth ? z0 + 13 : z0 + 32 - 0.3f;
+            float near = northRow ? z0 + 0.3f : z0 + 32 - 13;
+            float far = northRow ? z0 + 13 : z0 + 32 - 0.3f;
             float a = x0 + 0.3f;
             while (a < x0 + 32 - 3)
             {
