@@ -205,8 +205,8 @@ public sealed class EgyptWorld : World
             float cz = z0 + 6 + d / 2 + rng.NextSingle() * (20 - d);
             buildings.Add(House(rng, cx, cz, w, d, 1 + rng.Next(2), false));
         }
-        int broadleaf = 2 + rng.Next(4);
-        for (int i = 0; i < broadleaf; i++)
+        int flora = 2 + rng.Next(4);
+        for (int i = 0; i < flora; i++)
         {
             float tx = x0 + 2 + rng.NextSingle() * 28, tz = z0 + 2 + rng.NextSingle() * 28;
             if (Blocked(buildings, tx, tz, 2.5f)) continue;
