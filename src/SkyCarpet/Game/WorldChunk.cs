@@ -1,4 +1,3 @@
-using System.Numerics;
 namespace SkyCarpet.Game;
 /// <summary>
 /// One block of the level, as data. The world renders from a list of these, and the player moves by
