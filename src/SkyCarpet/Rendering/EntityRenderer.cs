@@ -130,7 +130,6 @@ sealed class EntityRenderer : IDisposable {
 		}
 	}
 
-
 	void DrawFlame(WorldShader world, MissionSession session, float time) {
 		DefensePlan defense = session.Definition.Defense;
 		if (defense?.Flame is not { } local || session.State == MissionState.Failed) return;
@@ -170,7 +169,7 @@ sealed class EntityRenderer : IDisposable {
 		Matrix.CreateRotationY(n.Yaw)
 		* Matrix.CreateTranslation(n.Position + Vector3.Up * MathF.Sin(n.Anim * 1.3f) * .12f);
 
-		void DrawNymph(WorldShader world, MissionSession session, bool castersOnly) {
+	void DrawNymph(WorldShader world, MissionSession session, bool castersOnly) {
 		Nymph? mine = session.Nymph;
 		if (mine is null || mine.Phase == NymphPhase.Gone) return;
 		Matrix place = NymphPlace(mine);
@@ -292,33 +291,33 @@ sealed class EntityRenderer : IDisposable {
 		// The nightshade sit stops time; don't let a beacon still pulse through it.
 		if (session.State == MissionState.Active && session.Nymph?.StopsTime != true
 				&& session.Current is { } objective && session.TargetPosition is { } target) {
-				Vector3 flat = new(target.X - eye.X, 0f, target.Z - eye.Z);
-				float distance = flat.Length();
-				float pulse = (.85f + .15f * MathF.Sin(time * 3f))
-					* MathHelper.Lerp(.12f, 1f, MathHelper.Clamp((distance - 30f) / 250f, 0f, 1f));
-				Vector3 beam = objective.Kind switch {
-					ObjectiveKind.Pickup => PickupBeacon,
-					ObjectiveKind.Defend or ObjectiveKind.Chase or ObjectiveKind.Duel => DefendBeacon,
-					_ => DeliverBeacon
-				};
-				glow.DiffuseColor = beam * pulse;
-				// A beacon is one shaft, and it's far past the flags' draw distance,
-				// so cap it and shrink it toward the eye rather than losing it.
-				float shrink = 1f;
-				Vector3 foot = target;
-				if (distance > BeaconMaxDistance) {
-					shrink = BeaconMaxDistance / distance;
-					foot = eye + (target - eye) * shrink;
-				}
-				Glow(beacon, Matrix.CreateScale(3.5f * shrink, BeaconHeight * shrink,
-					3.5f * shrink) * Matrix.CreateTranslation(foot));
-				if (distance < 500f && objective.Kind is not ObjectiveKind.Defend
-						and not (ObjectiveKind.Chase or ObjectiveKind.Duel)) {
-					glow.DiffuseColor = beam * (.85f + .15f * MathF.Sin(time * 3f));
-					Glow(ring, Matrix.CreateScale(objective.Radius, 1f, objective.Radius)
-						* Matrix.CreateTranslation(target + Vector3.Up * .6f));
-				}
+			Vector3 flat = new(target.X - eye.X, 0f, target.Z - eye.Z);
+			float distance = flat.Length();
+			float pulse = (.85f + .15f * MathF.Sin(time * 3f))
+				* MathHelper.Lerp(.12f, 1f, MathHelper.Clamp((distance - 30f) / 250f, 0f, 1f));
+			Vector3 beam = objective.Kind switch {
+				ObjectiveKind.Pickup => PickupBeacon,
+				ObjectiveKind.Defend or ObjectiveKind.Chase or ObjectiveKind.Duel => DefendBeacon,
+				_ => DeliverBeacon
+			};
+			glow.DiffuseColor = beam * pulse;
+			// A beacon is one shaft, and it's far past the flags' draw distance,
+			// so cap it and shrink it toward the eye rather than losing it.
+			float shrink = 1f;
+			Vector3 foot = target;
+			if (distance > BeaconMaxDistance) {
+				shrink = BeaconMaxDistance / distance;
+				foot = eye + (target - eye) * shrink;
 			}
+			Glow(beacon, Matrix.CreateScale(3.5f * shrink, BeaconHeight * shrink,
+				3.5f * shrink) * Matrix.CreateTranslation(foot));
+			if (distance < 500f && objective.Kind is not ObjectiveKind.Defend
+					and not (ObjectiveKind.Chase or ObjectiveKind.Duel)) {
+				glow.DiffuseColor = beam * (.85f + .15f * MathF.Sin(time * 3f));
+				Glow(ring, Matrix.CreateScale(objective.Radius, 1f, objective.Radius)
+					* Matrix.CreateTranslation(target + Vector3.Up * .6f));
+			}
+		}
 		Blasts(session, time, eye);
 		Nymph? glowing = session.Nymph;
 		if (glowing is not null && glowing.Phase != NymphPhase.Gone) {

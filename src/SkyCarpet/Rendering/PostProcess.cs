@@ -25,7 +25,7 @@ internal sealed class PostProcess : IDisposable
         Device = device;
         Effect = effect;
         batch = new(Device);
-		Enabled = true;
+        Enabled = true;
         Atmosphere = Atmosphere.Day;
     }
 
@@ -64,7 +64,7 @@ internal sealed class PostProcess : IDisposable
         p["BloomTexture"].SetValue(quarterA);
         var atmosphere = Atmosphere;
         p["BloomIntensity"].SetValue(atmosphere.Bloom);
-		p["Contrast"].SetValue(atmosphere.Contrast);
+        p["Contrast"].SetValue(atmosphere.Contrast);
         p["Saturation"].SetValue(atmosphere.Saturation);
         p["Vignette"].SetValue(atmosphere.Vignette);
         p["HighlightTint"].SetValue(atmosphere.HighlightTint);

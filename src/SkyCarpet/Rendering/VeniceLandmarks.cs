@@ -177,14 +177,14 @@ internal static class VeniceLandmarks
                     Arch(mb, foot + Vector3.UnitY * 9.6f - normal * 0.01f, along, normal, 2.0f, 2.6f, Palette.Of(Surface.WindowLit));
             }
             if (!detailed) continue;
-                // and the crenellations along the roofline.
-                int merlons = (int)(depth / 2.4f);
-                for (int i = 0; i < merlons; i++)
-                {
-                    Vector3 c = origin + along * (depth * (i + 0.5f) / merlons) + Vector3.UnitY * (l.Top - 0.4f - baseY);
-                    mb.Box(c - along * 0.4f - Vector3.UnitX * 0.2f - Vector3.UnitZ * 0.2f,
-                           c + along * 0.4f + Vector3.UnitY * 0.9f + Vector3.UnitX * 0.2f + Vector3.UnitZ * 0.2f, marble);
-                }
+            // and the crenellations along the roofline.
+            int merlons = (int)(depth / 2.4f);
+            for (int i = 0; i < merlons; i++)
+            {
+                Vector3 c = origin + along * (depth * (i + 0.5f) / merlons) + Vector3.UnitY * (l.Top - 0.4f - baseY);
+                mb.Box(c - along * 0.4f - Vector3.UnitX * 0.2f - Vector3.UnitZ * 0.2f,
+                       c + along * 0.4f + Vector3.UnitY * 0.9f + Vector3.UnitX * 0.2f + Vector3.UnitZ * 0.2f, marble);
+            }
         }
     }
 
