@@ -94,8 +94,8 @@ internal static class BayLandmarks
         foreach (float y in BayWorld.TowerStruts)
         {
             float depth = y >= 110f ? 3f : 2f;
-            mb.Box(new Vector3(l.X - 8f, y - depth, l.Z - Sink),
-                   new Vector3(l.X + 8f, y + depth * 0.6f, l.Z + Sink), o);
+            mb.Box(new Vector3(l.X - 8f, y - depth, l.Z - 1.5f),
+                   new Vector3(l.X + 8f, y + depth * 0.6f, l.Z + 1.5f), o);
         }
     }
 

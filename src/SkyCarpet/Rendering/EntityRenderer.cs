@@ -348,7 +348,7 @@ sealed class EntityRenderer : IDisposable {
 			Vector3 flight = Vector3.Normalize(gust.Velocity);
 			Color core1 = new(BoltCore * fade), halo1 = new(BoltHalo * .35f * fade);
 			Zigzag(core, halo, rng, gust.Position,
-				gust.Position - flight * MathF.Min(BlastTail, FugitiveScale + gust.Age * 60f),
+				gust.Position - flight * MathF.Min(BlastTail, 1.5f + gust.Age * 60f),
 				7, .5f, .05f, core1, halo1);
 			// Wisps curl off it, the way a lightning bolt's side
 			// arcs branch rather than run straight.
@@ -369,7 +369,7 @@ sealed class EntityRenderer : IDisposable {
 			Vector3 palm = RiderArm.Palm(eye, player.Look, RiderArm.Reach(session.SinceGust));
 			Random rng = new(phase);
 			float fade = 1f - session.SinceGust / LaunchArcSeconds;
-			Zigzag(core, halo, rng, palm, launch.Position, 8, LaunchArcSeconds, .012f,
+			Zigzag(core, halo, rng, palm, launch.Position, 8, .12f, .012f,
 				new Color(BoltCore * fade), new Color(BoltHalo * .3f * fade));
 		}
 		// One translation in and out, and one draw per tech for the lot, however
@@ -459,7 +459,7 @@ sealed class EntityRenderer : IDisposable {
 	}
 
 	void NymphGlows(Nymph n) {
-		DriftingEmbers(NymphPlace(n), n.Anim, Math.Max(n.Form, ShieldOpacity), Nightshade, 1f);
+		DriftingEmbers(NymphPlace(n), n.Anim, Math.Max(n.Form, .4f), Nightshade, 1f);
 	}
 
 	/// <summary>Motes climbing through the body and away from it.</summary>
@@ -634,8 +634,8 @@ sealed class EntityRenderer : IDisposable {
 		Color gold = Palette.Of(Surface.Gold);
 		mb.Lathe(Vector3.Zero, [(0f, 0f), (.5f, .12f), (.7f, .38f), (.5f, .58f), (.15f, .66f),
 			(.15f, .82f), (.3f, .88f), (0f, 1f)], 10, gold);
-		mb.DoubleTri(new(.45f, .3f, .14f), new(.45f, .5f, 0f), new(WingScale, .72f, 0f), gold);
-		mb.DoubleTri(new(.45f, .3f, -.14f), new(.45f, .5f, 0f), new(WingScale, .72f, 0f), gold);
+		mb.DoubleTri(new(.45f, .3f, .14f), new(.45f, .5f, 0f), new(1.35f, .72f, 0f), gold);
+		mb.DoubleTri(new(.45f, .3f, -.14f), new(.45f, .5f, 0f), new(1.35f, .72f, 0f), gold);
 		mb.DoubleTri(new(-.55f, .5f, 0f), new(-.95f, .65f, 0f), new(-.55f, .25f, 0f),
 			Palette.Shade(gold, .85f));
 		return mb;

@@ -77,8 +77,8 @@ internal static class HarborLandmarks
         // The square, tapering pedestal at its centre, a second stage up.
         const float baseR = 8f, topR = 5.5f;
         var topY = peakH + 24;
-        mb.Box(new Vector3(l.X - baseR - 1, peakH - 0.5f, l.Z - baseR - 1), new Vector3(l.X + baseR + 1, peakH + Sink, l.Z + baseR + 1), Palette.Shade(stone, .95f), true);
-        mb.Lathe(new Vector3(l.X, peakH + Sink, l.Z), [(baseR * 1.414f, 0), (topR * 1.414f, 21)], 4, stone, MathF.PI / 4);
+        mb.Box(new Vector3(l.X - baseR - 1, peakH - 0.5f, l.Z - baseR - 1), new Vector3(l.X + baseR + 1, peakH + 1.5f, l.Z + baseR + 1), Palette.Shade(stone, .95f), true);
+        mb.Lathe(new Vector3(l.X, peakH + 1.5f, l.Z), [(baseR * 1.414f, 0), (topR * 1.414f, 21)], 4, stone, MathF.PI / 4);
         mb.Box(new Vector3(l.X - topR - .8f, topY - 3, l.Z - topR - .8f), new Vector3(l.X + topR + .8f, topY - 1.8f, l.Z + topR + .8f), Palette.Shade(stone, 1.05f), true);
         mb.Box(new Vector3(l.X - topR, topY - 1.8f, l.Z - topR), new Vector3(l.X + topR, topY, l.Z + topR), stone, true);
 
@@ -101,7 +101,7 @@ internal static class HarborLandmarks
 
         // The figure on its pedestal.
         var pedCenter = new Vector3(l.X, topY, l.Z);
-        mb.Lathe(pedCenter, [(3f, 0), (3.2f, Sink), (2.9f, 6), (2.6f, 10), (2.3f, 13), (2.45f, 14.5f), (1.3f, 15.6f), (.55f, 15.9f), (.5f, 16.3f)], 12, bronze);
+        mb.Lathe(pedCenter, [(3f, 0), (3.2f, 1.5f), (2.9f, 6), (2.6f, 10), (2.3f, 13), (2.45f, 14.5f), (1.3f, 15.6f), (.55f, 15.9f), (.5f, 16.3f)], 12, bronze);
         mb.Lathe(pedCenter + Vector3.UnitY * 16.2f, [(0, 0), (.9f, .3f), (1.05f, 1f), (.95f, 1.8f), (0, 2.2f)], 10, bronze); // head
 
         if (detailed) // the gown's folds, five across the front from hem to waist
@@ -213,7 +213,7 @@ internal static class HarborLandmarks
         const float isThick = 9f, topY = 33, uprightTopY = 46;
 
         mb.Box(new Vector3(left - 3, l.Base, l.Z - isThick - 9), new Vector3(right + 3, 3, l.Z + isThick + 9), Palette.Of(Surface.Granite), true); // its granite foundation
-        foreach ((float z0, float z1) in new[] { (-isThick - 5, -isThick - .5f), (-Sink, Sink), (isThick + .5f, isThick + 5) })
+        foreach ((float z0, float z1) in new[] { (-isThick - 5, -isThick - .5f), (-1.5f, 1.5f), (isThick + .5f, isThick + 5) })
             mb.Box(new Vector3(left, 3, l.Z + z0), new Vector3(right, topY, l.Z + z1), stone, true);
         mb.Box(new Vector3(left, topY, l.Z - isThick - 5), new Vector3(right, uprightTopY, l.Z + isThick + 5), stone, true);
         mb.Box(new Vector3(left - .5f, uprightTopY, l.Z - isThick - 5.5f), new Vector3(right + .5f, uprightTopY + 1.2f, l.Z + isThick + 5.5f), dark, true);

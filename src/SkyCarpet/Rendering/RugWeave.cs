@@ -81,7 +81,7 @@ internal static class RugWeave
     private static Color BorderBand(int along, int t, int width)
     {
         float ribbon = width / 2f;
-        float x = along % MainBorder - 26f;
+        float x = along % 52 - 26f;
         float y = t - ribbon;
         float r = MathF.Sqrt(x * x + y * y);
         float th = MathF.Atan2(y, x);

@@ -121,13 +121,13 @@ internal sealed class StormRenderer : IDisposable
         }
 
         var cloud = ground + new Vector3((rng.NextSingle() - 0.5f) * 120f, CloudBase, (rng.NextSingle() - 0.5f) * 120f);
-        Fork(cloud, ground, 14, RainBelow, 0.7f);
+        Fork(cloud, ground, 14, 18f, 0.7f);
         // Two shorter side branches.
         for (int b = 0; b < 2; b++)
         {
             var start = Vector3.Lerp(cloud, ground, 0.25f + rng.NextSingle() * 0.35f);
             var end = start + new Vector3((rng.NextSingle() - 0.5f) * 140f, -(40f + rng.NextSingle() * 60f), (rng.NextSingle() - 0.5f) * 140f);
-            Fork(start, end, 6, StrikeGapMax, 0.35f);
+            Fork(start, end, 6, 10f, 0.35f);
         }
         bolt = mb.ToMesh().Vertices;
     }

@@ -87,7 +87,7 @@ internal static class VeniceLandmarks
             float w = i == 2 ? 6.5f : 5f;
             Arch(mb, new Vector3(front - 0.05f, baseY, z), Vector3.UnitZ, outward, w, i == 2 ? 6f : 4.5f, dark);
             Arch(mb, new Vector3(front - 0.08f, baseY + 0.4f, z), Vector3.UnitZ, outward, w - 1.6f, i == 2 ? 5f : 3.6f, gold);
-            Arch(mb, new Vector3(front - 0.05f, baseY + 9.5f, z), Vector3.UnitZ, outward, w * 0.9f, Sink, gold);
+            Arch(mb, new Vector3(front - 0.05f, baseY + 9.5f, z), Vector3.UnitZ, outward, w * 0.9f, 1.5f, gold);
             if (detailed)
                 mb.Lathe(new Vector3(front + 0.6f, baseY + 15f, z - l.Depth / 10f),
                          stackalloc[] { (0.7f, 0f), (0.5f, 1.2f), (0f, 3f) }, 6, Cream);
@@ -130,7 +130,7 @@ internal static class VeniceLandmarks
 
         mb.Box(new Vector3(l.X - half, belfry, l.Z - half), new Vector3(l.X + half, spire, l.Z + half), brick);
         mb.Lathe(new Vector3(l.X, spire, l.Z),
-                 stackalloc[] { (half * 1.414f, 0f), (0.2f, l.Top - spire - Sink), (0f, l.Top - spire - 1.4f) },
+                 stackalloc[] { (half * 1.414f, 0f), (0.2f, l.Top - spire - 1.5f), (0f, l.Top - spire - 1.4f) },
                  4, Palette.Of(Surface.Verdigris), MathF.PI / 4f);
         if (detailed)
             mb.Lathe(new Vector3(l.X, l.Top - 1.6f, l.Z),
@@ -198,7 +198,7 @@ internal static class VeniceLandmarks
         float bank = 16f, half = l.Depth / 2f;
         float crest = l.Top - 5f;
         float Underside(float dz) => MathF.Abs(dz) >= bank
-            ? l.Base : Sink + 7.5f * MathF.Sqrt(1f - dz * dz / (bank * bank));
+            ? l.Base : 1.5f + 7.5f * MathF.Sqrt(1f - dz * dz / (bank * bank));
         float Deck(float dz) => MathHelper.Lerp(crest, 3.4f, MathF.Abs(dz) / half);
 
         for (float dz = -half; dz < half - 0.01f; dz += 2f)
