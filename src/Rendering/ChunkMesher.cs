@@ -18,7 +18,7 @@ internal static class ChunkMesher
         Terrain(mb, world, cx, cz);
 
         // — buildings (each one's vertex range is shaded on its own) —
-        var around = world.BuildingsNear((cx + 0.5f) * 80, (cz + 0.5f) * 80).ToArray();
+        var around = world.BuildingsNear((cx + 0.5f) * World.ChunkSize, (cz + 0.5f) * World.ChunkSize).ToArray();
         // The ground darkens next to the buildings around it and under the trees.
         mb.Occlude(0, (p, _) => GroundOpenness(p, around, chunk.Trees));
         foreach (var b in chunk.Buildings)
@@ -115,8 +115,8 @@ internal static class ChunkMesher
     // ===================================================================== terrain
     static void Terrain(MeshBuilder mb, World world, int cx, int cz)
     {
-        const int n = 10;
-        float ox = cx * 80f, oz = cz * 80f;
+        const int n = World.CellsPerChunk;
+        float ox = cx * World.ChunkSize, oz = cz * World.ChunkSize;
 
         // vertices over an (n+1)² grid, shaded by surface type
         var pos = new Vector3[n + 1, n + 1];
@@ -125,7 +125,7 @@ internal static class ChunkMesher
         for (int i = 0; i <= n; i++)
             for (int k = 0; k <= n; k++)
             {
-                float x = ox + i * 8, z = oz + k * 8;
+                float x = ox + i * World.CellSize, z = oz + k * World.CellSize;
                 pos[i, k] = new(x, world.Height(x, z), z);
                 nrm[i, k] = world.Normal(x, z);
                 var s = world.GroundAt(x, z, nrm[i, k].Y);
@@ -136,7 +136,7 @@ internal static class ChunkMesher
         for (int i = 0; i < n; i++)
             for (int k = 0; k < n; k++)
             {
-                float x = ox + (i + .5f) * 8, z = oz + (k + .5f) * 8;
+                float x = ox + (i + .5f) * World.CellSize, z = oz + (k + .5f) * World.CellSize;
                 float sy = (nrm[i, k].Y + nrm[i + 1, k].Y + nrm[i + 1, k + 1].Y + nrm[i, k + 1].Y) / 4;
                 var surface = world.GroundAt(x, z, sy);
                 // Water barely mottles, tiles a little, everything else the most.
@@ -301,7 +301,7 @@ internal static class ChunkMesher
         var door = Palette.Of(Surface.Door);
         var trim = Palette.Shade(Palette.Of(Surface.Cornice), 0.96f);
         var shutter = Palette.Shade(Palette.Of(Surface.Shutter), 0.85f + 0.3f * rng.NextSingle());
-        float ground = b.WallTop - b.Floors * 3.2f;
+        float ground = b.WallTop - b.Floors * World.FloorHeight;
 
         foreach (var (index, side) in Sides(b).Select((s, idx) => (idx, s)))
         {
@@ -316,7 +316,7 @@ internal static class ChunkMesher
                         Opening(mb, side, c, 1.7f, ground, ground + 2.8f, arched ? 0.7f : 0f, 0.2f, trim, door);
                         continue;
                     }
-                    float y0 = ground + floor * 3.2f + 0.95f;
+                    float y0 = ground + floor * World.FloorHeight + 0.95f;
                     float y1 = y0 + 1.55f;
                     Opening(mb, side, c, arched ? 0.9f : 1f, y0, y1, arched ? 0.45f : 0f, 0.14f, trim, glass);
                     // sill
@@ -332,7 +332,7 @@ internal static class ChunkMesher
                 }
         }
         if (arched && rng.NextDouble() < 0.35) Awning(mb, Sides(b)[0], ground, rng);
-        if (arched && b.Floors >= 2 && rng.NextDouble() < 0.3) Balcony(mb, Sides(b)[2], ground + 3.2f);
+        if (arched && b.Floors >= 2 && rng.NextDouble() < 0.3) Balcony(mb, Sides(b)[2], ground + World.FloorHeight);
     }
 
     /// Tall narrow sash windows with hoods, a stoop at the door and a bay window running up the front.
@@ -350,7 +350,7 @@ internal static class ChunkMesher
         }
 
         var wall = Palette.Of(b.Wall);
-        float ground = b.WallTop - b.Floors * 3.2f;
+        float ground = b.WallTop - b.Floors * World.FloorHeight;
         var sides = Sides(b);
         // the front faces whichever street is nearer
         int front = 40f - (b.CenterZ % 40f + 40f) % 40f > 20f ? 1 : 0;
@@ -365,7 +365,7 @@ internal static class ChunkMesher
                 for (int k = 0; k < bays; k++)
                 {
                     float c = bay * (k + 0.5f);
-                    float y0 = ground + floor * 3.2f + 0.7f;
+                    float y0 = ground + floor * World.FloorHeight + 0.7f;
                     if (s == front && floor == 0 && k == 0)
                     {
                         Opening(mb, side, c, 1.1f, ground + 0.6f, ground + 3f, 0f, 0.18f, trim, Palette.Of(Surface.Door));
@@ -393,7 +393,7 @@ internal static class ChunkMesher
             mb.Box(Vector3.Min(capLo, capHi), Vector3.Max(capLo, capHi), trim, true);
             var bayFront = face with { Start = face.At(at - half, 0f, 0.9f), Len = half * 2 };
             for (int floor = 1; floor < b.Floors; floor++)
-                Window(bayFront, half, ground + floor * 3.2f + 0.7f);
+                Window(bayFront, half, ground + floor * World.FloorHeight + 0.7f);
         }
 
         mb.Box(new Vector3(b.X0 - 0.15f, b.WallTop - 0.35f, b.Z0 - 0.15f), new Vector3(b.X1 + 0.15f, b.WallTop, b.Z1 + 0.15f),
@@ -407,7 +407,7 @@ internal static class ChunkMesher
         var lit = Palette.Of(Surface.WindowLit);
         var stone = Palette.Shade(Palette.Of(b.Wall), 1.08f);
         var iron = new Color(32, 34, 38);
-        float ground = b.WallTop - b.Floors * 3.2f;
+        float ground = b.WallTop - b.Floors * World.FloorHeight;
         foreach (var side in Sides(b))
         {
             int bays = Math.Max(1, (int)(side.Len / 3.2f));
@@ -419,12 +419,12 @@ internal static class ChunkMesher
                             side.At(c + bay * 0.38f, ground + 2.7f, 0.04f), side.At(c - bay * 0.38f, ground + 2.7f, 0.04f),
                             side.Normal, rng.NextDouble() < 0.6 ? lit : glass);
             }
-            var bandLo = side.At(0f, ground + 3.2f - 0.35f, 0f);
-            var bandHi = side.At(side.Len, ground + 3.2f - 0.1f, 0.12f);
+            var bandLo = side.At(0f, ground + World.FloorHeight - 0.35f, 0f);
+            var bandHi = side.At(side.Len, ground + World.FloorHeight - 0.1f, 0.12f);
             mb.Box(Vector3.Min(bandLo, bandHi), Vector3.Max(bandLo, bandHi), stone, true);
             for (int floor = 1; floor < b.Floors; floor++)
             {
-                float y0 = ground + floor * 3.2f + 0.55f;
+                float y0 = ground + floor * World.FloorHeight + 0.55f;
                 for (int k = 0; k < bays; k++)
                     Opening(mb, side, bay * (k + 0.5f), 1f, y0, y0 + 2.05f, 0f, 0.13f, stone, rng.NextDouble() < 0.45 ? lit : glass);
                 if (floor == 1 || floor == b.Floors - 1)
@@ -447,7 +447,7 @@ internal static class ChunkMesher
         var lit = Palette.Of(Surface.WindowLit);
         var marble = Palette.Of(Surface.Marble);
         var door = Palette.Of(Surface.Door);
-        float ground = b.WallTop - b.Floors * 3.2f;
+        float ground = b.WallTop - b.Floors * World.FloorHeight;
         foreach (var side in Sides(b))
         {
             int bays = Math.Max(1, (int)(side.Len / 2.6f));
@@ -455,7 +455,7 @@ internal static class ChunkMesher
             Opening(mb, side, side.Len / 2, 1.3f, ground + 0.2f, ground + 2.6f, 0.65f, 0.15f, marble, door);
             for (int floor = 1; floor < b.Floors; floor++)
             {
-                float y0 = ground + floor * 3.2f + 0.6f;
+                float y0 = ground + floor * World.FloorHeight + 0.6f;
                 for (int k = 0; k < bays; k++)
                     Opening(mb, side, bay * (k + 0.5f), 0.8f, y0, y0 + 1.9f, 0.45f, 0.12f, marble, rng.NextDouble() < 0.3 ? lit : glass);
                 if (floor == 1 && rng.NextDouble() < 0.4)
@@ -484,15 +484,15 @@ internal static class ChunkMesher
     {
         var glass = Palette.Of(Surface.GlassBlue);
         var frame = Palette.Shade(Palette.Of(b.Wall), 0.85f);
-        float ground = b.WallTop - b.Floors * 3.2f;
+        float ground = b.WallTop - b.Floors * World.FloorHeight;
         foreach (var side in Sides(b))
         {
             float from = 0.5f;
             float to = side.Len - 0.5f;
             for (int floor = 0; floor < b.Floors; floor++)
             {
-                float y0 = ground + floor * 3.2f + (floor == 0 ? 0.3f : 0.9f);
-                float y1 = ground + (floor + 1) * 3.2f - 0.4f;
+                float y0 = ground + floor * World.FloorHeight + (floor == 0 ? 0.3f : 0.9f);
+                float y1 = ground + (floor + 1) * World.FloorHeight - 0.4f;
                 mb.FlatQuad(side.At(from, y0, 0.04f), side.At(to, y0, 0.04f), side.At(to, y1, 0.04f), side.At(from, y1, 0.04f), side.Normal, glass);
             }
             int panes = Math.Max(1, (int)((to - from) / 1.8f));

@@ -108,7 +108,7 @@ internal sealed class CarpetRenderer : IDisposable
         {
             Part(shader, sleeve, RiderArm.SleeveWorld(eye, player.Look, reach));
             // The hand flashes after a gust and fades over a quarter-second.
-            float flash = MathHelper.Clamp(1f - sinceGust / 0.25f, 0, 1);
+            float flash = MathHelper.Clamp(1f - sinceGust / RiderArm.GlowSeconds, 0, 1);
             shader.Emissive = shader.Atmosphere.SkinWarmth + new Vector3(0.06f, 0.10f, 0.22f) * flash;
             Part(shader, hand, RiderArm.HandWorld(eye, player.Look, reach));
             shader.Emissive = Vector3.Zero;
