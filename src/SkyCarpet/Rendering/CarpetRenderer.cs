@@ -16,7 +16,7 @@ internal sealed class CarpetRenderer : IDisposable
     private const int Nx = 20, Nz = 34;                               // grid cells across x and z
     private const int Tassels = 18;
     private const float EdgeDepth = 0.025f;
-    private const float CasketZ = -2.25f;     // local rear of the losung, beyond the rods
+    private const float CasketZ = -2.25f;     // local rear of the casket, beyond the rods
     private const float CasketScale = 0.8f;
     private const int TexW = 512, TexH = 864;
 
@@ -120,11 +120,11 @@ internal sealed class CarpetRenderer : IDisposable
     private void Animate(Player player, float t)
     {
         float speed = MathF.Min(player.Speed, RippleSpeedCap);
-        float gust = float.IsNaN(lastTime) ? 0 : Math.Clamp(t - lastTime, 0, 0.1f);
+        float dt = float.IsNaN(lastTime) ? 0 : Math.Clamp(t - lastTime, 0, 0.1f);
         lastTime = t;
         float frequency = 1.8f + speed * 0.06f;
-        swellPhase += frequency * gust;
-        flapPhase += (3f + speed * 0.08f) * gust;
+        swellPhase += frequency * dt;
+        flapPhase += (3f + speed * 0.08f) * dt;
 
         float amp = 0.018f + speed * 0.0011f;   // amplitude grows with speed
 
@@ -232,7 +232,7 @@ internal sealed class CarpetRenderer : IDisposable
         return buffer;
     }
 
-    // Sample the licked-up surface itself, so the losung sits on the cloth wherever the
+    // Sample the licked-up surface itself, so the casket sits on the cloth wherever the
     // dip is, instead of floating on a flat plane next to it.
     private Vector3 At(int i, int j) => cloth[j * (Nx + 1) + i].Position;
 
