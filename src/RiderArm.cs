@@ -31,7 +31,7 @@ namespace SkyCarpet.Rendering
                               Nail = new Color(222, 178, 160), Cloth = new Color(34, 44, 96),
                               Lining = new Color(120, 26, 40);
 
-        static Ring km(float y, float r, Color c, float fold = 0) =>
+        static Ring SleeveRing(float y, float r, Color c, float fold = 0) =>
             new Ring(new Vector3(0, y, 0), Vector3.UnitX, Vector3.UnitZ, r, r, c, fold, y * 5);
 
         /// <summary>
@@ -98,33 +98,33 @@ namespace SkyCarpet.Rendering
             Loft(mb, 16,
             [
                 // The cloth, ruffled along its length.
-                km(0.00f, 0.066f, Cloth),
-                km(0.30f, 0.060f, Cloth, 0.05f),
-                km(0.60f, 0.054f, Cloth, 0.07f),
-                km(0.80f, 0.054f, Cloth, 0.06f),
-                km(0.91f, 0.057f, Cloth, 0.03f),
+                SleeveRing(0.00f, 0.066f, Cloth),
+                SleeveRing(0.30f, 0.060f, Cloth, 0.05f),
+                SleeveRing(0.60f, 0.054f, Cloth, 0.07f),
+                SleeveRing(0.80f, 0.054f, Cloth, 0.06f),
+                SleeveRing(0.91f, 0.057f, Cloth, 0.03f),
                 // The hem: gold bands with a strip of cloth between them, each colour change
                 // given its own ring so the colours do not blend.
-                km(0.925f, 0.058f, Cloth),
-                km(0.925f, 0.058f, gold),
-                km(0.930f, 0.0615f, gold),
-                km(0.942f, 0.0615f, gold),
-                km(0.946f, 0.0595f, gold),
-                km(0.946f, 0.0595f, Cloth),
-                km(0.952f, 0.0595f, Cloth),
-                km(0.952f, 0.0595f, gold),
-                km(0.956f, 0.061f, gold),
-                km(0.990f, 0.064f, gold),
-                km(0.997f, 0.0635f, gold),
-                km(1.00f, 0.059f, gold)
+                SleeveRing(0.925f, 0.058f, Cloth),
+                SleeveRing(0.925f, 0.058f, gold),
+                SleeveRing(0.930f, 0.0615f, gold),
+                SleeveRing(0.942f, 0.0615f, gold),
+                SleeveRing(0.946f, 0.0595f, gold),
+                SleeveRing(0.946f, 0.0595f, Cloth),
+                SleeveRing(0.952f, 0.0595f, Cloth),
+                SleeveRing(0.952f, 0.0595f, gold),
+                SleeveRing(0.956f, 0.061f, gold),
+                SleeveRing(0.990f, 0.064f, gold),
+                SleeveRing(0.997f, 0.0635f, gold),
+                SleeveRing(1.00f, 0.059f, gold)
             ]);
 
             // The wrist-lining, drawn facing inward, closing the cuff's open end.
             Loft(mb, 16,
             [
-                km(1.000f, 0.059f, Lining),
-                km(0.970f, 0.050f, Lining),
-                km(0.940f, 0.000f, Lining)
+                SleeveRing(1.000f, 0.059f, Lining),
+                SleeveRing(0.970f, 0.050f, Lining),
+                SleeveRing(0.940f, 0.000f, Lining)
             ],
             inward: true);
 
@@ -153,12 +153,12 @@ namespace SkyCarpet.Rendering
             // The four fingers: base positions across the knuckles, splay angles, lengths
             // and radii.
             float[] bx = [ -0.031f, -0.0105f, 0.0105f, 0.030f ];
-            float[] nm = [ -0.20f, -0.05f, 0.10f, 0.26f ];
-            float[] ns = [ 0.078f, 0.088f, 0.082f, 0.064f ];
-            float[] rr = [ 0.0102f, 0.0106f, 0.0099f, 0.0084f ];
+            float[] splay = [ -0.20f, -0.05f, 0.10f, 0.26f ];
+            float[] length = [ 0.078f, 0.088f, 0.082f, 0.064f ];
+            float[] radius = [ 0.0102f, 0.0106f, 0.0099f, 0.0084f ];
             for (int f = 0; f < 4; f++)
-                Digit(mb, new Vector3(bx[f], 0.09f, 0), new Vector3(MathF.Sin(nm[f]), MathF.Cos(nm[f]), 0), Vector3.UnitZ,
-                    [ ns[f] * 0.46f, ns[f] * 0.31f, ns[f] * 0.23f ], rr[f],
+                Digit(mb, new Vector3(bx[f], 0.09f, 0), new Vector3(MathF.Sin(splay[f]), MathF.Cos(splay[f]), 0), Vector3.UnitZ,
+                    [ length[f] * 0.46f, length[f] * 0.31f, length[f] * 0.23f ], radius[f],
                     [ 0.12f + 0.05f * f, 0.24f, 0.16f ],
                     f == 2);
 
