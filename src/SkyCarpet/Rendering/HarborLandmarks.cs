@@ -59,8 +59,8 @@ internal static class HarborLandmarks
         for (var i = 0; i < verts.Length; i++)
         {
             var a = i * MathF.PI / 11f; // alternating outer/inner around the full circle
-            var padius = i % 2 == 0 ? 24f : 17.28f;
-            verts[i] = c + new Vector3(MathF.Sin(a) * padius, 0, MathF.Cos(a) * padius);
+            var radius = i % 2 == 0 ? 24f : 17.28f;
+            verts[i] = c + new Vector3(MathF.Sin(a) * radius, 0, MathF.Cos(a) * radius);
         }
 
         for (var i = 0; i < verts.Length; i++)
@@ -210,18 +210,18 @@ internal static class HarborLandmarks
         var dark = Palette.Shade(stone, .85f);
         var left = l.X - l.Width / 2;
         var right = l.X + l.Width / 2;
-        const float isThick = 9f, topY = 33, uprightTopY = 46;
+        const float openingsHalf = 9f, topY = 33, uprightTopY = 46;
 
-        mb.Box(new Vector3(left - 3, l.Base, l.Z - isThick - 9), new Vector3(right + 3, 3, l.Z + isThick + 9), Palette.Of(Surface.Granite), true); // its granite foundation
-        foreach ((float z0, float z1) in new[] { (-isThick - 5, -isThick - .5f), (-1.5f, 1.5f), (isThick + .5f, isThick + 5) })
+        mb.Box(new Vector3(left - 3, l.Base, l.Z - openingsHalf - 9), new Vector3(right + 3, 3, l.Z + openingsHalf + 9), Palette.Of(Surface.Granite), true); // its granite foundation
+        foreach ((float z0, float z1) in new[] { (-openingsHalf - 5, -openingsHalf - .5f), (-1.5f, 1.5f), (openingsHalf + .5f, openingsHalf + 5) })
             mb.Box(new Vector3(left, 3, l.Z + z0), new Vector3(right, topY, l.Z + z1), stone, true);
-        mb.Box(new Vector3(left, topY, l.Z - isThick - 5), new Vector3(right, uprightTopY, l.Z + isThick + 5), stone, true);
-        mb.Box(new Vector3(left - .5f, uprightTopY, l.Z - isThick - 5.5f), new Vector3(right + .5f, uprightTopY + 1.2f, l.Z + isThick + 5.5f), dark, true);
+        mb.Box(new Vector3(left, topY, l.Z - openingsHalf - 5), new Vector3(right, uprightTopY, l.Z + openingsHalf + 5), stone, true);
+        mb.Box(new Vector3(left - .5f, uprightTopY, l.Z - openingsHalf - 5.5f), new Vector3(right + .5f, uprightTopY + 1.2f, l.Z + openingsHalf + 5.5f), dark, true);
 
         // the pointed heads of the two openings
-        foreach (var zc in new[] { -(isThick + 1) / 2, (isThick + 1) / 2 })
+        foreach (var zc in new[] { -(openingsHalf + 1) / 2, (openingsHalf + 1) / 2 })
         {
-            var halfW = (isThick - 2) / 2 + .5f;
+            var halfW = (openingsHalf - 2) / 2 + .5f;
             foreach (var xf in new[] { left - .02f, right + .02f })
             {
                 var n = new Vector3(xf < l.X ? -1 : 1, 0, 0);
@@ -232,7 +232,7 @@ internal static class HarborLandmarks
 
         if (detailed) // the upper block's implied arcade
             foreach (var xf in new[] { left - .03f, right + .03f })
-                foreach (var zc in new[] { -(isThick + 1) / 2, (isThick + 1) / 2 })
+                foreach (var zc in new[] { -(openingsHalf + 1) / 2, (openingsHalf + 1) / 2 })
                     mb.FlatQuad(new Vector3(xf, uprightTopY - 9, l.Z + zc - 2), new Vector3(xf, uprightTopY - 9, l.Z + zc + 2), new Vector3(xf, uprightTopY - 3, l.Z + zc + 2), new Vector3(xf, uprightTopY - 3, l.Z + zc - 2),
                         new Vector3(xf < l.X ? -1 : 1, 0, 0), dark);
     }
@@ -243,13 +243,13 @@ internal static class HarborLandmarks
     {
         var left = l.X - l.Width / 2;
         var right = l.X + l.Width / 2;
-        const float deckY2 = 22, half = 9;
+        const float deckY = 22, half = 9;
         var steel = new Color(70, 72, 78);
-        mb.Box(new Vector3(left, deckY2 - .6f, l.Z - half + 1), new Vector3(right, deckY2, l.Z + half - 1), Palette.Of(Surface.Asphalt), true);
+        mb.Box(new Vector3(left, deckY - .6f, l.Z - half + 1), new Vector3(right, deckY, l.Z + half - 1), Palette.Of(Surface.Asphalt), true);
         foreach (var z in new[] { -1f, 1f })
         {
             var z0 = l.Z + z * (half - .5f);
-            mb.Box(new Vector3(left, l.Base, Math.Min(z0, z0 - z)), new Vector3(right, deckY2 + 1, Math.Max(z0, z0 - z)), steel, true);
+            mb.Box(new Vector3(left, l.Base, Math.Min(z0, z0 - z)), new Vector3(right, deckY + 1, Math.Max(z0, z0 - z)), steel, true);
         }
         mb.Box(new Vector3(left, l.Base, l.Z - half), new Vector3(right, l.Base + .4f, l.Z + half), Palette.Shade(steel, .8f), true);
 
@@ -268,8 +268,8 @@ internal static class HarborLandmarks
                 for (var x = MathF.Ceiling(left / 8) * 8; x < right; x += 8)
                 {
                     var cy = HarborSites.BrooklynCable(x);
-                    if (cy > deckY2 + 2)
-                        mb.Box(new Vector3(x - .06f, deckY2 + 1, side - .06f), new Vector3(x + .06f, cy, side + .06f), wire, true);
+                    if (cy > deckY + 2)
+                        mb.Box(new Vector3(x - .06f, deckY + 1, side - .06f), new Vector3(x + .06f, cy, side + .06f), wire, true);
                 }
 
                 foreach (var tx in new[] { 1450f, 1693f })
@@ -278,7 +278,7 @@ internal static class HarborLandmarks
                         {
                             var x = tx + fx * i * 12;
                             if (x >= left && x < right)
-                                BayLandmarks.Beam(mb, new Vector3(tx + fx * 5, 38, side), new Vector3(x, deckY2 + 1, side), .07f, wire);
+                                BayLandmarks.Beam(mb, new Vector3(tx + fx * 5, 38, side), new Vector3(x, deckY + 1, side), .07f, wire);
                         }
             }
         }
