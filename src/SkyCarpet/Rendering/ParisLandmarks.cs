@@ -55,17 +55,17 @@ internal static class ParisLandmarks
         {
             var (ax, az) = legs[face];
             var (bx, bz) = legs[(face + 1) % 4];
-            Vector3 At(float id)
+            Vector3 At(float t)
             {
-                float hi = h1 * 0.42f + MathF.Sin(id * MathF.PI) * (h1 * 0.45f);
+                float hi = h1 * 0.42f + MathF.Sin(t * MathF.PI) * (h1 * 0.45f);
                 var a = Corner(ax, az, hi);
                 var b = Corner(bx, bz, hi);
-                return Vector3.Lerp(a, b, id);
+                return Vector3.Lerp(a, b, t);
             }
             for (int k = 0; k < 10; k++)
             {
-                float id0 = k / 10f, id1 = (k + 1f) / 10f;
-                Beam(mb, At(id0), At(id1), 0.5f, dark);
+                float t0 = k / 10f, t1 = (k + 1f) / 10f;
+                Beam(mb, At(t0), At(t1), 0.5f, dark);
             }
         }
         // The three platforms, each with a rim on top.
@@ -150,34 +150,34 @@ internal static class ParisLandmarks
         var slate = Palette.Of(Surface.RoofSlate);
         var glass = Palette.Of(Surface.StainedBlue);
         float bottom = l.Base + Sink;
-        float hw = l.X - l.Width / 2, he = l.X + l.Width / 2;
+        float west = l.X - l.Width / 2, east = l.X + l.Width / 2;
         float z = l.Z;
 
         // Nave walls under a slate gabled roof, closed by a stone gable at the east end.
-        mb.Box(new Vector3(hw + 10, l.Base, z - 9), new Vector3(he, bottom + 22, z + 9), stone);
-        mb.FlatQuad(new Vector3(hw + 10, bottom + 22, z - 9.5f), new Vector3(he, bottom + 22, z - 9.5f),
-            new Vector3(he, bottom + 30, z), new Vector3(hw + 10, bottom + 30, z), new Vector3(0, 1, -1), slate);
-        mb.FlatQuad(new Vector3(hw + 10, bottom + 22, z + 9.5f), new Vector3(hw + 10, bottom + 30, z),
-            new Vector3(he, bottom + 30, z), new Vector3(he, bottom + 22, z + 9.5f), new Vector3(0, 1, 1), slate);
-        mb.FlatTri(new Vector3(he, bottom + 22, z - 9.5f), new Vector3(he, bottom + 22, z + 9.5f),
-            new Vector3(he, bottom + 30, z), Vector3.UnitX, stone);
+        mb.Box(new Vector3(west + 10, l.Base, z - 9), new Vector3(east, bottom + 22, z + 9), stone);
+        mb.FlatQuad(new Vector3(west + 10, bottom + 22, z - 9.5f), new Vector3(east, bottom + 22, z - 9.5f),
+            new Vector3(east, bottom + 30, z), new Vector3(west + 10, bottom + 30, z), new Vector3(0, 1, -1), slate);
+        mb.FlatQuad(new Vector3(west + 10, bottom + 22, z + 9.5f), new Vector3(west + 10, bottom + 30, z),
+            new Vector3(east, bottom + 30, z), new Vector3(east, bottom + 22, z + 9.5f), new Vector3(0, 1, 1), slate);
+        mb.FlatTri(new Vector3(east, bottom + 22, z - 9.5f), new Vector3(east, bottom + 22, z + 9.5f),
+            new Vector3(east, bottom + 30, z), Vector3.UnitX, stone);
 
         // Twin west towers and the lower front between them.
-        mb.Box(new Vector3(hw, l.Base, z - 12), new Vector3(hw + 10, bottom + 34, z - 3), stone);
-        mb.Box(new Vector3(hw, l.Base, z + 3), new Vector3(hw + 10, bottom + 34, z + 12), stone);
-        mb.Box(new Vector3(hw, l.Base, z - 3), new Vector3(hw + 10, bottom + 26, z + 3), stone);
+        mb.Box(new Vector3(west, l.Base, z - 12), new Vector3(west + 10, bottom + 34, z - 3), stone);
+        mb.Box(new Vector3(west, l.Base, z + 3), new Vector3(west + 10, bottom + 34, z + 12), stone);
+        mb.Box(new Vector3(west, l.Base, z - 3), new Vector3(west + 10, bottom + 26, z + 3), stone);
         // The rose window, turned to face west on the front.
         int start = mb.Count;
         mb.Lathe(Vector3.Zero, new (float, float)[]
         {
             (3f, 0), (0f, 0.01f),
         }, 16, glass);
-        mb.Transform(start, Matrix.CreateRotationZ(MathF.PI / 2) * Matrix.CreateTranslation(hw - 0.05f, bottom + 17, z));
+        mb.Transform(start, Matrix.CreateRotationZ(MathF.PI / 2) * Matrix.CreateTranslation(west - 0.05f, bottom + 17, z));
 
         // Flying buttresses: rows of diagonal rods between wall and lower roof.
         if (detailed)
         {
-            for (float x = hw + 14; x < he - 3; x += 7)
+            for (float x = west + 14; x < east - 3; x += 7)
             {
                 foreach (float s in new[] { -1f, 1f })
                 {
