@@ -126,9 +126,9 @@ internal static class BayLandmarks
                 float hx = x + s * 0.62f;
                 for (float z0 = a; z0 < e - 0.10f; z0 += 6f)
                 {
-                    float zm = z0, zno = MathF.Min(e, z0 + 3f), z1 = MathF.Min(e, z0 + 6f);
-                    mb.FlatTri(new Vector3(hx, l.Base + 0.4f, zm),
-                               new Vector3(hx, deck - 0.4f, zno),
+                    float zMid = MathF.Min(e, z0 + 3f), z1 = MathF.Min(e, z0 + 6f);
+                    mb.FlatTri(new Vector3(hx, l.Base + 0.4f, z0),
+                               new Vector3(hx, deck - 0.4f, zMid),
                                new Vector3(hx, l.Base + 0.4f, z1), side, shaded);
                 }
             }
@@ -284,8 +284,8 @@ internal static class BayLandmarks
         }
 
         // The copper spire over the crossing.
-        var apse = new Vector3(l.X + 12f, top + 31f, zc);
-        mb.Lathe(apse,
+        var crossing = new Vector3(l.X + 12f, top + 31f, zc);
+        mb.Lathe(crossing,
                  [(2.4f, 0f), (2.2f, 7f), (1.6f, 8f), (1.4f, 11f), (0.12f, 31f), (0f, 31.5f)],
                  detailed ? 8 : 6, copper, 0f);
 
