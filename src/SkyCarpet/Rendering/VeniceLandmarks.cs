@@ -151,20 +151,20 @@ internal static class VeniceLandmarks
     {
         float baseY = l.Base + Sink;
         float hw = l.Width / 2f, hd = l.Depth / 2f;
-        float left = l.X - hw, right = l.X + hw, back = l.Z - hd, top = l.Z + hd;
+        float left = l.X - hw, right = l.X + hw, back = l.Z - hd, front = l.Z + hd;
         Color pink = Palette.Of(Surface.WallRose), dark = Palette.Of(Surface.Shadow),
               marble = Cream;
 
-        mb.Box(new Vector3(left, l.Base, back), new Vector3(right, baseY + 8f, top), marble);
-        mb.Box(new Vector3(left, baseY + 8f, back), new Vector3(right, l.Top - 1.2f, top), pink);
-        mb.Box(new Vector3(left + 0.5f, l.Top - 1.2f, back + 0.5f), new Vector3(right - 0.5f, l.Top - 0.4f, top - 0.5f), Lead);
+        mb.Box(new Vector3(left, l.Base, back), new Vector3(right, baseY + 8f, front), marble);
+        mb.Box(new Vector3(left, baseY + 8f, back), new Vector3(right, l.Top - 1.2f, front), pink);
+        mb.Box(new Vector3(left + 0.5f, l.Top - 1.2f, back + 0.5f), new Vector3(right - 0.5f, l.Top - 0.4f, front - 0.5f), Lead);
 
         // Arcades on the west and the +Z faces: wide arches below, a slimmer
         // row above them.
         foreach ((Vector3 origin, Vector3 along, Vector3 normal, float depth) in new[]
         {
             (new Vector3(left - 0.05f, baseY, back), Vector3.UnitZ, -Vector3.UnitX, l.Depth),
-            (new Vector3(left, baseY, top + 0.05f), Vector3.UnitX, Vector3.UnitZ, l.Width),
+            (new Vector3(left, baseY, front + 0.05f), Vector3.UnitX, Vector3.UnitZ, l.Width),
         })
         {
             int arches = (int)(depth / 4.2f);
