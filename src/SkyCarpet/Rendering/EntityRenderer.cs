@@ -192,7 +192,7 @@ sealed class EntityRenderer : IDisposable {
 				float tail = 1f - i / 13f;
 				world.Emissive = Nightshade * .12f * tail;
 				Model(world, darkOrb, Matrix.CreateScale(.5f * tail)
-					* Matrix.CreateTranslation(at + trailing * (float)i * 2.2f));
+					* Matrix.CreateTranslation(at + trailing * i * 2.2f));
 			}
 		}
 		world.Emissive = Vector3.Zero;
@@ -223,32 +223,32 @@ sealed class EntityRenderer : IDisposable {
 	}
 
 	void DrawCreatures(WorldShader world, MissionSession session) {
-		foreach (Enemy thief in session.Enemies) {
-			Matrix pose = (thief.State == EnemyState.Knocked
-				? Matrix.CreateRotationX(thief.Anim * 5f) * Matrix.CreateRotationZ(thief.Anim * 3f)
-				: Matrix.Identity) * Matrix.CreateRotationY(thief.Yaw)
-				* Matrix.CreateTranslation(thief.Position);
-			if (thief.Kind == EnemyKind.Fugitive) {
-				DrawFugitive(world, thief, pose);
+		foreach (Enemy enemy in session.Enemies) {
+			Matrix pose = (enemy.State == EnemyState.Knocked
+				? Matrix.CreateRotationX(enemy.Anim * 5f) * Matrix.CreateRotationZ(enemy.Anim * 3f)
+				: Matrix.Identity) * Matrix.CreateRotationY(enemy.Yaw)
+				* Matrix.CreateTranslation(enemy.Position);
+			if (enemy.Kind == EnemyKind.Fugitive) {
+				DrawFugitive(world, enemy, pose);
 				continue;
 			}
-			if (thief.Kind == EnemyKind.Sorceress) {
-				DrawSorceress(world, session, thief);
+			if (enemy.Kind == EnemyKind.Sorceress) {
+				DrawSorceress(world, session, enemy);
 				continue;
 			}
-			if (thief.Kind is EnemyKind.Thief or EnemyKind.Brute) {
+			if (enemy.Kind is EnemyKind.Thief or EnemyKind.Brute) {
 				// A stride roll so the steel swaggers between its two strides.
-				Matrix sway = Matrix.CreateRotationZ(MathF.Sin(thief.Anim * 1.7f) * .08f);
-				Model(world, thief.Kind == EnemyKind.Brute ? brute : this.thief, sway * pose);
+				Matrix sway = Matrix.CreateRotationZ(MathF.Sin(enemy.Anim * 1.7f) * .08f);
+				Model(world, enemy.Kind == EnemyKind.Brute ? brute : thief, sway * pose);
 				// What it carries is drawn, so taking the casket shows on it.
-				if (thief.HasCargo) Model(world, casket, StolenCasket * sway * pose);
+				if (enemy.HasCargo) Model(world, casket, StolenCasket * sway * pose);
 				continue;
 			}
-			bool gull = thief.Kind == EnemyKind.Gull;
-			float flap = thief.State switch {
+			bool gull = enemy.Kind == EnemyKind.Gull;
+			float flap = enemy.State switch {
 				EnemyState.Dive => -.35f,
-				EnemyState.Knocked => MathF.Sin(thief.Anim * 14f) * .9f,
-				_ => gull ? MathF.Sin(thief.Anim * 6f) * .45f + .1f : MathF.Sin(thief.Anim * 2.2f) * .25f + .1f
+				EnemyState.Knocked => MathF.Sin(enemy.Anim * 14f) * .9f,
+				_ => gull ? MathF.Sin(enemy.Anim * 6f) * .45f + .1f : MathF.Sin(enemy.Anim * 2.2f) * .25f + .1f
 			};
 			Matrix body = Matrix.CreateScale(gull ? 1.1f : 1.4f) * pose;
 			Model(world, gull ? gullBody : vultureBody, body);
