@@ -51,9 +51,9 @@ internal static class HarborLandmarks
         var stone = Palette.Of(Surface.Granite);
         var bronze = Palette.Of(Surface.Verdigris); // lady is green now
         var bronzeDk = Palette.Shade(bronze, 0.82f);
-        var sink = l.Base + Sink;
+        var ground = l.Base + Sink;
         var c = new Vector3(l.X, 0, l.Z);
-        var peakH = sink + 7;
+        var peakH = ground + 7;
 
         var verts = new Vector3[22];
         for (var i = 0; i < verts.Length; i++)
@@ -150,14 +150,14 @@ internal static class HarborLandmarks
     {
         var brick = Palette.Of(Surface.Brick);
         var stone = Palette.Of(Surface.Limestone);
-        var sink = l.Base + Sink;
+        var ground = l.Base + Sink;
         var hw = l.Width / 2 - 3; // keep the towers inset from the footprint's corners
         var hd = l.Depth / 2 - 3;
-        var eaveH = sink + 13;
+        var eaveH = ground + 13;
 
         mb.Box(new Vector3(l.X - hw, l.Base, l.Z - hd), new Vector3(l.X + hw, eaveH, l.Z + hd), brick, true);
         mb.Box(new Vector3(l.X - hw - .4f, eaveH, l.Z - hd - .4f), new Vector3(l.X + hw + .4f, eaveH + .8f, l.Z + hd + .4f), stone, true);
-        mb.Box(new Vector3(l.X - hw - .2f, sink + 3.5f, l.Z - hd - .2f), new Vector3(l.X + hw + .2f, sink + 4, l.Z + hd + .2f), stone, true);
+        mb.Box(new Vector3(l.X - hw - .2f, ground + 3.5f, l.Z - hd - .2f), new Vector3(l.X + hw + .2f, ground + 4, l.Z + hd + .2f), stone, true);
 
         var ridge = Palette.Of(Surface.RoofSlate);
         mb.FlatQuad(new Vector3(l.X - hw, eaveH + .8f, l.Z - hd), new Vector3(l.X + hw, eaveH + .8f, l.Z - hd), new Vector3(l.X + hw - 4, eaveH + 4, l.Z), new Vector3(l.X - hw + 4, eaveH + 4, l.Z), new Vector3(0, 1, -1), ridge);
@@ -168,7 +168,7 @@ internal static class HarborLandmarks
         // four corner towers, each with a stone cap and a copper onion dome
         foreach ((float cx, float cz) in new(float, float)[] { (-hw, -hd), (hw, -hd), (-hw, hd), (hw, hd) })
         {
-            var c = new Vector3(l.X + cx, sink, l.Z + cz);
+            var c = new Vector3(l.X + cx, ground, l.Z + cz);
             mb.Box(c + new Vector3(-2.2f, -1.5f, -2.2f), c + new Vector3(2.2f, 19, 2.2f), brick, true);
             mb.Box(c + new Vector3(-2.5f, 19, -2.5f), c + new Vector3(2.5f, 19.6f, 2.5f), stone, true);
             ChunkMesher.Onion(mb, c + Vector3.UnitY * 19.6f, 1.9f, 3.2f, Palette.Of(Surface.Copper), 8);
@@ -179,24 +179,24 @@ internal static class HarborLandmarks
             {
                 var cx = l.X + i * 9;
                 var z = l.Z + hd + .03f;
-                mb.FlatQuad(new Vector3(cx - 2.5f, sink + 5, z), new Vector3(cx + 2.5f, sink + 5, z), new Vector3(cx + 2.5f, sink + 10, z), new Vector3(cx - 2.5f, sink + 10, z), Vector3.UnitZ, stone);
-                mb.FlatTri(new Vector3(cx - 2.5f, sink + 10, z), new Vector3(cx + 2.5f, sink + 10, z), new Vector3(cx, sink + 12, z), Vector3.UnitZ, stone);
-                mb.FlatQuad(new Vector3(cx - 2, sink + 5.3f, z + .03f), new Vector3(cx + 2, sink + 5.3f, z + .03f), new Vector3(cx + 2, sink + 10, z + .03f), new Vector3(cx - 2, sink + 10, z + .03f), Vector3.UnitZ, Palette.Of(Surface.Window));
+                mb.FlatQuad(new Vector3(cx - 2.5f, ground + 5, z), new Vector3(cx + 2.5f, ground + 5, z), new Vector3(cx + 2.5f, ground + 10, z), new Vector3(cx - 2.5f, ground + 10, z), Vector3.UnitZ, stone);
+                mb.FlatTri(new Vector3(cx - 2.5f, ground + 10, z), new Vector3(cx + 2.5f, ground + 10, z), new Vector3(cx, ground + 12, z), Vector3.UnitZ, stone);
+                mb.FlatQuad(new Vector3(cx - 2, ground + 5.3f, z + .03f), new Vector3(cx + 2, ground + 5.3f, z + .03f), new Vector3(cx + 2, ground + 10, z + .03f), new Vector3(cx - 2, ground + 10, z + .03f), Vector3.UnitZ, Palette.Of(Surface.Window));
             }
     }
 
     // One World Trade Center: a concrete podium, a tapering square glass shaft, a concrete crown and a mast.
     private static void OneWtc(MeshBuilder mb, Landmark l)
     {
-        var sink = l.Base + Sink;
+        var ground = l.Base + Sink;
         const float rooftop = 190;
         var ir = l.Width / 2 * 1.414f; // the lathe radius that reaches the square's corners
 
-        mb.Box(new Vector3(l.X - l.Width / 2, l.Base, l.Z - l.Width / 2), new Vector3(l.X + l.Width / 2, sink + 14, l.Z + l.Width / 2), Palette.Of(Surface.Concrete), true);
+        mb.Box(new Vector3(l.X - l.Width / 2, l.Base, l.Z - l.Width / 2), new Vector3(l.X + l.Width / 2, ground + 14, l.Z + l.Width / 2), Palette.Of(Surface.Concrete), true);
 
-        mb.Lathe(new Vector3(l.X, sink + 14, l.Z), [(ir, 0), (ir * .55f, rooftop * .72f)], 4, Palette.Of(Surface.GlassBlue), MathF.PI / 4);
-        mb.Lathe(new Vector3(l.X, sink + 14 + rooftop * .72f, l.Z), [(ir * .55f, 0), (ir * .5f, 3), (0, 3)], 4, Palette.Of(Surface.Concrete), MathF.PI / 4);
-        mb.Lathe(new Vector3(l.X, sink + 17 + rooftop * .72f, l.Z), [(.6f, 0), (.15f, rooftop - (17 + rooftop * .72f))], 6, Palette.Of(Surface.Trim));
+        mb.Lathe(new Vector3(l.X, ground + 14, l.Z), [(ir, 0), (ir * .55f, rooftop * .72f)], 4, Palette.Of(Surface.GlassBlue), MathF.PI / 4);
+        mb.Lathe(new Vector3(l.X, ground + 14 + rooftop * .72f, l.Z), [(ir * .55f, 0), (ir * .5f, 3), (0, 3)], 4, Palette.Of(Surface.Concrete), MathF.PI / 4);
+        mb.Lathe(new Vector3(l.X, ground + 17 + rooftop * .72f, l.Z), [(.6f, 0), (.15f, rooftop - (17 + rooftop * .72f))], 6, Palette.Of(Surface.Trim));
     }
 
     private static Color BridgeStone => Palette.Of(Surface.Limestone);
