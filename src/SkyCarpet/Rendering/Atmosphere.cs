@@ -2,7 +2,6 @@ namespace SkyCarpet.Rendering;
 
 using Game;
 using Microsoft.Xna.Framework;
-using static Palette;
 
 /// <summary>
 /// The look of a region's sky and light: sun direction and energy, fog distance, haze strength, and
