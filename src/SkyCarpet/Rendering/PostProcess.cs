@@ -52,9 +52,9 @@ internal sealed class PostProcess : IDisposable
         {
             // The sampling step widens with each pass, blurring horizontally then vertically.
             float spread = 1 + i;
-            Effect.Parameters["TexelStep"].SetValue(new Vector2(spread / quarterA!.Width, 0));
+            Effect.Parameters["TexelStep"].SetValue(new Vector2(spread / quarterA.Width, 0));
             Pass(quarterB, quarterA, "Blur");
-            Effect.Parameters["TexelStep"].SetValue(new Vector2(0, spread / quarterA!.Height));
+            Effect.Parameters["TexelStep"].SetValue(new Vector2(0, spread / quarterA.Height));
             Pass(quarterA, quarterB, "Blur");
         }
 
@@ -62,13 +62,12 @@ internal sealed class PostProcess : IDisposable
         var p = Effect.Parameters;
 
         p["BloomTexture"].SetValue(quarterA);
-        var atmosphere = Atmosphere;
-        p["BloomIntensity"].SetValue(atmosphere.Bloom);
-        p["Contrast"].SetValue(atmosphere.Contrast);
-        p["Saturation"].SetValue(atmosphere.Saturation);
-        p["Vignette"].SetValue(atmosphere.Vignette);
-        p["HighlightTint"].SetValue(atmosphere.HighlightTint);
-        p["ShadowTint"].SetValue(atmosphere.ShadowTint);
+        p["BloomIntensity"].SetValue(Atmosphere.Bloom);
+        p["Contrast"].SetValue(Atmosphere.Contrast);
+        p["Saturation"].SetValue(Atmosphere.Saturation);
+        p["Vignette"].SetValue(Atmosphere.Vignette);
+        p["HighlightTint"].SetValue(Atmosphere.HighlightTint);
+        p["ShadowTint"].SetValue(Atmosphere.ShadowTint);
 
         // Draw the scene at back buffer size; the small bloom target is enlarged
         // by linear sampling in the effect.
