@@ -8,7 +8,7 @@ internal static class MoorLandmarks
 {
     private const float Sink = 0.5f;
 
-    /// SkyCarpet moor: the landmark piece (stone megaliths).
+    /// The moor's stone circle and its heel stone.
     public static void Build(MeshBuilder mb, Landmark l, bool detailed)
     {
         switch (l.Kind)
