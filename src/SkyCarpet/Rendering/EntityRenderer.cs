@@ -175,7 +175,7 @@ sealed class EntityRenderer : IDisposable {
 		Matrix place = NymphPlace(mine);
 		if (mine.Form > .02f) Model(world, nymph, FormScale(mine) * place);
 		if (castersOnly) return;
-		Vector3 at = Vector3.Transform(new Vector3(0f, 1.3f, 0f), place);
+		Vector3 at = Vector3.Transform(new Vector3(0f, NymphModel.ChestHeight, 0f), place);
 		// The core of her: a nightshade orb that lightens into her as she comes.
 		float orb = (1f - mine.Form) * .75f;
 		if (orb > .02f) {
@@ -200,8 +200,8 @@ sealed class EntityRenderer : IDisposable {
 
 	/// <summary>The candle folded down, the bow folded in, as the light takes her.</summary>
 	static Matrix FormScale(Nymph mine) =>
-		Matrix.CreateTranslation(0f, -1.3f, 0f) * Matrix.CreateScale(mine.Form)
-		* Matrix.CreateTranslation(0f, 1.3f, 0f);
+		Matrix.CreateTranslation(0f, -NymphModel.ChestHeight, 0f) * Matrix.CreateScale(mine.Form)
+		* Matrix.CreateTranslation(0f, NymphModel.ChestHeight, 0f);
 
 	void DrawPickups(WorldShader world, MissionSession session, float time) {
 		for (int i = 0; i < session.Pickups.Count; i++) {
@@ -468,7 +468,7 @@ sealed class EntityRenderer : IDisposable {
 			float a = anim * .8f + m * MathF.PI / 5f;
 			float wobble = .9f + .35f * MathF.Sin(m * 2.1f);
 			Vector3 local = new(MathF.Cos(a) * wobble,
-				1.3f + MathF.Sin(anim * 1.1f + m) * .8f, MathF.Sin(a) * wobble);
+				NymphModel.ChestHeight + MathF.Sin(anim * 1.1f + m) * .8f, MathF.Sin(a) * wobble);
 			float twinkle = .5f + .5f * MathF.Sin(anim * 6f + m * 1.7f);
 			glow.DiffuseColor = color * (twinkle * strength * .8f);
 			Glow(spark, Matrix.CreateScale(.07f * scale) * Matrix.CreateRotationY(anim * 3f + m)
@@ -479,7 +479,7 @@ sealed class EntityRenderer : IDisposable {
 	/// <summary>The same lift as the rest of the model, so her power walks with it.</summary>
 	static Matrix SorceressPlace(Enemy e) =>
 		Matrix.CreateScale(SorceressScale) * Matrix.CreateRotationY(e.Yaw)
-		* Matrix.CreateTranslation(e.Position - Vector3.Up * 1.3f * SorceressScale
+		* Matrix.CreateTranslation(e.Position - Vector3.Up * NymphModel.ChestHeight * SorceressScale
 			+ Vector3.Up * MathF.Sin(e.Anim * 1.3f) * .3f);
 
 	void DrawSorceress(WorldShader world, MissionSession session, Enemy e) {
