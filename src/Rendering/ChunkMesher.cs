@@ -904,8 +904,8 @@ internal static class ChunkMesher
             default:
             {
                 var top = PalmTop(t);
-                float out_ = Vector2.Distance(new Vector2(p.X, p.Z), new Vector2(top.X, top.Z)) / t.Radius;
-                return up > 0.95f ? 0.25f + out_ * 0.85f : up * 0.25f;
+                float outward = Vector2.Distance(new Vector2(p.X, p.Z), new Vector2(top.X, top.Z)) / t.Radius;
+                return up > 0.95f ? 0.25f + outward * 0.85f : up * 0.25f;
             }
         }
     }
