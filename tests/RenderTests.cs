@@ -17,7 +17,8 @@ public class RenderTests
         return mb.ToMesh();
     }
 
-    /// Each landmark meshes near and far (the far field's build), and its chunk's mesh holds it among the ground and buildings.
+    /// Each landmark meshes near and far (the far field's build), and its chunk's mesh holds it among the ground and buildings,
+    /// in a box (what culling tests) that holds only where the chunk draws, parts moved into place included.
     [Theory, MemberData(nameof(Regions))]
     public void EachRegionsChunksMeshWithTheirLandmarks(Region region)
     {
@@ -31,6 +32,7 @@ public class RenderTests
             var chunk = ChunkMesher.Build(world, cx, cz, detailed: true);
             Assert.Equal(0, chunk.Vertices.Length % 3);
             var drawn = chunk.Vertices.Select(v => v.Position).ToHashSet();
+            Assert.Equal(BoundingBox.CreateFromPoints(drawn), chunk.Bounds);
             Assert.True(near.Vertices.All(v => drawn.Contains(v.Position)), $"{l.Kind} is missing from its chunk's mesh");
             var grown = new BoundingBox(near.Bounds.Min - new Vector3(0.5f), near.Bounds.Max + new Vector3(0.5f));
             Assert.True(grown.Contains(far.Bounds) == ContainmentType.Contains, $"{l.Kind}'s far model sticks out of its near one");

@@ -144,7 +144,7 @@ internal sealed class CarpetRenderer : IDisposable
                 float cling = edge * edge * 0.04f;
                 cloth[j * (Nx + 1) + i].Position = new Vector3(
                     -Width / 2 + u * Width,
-                    -1.7f + ripple + droop + cling,
+                    -1.7f + ripple - droop + cling,
                     z);
             }
         }

@@ -2,6 +2,7 @@ namespace SkyCarpet.Rendering;
 
 using System;
 using System.Threading.Tasks;
+using BravoTra.Diagnostics;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using SkyCarpet.Game;
@@ -80,6 +81,7 @@ internal sealed class FarField : IDisposable
             else
             {
                 // The last build failed; back off before trying again.
+                AppLog.Warn("The distant terrain couldn't be built", done.Exception);
                 retryAt = now + (RetryMs << Math.Min(failures++, 5));
             }
             pending = null;

@@ -119,6 +119,9 @@ internal sealed class MeshBuilder
     public void Transform(int from, Matrix m)
     {
         var span = CollectionsMarshal.AsSpan(verts);
+        // The bounds are counted afresh: the moved vertices no longer stand where they were added.
+        min = new(float.MaxValue); max = new(float.MinValue);
+        for (int i = 0; i < from; i++) { min = Vector3.Min(min, span[i].Position); max = Vector3.Max(max, span[i].Position); }
         for (int i = from; i < span.Length; i++)
         {
             span[i].Position = Vector3.Transform(span[i].Position, m);
