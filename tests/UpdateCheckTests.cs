@@ -24,6 +24,18 @@ public sealed class UpdateCheckTests(StandIn standIn) : IClassFixture<StandIn>
     [Fact]
     public void ANewerVersionIsAvailable() => Assert.Equal(UpdateCheck.Status.Available, Check(Published(UpdateCheck.Running.Build + 1)));
 
+    /// Checks turned off in Settings while one is still asking: its answer shows nothing.
+    [Fact]
+    public void AnAnswerAfterTheChecksAreTurnedOffIsDropped()
+    {
+        File.WriteAllText(standIn.VersionFile, Published(UpdateCheck.Running.Build + 1));
+        var check = new UpdateCheck(true, standIn.Url + "skycarpet/downloads/version.json");
+        check.CheckNow();
+        check.SetEnabled(false);
+        for (int i = 0; i < 100; i++) { Thread.Sleep(20); check.Update(); }
+        Assert.Equal(UpdateCheck.Status.Off, check.State);
+    }
+
     [Fact]
     public void NoFileOrAnUnreadableOneIsUnknown()
     {

@@ -873,7 +873,11 @@ public sealed class SkyCarpetGame : Microsoft.Xna.Framework.Game
                     _ => null
                 };
             }
-            catch (Exception ex) { AppLog.Error("Send logs to support failed", ex); }
+            catch (Exception ex)
+            {
+                AppLog.Error("Send logs to support failed", ex);
+                logsOutcome = $"Couldn't send them. They are in {AppLog.Folder}: email them to support@carpet-studio.example";
+            }
             finally { sendingLogs = false; }
         });
     }

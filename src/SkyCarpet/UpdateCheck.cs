@@ -132,6 +132,7 @@ internal sealed class UpdateCheck
         if (pending is { IsCompleted: true } done)
         {
             pending = null;
+            if (!enabled && State == Status.Off) return; // turned off while it was asking: the answer isn't wanted
             var (newest, page, problem) = done.IsCompletedSuccessfully ? done.Result : new Answer(null, DownloadUrl, "the check failed");
             if (newest is not null)
             {
@@ -159,7 +160,7 @@ internal sealed class UpdateCheck
     {
         enabled = on;
         if (on) Look();
-        else if (pending is null) State = Status.Off;
+        else State = Status.Off;
     }
 
     /// <summary>The player asked for the button: an answer, if the site is reachable.</summary>
