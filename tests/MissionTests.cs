@@ -68,6 +68,17 @@ public class MissionTests
         Assert.Equal(zone == ZoneStatus.Hovering, s.Carrying);
     }
 
+    /// Looking up with the mouse held, then letting go: the gaze eases back to dead ahead.
+    [Fact]
+    public void TheGazeReturnsAheadWhenMouselookIsReleased()
+    {
+        var s = Flights.Start(Missions.PharaohsScarab);
+        s.Update(Flights.Step, new InputState { Looking = true, LookX = 1f, LookY = 0.8f });
+        for (float t = 0; t < 3; t += Flights.Step) s.Update(Flights.Step, default);
+        Assert.Equal(0f, s.Flight.Player.HeadYaw, 0.01f);
+        Assert.Equal(Player.RestPitch, s.Flight.Player.HeadPitch, 0.01f);
+    }
+
     /// Sitting still in the storm, the horde wears the carpet down to nothing.
     [Fact]
     public void TheMissionFailsWhenTheCarpetsConditionRunsOut()

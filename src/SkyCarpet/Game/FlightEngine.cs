@@ -77,7 +77,11 @@ public sealed class FlightEngine
             p.HeadYaw = Math.Clamp(p.HeadYaw + input.LookX, -2.4f, 2.4f);
             p.HeadPitch = Math.Clamp(p.HeadPitch + input.LookY, -1.3f, 1.0f);
         }
-        else p.HeadYaw = Approach(p.HeadYaw, 0, 2.5f, dt);
+        else
+        {
+            p.HeadYaw = Approach(p.HeadYaw, 0, 2.5f, dt);
+            p.HeadPitch = Approach(p.HeadPitch, Player.RestPitch, 2.5f, dt);
+        }
 
         var prevY = p.Position.Y;
         p.Position += p.Forward * p.Speed * dt + Vector3.Up * p.VerticalSpeed * dt;

@@ -13,7 +13,10 @@ public sealed class Player
     public float Bank;
     public float Tilt;
     public float HeadYaw;
-    public float HeadPitch = -.2f;
+    public float HeadPitch = RestPitch;
+
+    /// <summary>The gaze's pitch when the rider looks dead ahead: a little down, over the carpet.</summary>
+    public const float RestPitch = -.2f;
 
     public Vector3 Forward => new Vector3(-MathF.Sin(Yaw), 0f, -MathF.Cos(Yaw));
 
