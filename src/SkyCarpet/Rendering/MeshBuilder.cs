@@ -9,7 +9,6 @@ namespace SkyCarpet.Rendering;
 internal sealed class MeshBuilder
 {
     private readonly List<VertexPositionNormalColor> verts = new(8192);
-    private Vector3 min = new(float.MaxValue), max = new(float.MinValue);
 
     public void Tri(Vector3 a, Vector3 b, Vector3 c, Vector3 na, Vector3 nb, Vector3 nc, Color color)
     {
@@ -119,23 +118,17 @@ internal sealed class MeshBuilder
     public void Transform(int from, Matrix m)
     {
         var span = CollectionsMarshal.AsSpan(verts);
-        // The bounds are counted afresh: the moved vertices no longer stand where they were added.
-        min = new(float.MaxValue); max = new(float.MinValue);
-        for (int i = 0; i < from; i++) { min = Vector3.Min(min, span[i].Position); max = Vector3.Max(max, span[i].Position); }
         for (int i = from; i < span.Length; i++)
         {
             span[i].Position = Vector3.Transform(span[i].Position, m);
             span[i].Normal = Vector3.Normalize(Vector3.TransformNormal(span[i].Normal, m));
-            min = Vector3.Min(min, span[i].Position);
-            max = Vector3.Max(max, span[i].Position);
         }
     }
 
-    public ChunkMesh ToMesh() => new(verts.ToArray(), verts.Count > 0 ? new BoundingBox(min, max) : default);
+    public ChunkMesh ToMesh() => new(verts.ToArray(), verts.Count > 0 ? BoundingBox.CreateFromPoints(verts.Select(v => v.Position)) : default);
 
     private void Add(Vector3 p, Vector3 n, Color c)
     {
         verts.Add(new VertexPositionNormalColor(p, n, c));
-        min = Vector3.Min(min, p); max = Vector3.Max(max, p);
     }
 }
